@@ -1,0 +1,31 @@
+using System;
+using SPA_API.Models;
+
+namespace SPA_API.DataAccess
+{
+    public class Settings: SPA_API.Models.Setting
+    {
+        public Object _id { get; set; }
+        public string DataSource { get; set; }
+        public string InitialCatalog { get; set; }
+        public string Password { get; set; }
+        public string UserId { get; set; }
+        public string Division { get; set; }
+        public string User { get; set; }
+        public string Terminal { get; set; }
+        public string Warehouse { get; set; }
+        public string SMSFrom { get; set; }
+        public string SMSTemplate { get; set; }
+        public string OpenTime { get; set; }
+        public string CloseTime { get; set; }
+        /// <summary>
+        /// Parses the stored text on every read, so a null or unparsable OpenTime throws here; only
+        /// the time of day is kept, e.g. "09:30" gives 09:30:00.
+        /// </summary>
+        public TimeSpan openTime { get { return DateTime.Parse(OpenTime).TimeOfDay; } }
+        /// <summary>
+        /// Same rule as openTime, applied to CloseTime.
+        /// </summary>
+        public TimeSpan closeTime { get { return DateTime.Parse(CloseTime).TimeOfDay; } }
+    }
+}
