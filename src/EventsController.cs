@@ -63,7 +63,7 @@ public class EventsController : ControllerBase
             clientsCopy = Clients.ToList();
         }
 
-        if (message.nType == NotificationType.commonNotification)
+        if (message.nType == NotificationType.Notification)
         {
             da.SaveNotification(message.Data as Notification);
         }

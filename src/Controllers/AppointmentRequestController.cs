@@ -1,6 +1,5 @@
 using AutoMapper;
-using IMSExtentionLibrary.Common;
-using IMSExtentionLibrary.Models;
+using BelneRa.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Http;
@@ -8,7 +7,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.Logging;
 using SPA_API.Dtos;
-using SPA_API.Interface.IContextLayer;
 using SPA_API.Interface.IDataAccessLayer;
 using System;
 using System.Security.Claims;

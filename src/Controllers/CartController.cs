@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using AutoMapper;
-using IMSExtentionLibrary.Models;
+using BelneRa.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
@@ -86,7 +86,7 @@ namespace SPA_API.Controllers
 
             try
             {
-                var cart = await _cartService.GetUserCartAsync(userId, CartStatus.ApprovalPending);
+                var cart = await _cartService.GetUserCartAsync(userId, (byte)CartStatus.ApprovalPending);
 
                 if (cart == null)
                 {

@@ -4,7 +4,6 @@ using BelneRa.Models;
 using IMSExtentionLibrary;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using MongoDB.Bson.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SPA_API.Dtos;
@@ -145,7 +144,7 @@ namespace SPA_API.Controllers
                 // service yields that employee twice.
                 var employees = allEmployee.Join(service.employees, x => x.EMPLOYEEID, y => y.id, (x, y) => (x));
 
-                var data = JObject.FromObject(new { data = request.appDate, data3 = request.branchId });
+                var data = JObject.FromObject(new { FDate = request.appDate, TDate = request.appDate, outletId = request.branchId });
                 var schedules = await daSchedule.GetSchedules(data);
                 var apps = schedules.SelectMany(x => x.multipleServiceList);
 

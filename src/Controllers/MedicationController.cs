@@ -3,7 +3,6 @@ using BelneRa.Models;
 using IMSExtentionLibrary;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using MongoDB.Bson.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SPA_API.Dtos;

@@ -144,7 +144,7 @@ namespace SPA_API.Controllers
                     (x, y) => x);
 
                 // Retrieve schedules using schedule data access
-                var parameters = JObject.FromObject(new { appDate = request.appDate, branchId = request.branchId });
+                var parameters = JObject.FromObject(new { FDate = request.appDate, TDate = request.appDate, outletId = request.branchId });
                 var schedules = await daSchedule.GetSchedules(parameters);
 
                 var apps = schedules.SelectMany(x => x.multipleServiceList);

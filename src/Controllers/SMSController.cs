@@ -42,7 +42,7 @@ namespace SPA_API.Controllers
                     // than an error.
                     return Ok(new FunctionResponse() { status = "ok", result = null });
                 }
-                string url = "https://api.sparrowsms.com/v2/credit/?token=" + Setting.SMSToken;
+                string url = (Setting.SMSUrl ?? "https://api.sparrowsms.com") + "/v2/credit/?token=" + Setting.SMSToken;
                 // Only the part before '?' is logged so the token in the query string stays out of
                 // the logs.
                 _logger.LogInformation(url.Split('?')[0]);

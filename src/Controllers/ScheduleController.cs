@@ -5,14 +5,12 @@ using Google.Apis.Gmail.v1;
 using Google.Apis.Gmail.v1.Data;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
-using BelneRa.Authorization;
 using BelneRa.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
-using SPA_API.Actions;
 using SPA_API.DataAccess;
 using SPA_API.Dtos;
 using SPA_API.Interface.IDataAccessLayer;
@@ -658,13 +656,13 @@ namespace SPA_API.Controllers
                 builder.HtmlBody = data;
 
                 var message = new MimeMessage();
-                message.From.Add(new MailboxAddress(data1.Server.EmailId));
+                message.From.Add(MailboxAddress.Parse(data1.Server.EmailId));
                 message.Subject = "Appointment Schedule On " + mode.ToString();
                 message.Body = builder.ToMessageBody();
 
                 foreach (string email in data1.Server.ClientList)
                 {
-                    message.To.Add(new MailboxAddress(email));
+                    message.To.Add(MailboxAddress.Parse(email));
                 }
 
                 SendGmail(message, data1.Server.EmailId);
@@ -691,7 +689,7 @@ namespace SPA_API.Controllers
                     return;
                 }
 
-                string url = $"http://api.sparrowsms.com/v2/sms/?token={s.SMSToken}&from={s.SMSFrom}&to={mobiles}&text={Uri.EscapeDataString(message ?? string.Empty)}";
+                string url = $"{s.SMSUrl ?? "http://api.sparrowsms.com"}/v2/sms/?token={s.SMSToken}&from={s.SMSFrom}&to={mobiles}&text={Uri.EscapeDataString(message ?? string.Empty)}";
                 _logger.LogInformation($"Sending SMS from {s.SMSFrom} to {mobiles}");
                 HttpClient client = new HttpClient();
 
@@ -870,7 +868,7 @@ namespace SPA_API.Controllers
 
                                     treatment.TreatmentDocuments[i++] = "/TreatmentDocs/" + treatment.ScheduleId.ToString()
                                         + "/" + file.FileName;
-                                    var filepath = GetUploadPath(filepath1, file.Name);
+                                    var filepath = GetUploadPath(filepath1, file.FileName);
                                     using (var fileStream = new FileStream(filepath, FileMode.Create))
                                     {
                                         file.CopyTo(fileStream);
@@ -903,7 +901,7 @@ namespace SPA_API.Controllers
                                     var s1 = "/TreatmentDocs/" + treatment.ScheduleId.ToString()
                                         + "/" + file.FileName;
                                     prevTreatment.TreatmentDocuments = (prevTreatment.TreatmentDocuments ?? Enumerable.Empty<string>()).Concat(new[] { s1 }).ToArray();
-                                    var filepath = GetUploadPath(filepath1, file.Name);
+                                    var filepath = GetUploadPath(filepath1, file.FileName);
                                     using (var fileStream = new FileStream(filepath, FileMode.Create))
                                     {
                                         file.CopyTo(fileStream);
@@ -1105,22 +1103,23 @@ namespace SPA_API.Controllers
                 treatment.Patient.MOBILE + ".html.pdf");
             var Mail = treatment.Patient.EMAIL;
             var meditelist = string.Join(", ", treatment.Prescriptions?.Select(x => x.DESCA) ?? Enumerable.Empty<string>());
+            var setting = _dAccess.getSetting();
             dynamic data1 = new
             {
                 Server = new
                 {
                     EmailId = "clinic-mailbox@mail.example",
                     Password = "<smtp-password>",
-                    SMTP = "smtp-mail.outlook.com",
-                    Port = 587,
+                    SMTP = setting.SMTPServer ?? "smtp-mail.outlook.com",
+                    Port = setting.SMTPPort ?? 587,
                 }
             };
 
             var builder = new BodyBuilder();
             var message = new MimeMessage();
-            message.From.Add(new MailboxAddress(data1.Server.EmailId));
+            message.From.Add(MailboxAddress.Parse(data1.Server.EmailId));
             message.Subject = "PRESCRIPTION BY SKIN CLINC";
-            message.To.Add(new MailboxAddress(Mail));
+            message.To.Add(MailboxAddress.Parse(Mail));
 
             builder.Attachments.Add(pdfDirectory);
             message.Body = builder.ToMessageBody();

@@ -145,9 +145,9 @@ namespace SPA_API.Controllers
                     res.imagePath = priceItem.imagePath;
                 }
                 // pageSize 0 returns the plain array without page info; otherwise the total is
-                // read from the first element of result.total.
+                // read from the first element of result.total, which is empty when nothing matches.
                 if (pageSize != 0)
-                    return Ok(new PagedResponse<ServiceDtos> { data = response, pageInfo = new Page(pageNo, result.total[0].count, pageSize) });
+                    return Ok(new PagedResponse<ServiceDtos> { data = response, pageInfo = new Page(pageNo, result.total.FirstOrDefault()?.count ?? 0, pageSize) });
                 else
                     return Ok(response);
             }

@@ -102,7 +102,7 @@ namespace SPA_API.Controllers
 
                     if (string.IsNullOrEmpty(User.Password))
                     {
-                        User.Password = ImsHelper.Decrypt(prevUser.Password, "ENCRYPTION_KEY_PLACEHOLDER");
+                        User.Password = ImsHelper.Decrypt(prevUser.Password, "PASSWORD_ENCRYPTION_KEY");
                     }
                     await da.UpdateUser(User);
 

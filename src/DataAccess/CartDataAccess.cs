@@ -1,4 +1,4 @@
-using Startup;
+using static SPA_API.Startup;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -133,7 +133,7 @@ namespace SPA_API.DataAccess
             cart.payment = payment;
             
             cart.updatedAt = DateTime.Now.ToLocalTime();
-            cart.status = (int)CartStatus.completed;
+            cart.status = (int)CartStatus.Completed;
 
             // This assumes the cart already carries a schedule id set during approval;
             // FirstOrDefault yields null if no schedule matches.
@@ -155,7 +155,7 @@ namespace SPA_API.DataAccess
             {
                 // Clearing marks the cart as cancelled instead of deleting it. This frees the
                 // customer to create a new inCart cart.
-                cart.status = (byte)CartStatus.cancelled;
+                cart.status = (byte)CartStatus.Cancelled;
                 await this.CartCollection.ReplaceOneAsync(x => x.cartId == cart.cartId, cart);
             }
             else
@@ -197,7 +197,7 @@ namespace SPA_API.DataAccess
         }
 
         //GET
-        public async Task<CartDto[]> GetUserCartAsync(string userId, byte status = (byte)CartStatus.inCart)
+        public async Task<CartDto[]> GetUserCartAsync(string userId, byte status = (byte)CartStatus.Active)
         {
             // Both the customer id and the status must match, so cancelled, waiting or completed
             // carts are never returned here.
@@ -213,7 +213,7 @@ namespace SPA_API.DataAccess
         {
             // Only carts still in the inCart state count as the user's active cart. If several
             // match, the first one returned is used.
-            var carts = await this.GetUserCartAsync(userId, (byte)CartStatus.inCart);
+            var carts = await this.GetUserCartAsync(userId, (byte)CartStatus.Active);
             return carts.FirstOrDefault();
         }
 
@@ -279,7 +279,7 @@ namespace SPA_API.DataAccess
         {
             var filter = Builders<CartDto>.Filter.And(
                                             Builders<CartDto>.Filter.Eq(item => item.outlet.branchId, outletId),
-                                            Builders<CartDto>.Filter.Eq(item => item.status, (int)CartStatus.waiting)
+                                            Builders<CartDto>.Filter.Eq(item => item.status, (int)CartStatus.ApprovalPending)
                                             );
             var cursor = await this.CartCollection.FindAsync(filter);
 
@@ -291,7 +291,7 @@ namespace SPA_API.DataAccess
             var filter = Builders<CartDto>.Filter.And(
                                             Builders<CartDto>.Filter.Eq(item => item.Customer.CUSID, userId),
                                             Builders<CartDto>.Filter.Eq(item => item.cartId, cartId),
-                                            Builders<CartDto>.Filter.Eq(item => item.status, (byte)CartStatus.approved)
+                                            Builders<CartDto>.Filter.Eq(item => item.status, (byte)CartStatus.Approved)
                                             );
 
             var cursor = await this.CartCollection.FindAsync(filter);

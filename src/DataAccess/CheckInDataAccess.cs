@@ -203,6 +203,20 @@ namespace SPA_API.DataAccess
             var cursor = await CheckOutCollection.FindAsync(filter);
             return cursor.FirstOrDefault();
         }
+
+        public async Task UpdateCheckOut(CheckOut e)
+        {
+            var filter = new BsonDocument();
+            filter.Add("_id", e.checkOutId);
+            await CheckOutCollection.ReplaceOneAsync(filter, e);
+        }
+
+        public async Task DeleteCheckOut(CheckOut e)
+        {
+            var filter = new BsonDocument();
+            filter.Add("_id", e.checkOutId);
+            await CheckOutCollection.DeleteOneAsync(filter);
+        }
         #endregion
     }
 }

@@ -5,7 +5,7 @@ using MongoDB.Bson.Serialization.Options;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using SPA_API.Common;
+using IDataAccessLayer = SPA_API.Interface.IDataAccessLayer;
 using SPA_API.Interface;
 using SPA_API.Interface.IDataAccessLayer;
 using SPA_API.Models;

@@ -106,6 +106,14 @@ namespace SPA_API.DataAccess
 			}
 		}
 
+		/// <summary>
+		/// Seconds since 1970-01-01 UTC.
+		/// </summary>
+		public static long ToUnixEpochDate(DateTime date)
+		{
+			return (long)Math.Round((date.ToUniversalTime() - DateTime.UnixEpoch).TotalSeconds);
+		}
+
 		public ConnectingUser GetConnectingUser(string UserId) 
 		{
 			return new ConnectingUser()
@@ -395,7 +403,7 @@ namespace SPA_API.DataAccess
             var FromDate = string.IsNullOrEmpty(param["FDate"]?.ToString()) 
                 ? (DateTime?)null : (DateTime?)param["FDate"];
             var ToDate = (DateTime?)param["TDate"]; 
-            var CUSTOMERID = (int?)param["CUSID"];
+            var CUSTOMERID = (string)param["CUSID"];
             var SERVICEID = (int?)param["SERVICEID"];
             var EMPLOYEEID = (int?)param["EMPLOYEEID"];
             var ROOMNO = (string)param["ROOMNO"];
@@ -439,9 +447,9 @@ namespace SPA_API.DataAccess
                 doc += ", 'branch._id' : { $in: " + new BsonArray(branchIds).ToJson() + "}";
             }
 
-            if (CUSTOMERID.HasValue)
+            if (!string.IsNullOrEmpty(CUSTOMERID))
             {
-                doc += ", 'CUSTOMER._id' : " + CUSTOMERID.Value;
+                doc += ", 'CUSTOMER._id' : " + ToJsonString(CUSTOMERID);
             }
 
             if (SERVICEID.HasValue)
@@ -571,7 +579,7 @@ namespace SPA_API.DataAccess
         {
             var FromDate = (DateTime?)param["FDate"];
             var ToDate = (DateTime?)param["TDate"];
-            var CUSTOMERID = (int?)param["CUSID"];
+            var CUSTOMERID = (string)param["CUSID"];
             var SERVICEID = (int?)param["SERVICEID"];
             var EMPLOYEEID = (int?)param["EMPLOYEEID"];
             var ROOMNO = (string)param["ROOMNO"];
@@ -607,9 +615,9 @@ namespace SPA_API.DataAccess
                 doc += ", 'branch._id' : " + ToJsonString(BranchId);
             }
 
-            if (CUSTOMERID.HasValue)
+            if (!string.IsNullOrEmpty(CUSTOMERID))
             {
-                doc += ", 'CUSTOMER._id' : " + CUSTOMERID.Value;
+                doc += ", 'CUSTOMER._id' : " + ToJsonString(CUSTOMERID);
             }
 
             if (SERVICEID.HasValue)

@@ -8,7 +8,6 @@ using MongoDB.Driver;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using SPA_API.Interface.IDataAccessLayer;
-using SPA_API.Models.DataModels;
 using System.Data.SqlClient;
 using System.Data;
 using IMSExtentionLibrary;
@@ -128,7 +127,7 @@ namespace SPA_API.DataAccess
                     emp.remarks = "Off Day";
                     continue;
                 }
-                (bool, string) isHoliday = await daHoliday.CheckEmployeeHoliday(emp.EMPLOYEEID, date, "12:00 AM", "11:59:59 AM");
+                (bool, string) isHoliday = await daHoliday.CheckEmployeeHoliday(emp.EMPLOYEEID, date, "12:00 AM", "11:59:59 PM");
                 if (isHoliday.Item1)
                 {
                     emp.isAvailable = false;

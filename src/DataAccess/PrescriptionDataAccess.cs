@@ -11,7 +11,6 @@ using SPA_API.Interface;
 using Microsoft.Extensions.Caching.Memory;
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
-using SPA_API.Extensions;
 using MongoDB.Driver;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;

@@ -29,9 +29,9 @@ namespace SPA_API.DataAccess
 
         public async Task<IEnumerable<object>> GetCustomerReport(JToken rparam)
         {
-            // The id is spliced into the pipeline text unquoted, so it is matched as a number. A
-            // missing CUSID yields an empty string and the pipeline text fails to parse.
-            int? customerId = (int?)rparam["CUSID"];
+            // The id is spliced into the pipeline text as a quoted string, since customer ids are
+            // strings. A missing CUSID matches no customer.
+            string customerId = (string)rparam["CUSID"];
             // Both dates are required, since .Value throws on a missing value. The range is
             // inclusive at both ends ($gte and $lte).
             DateTime? fromDt = (DateTime?)rparam["Date1"];
@@ -39,7 +39,7 @@ namespace SPA_API.DataAccess
 
             string jsonQuery = @"
                        [
-                         { '$match' : { 'CUSTOMER._id' :" + customerId.ToString() + @",'$and':[{ 'DATE' : { '$gte' : ISODate('" + new BsonDateTime(fromDt.Value).ToString()
+                         { '$match' : { 'CUSTOMER._id' :" + JsonConvert.ToString(customerId) + @",'$and':[{ 'DATE' : { '$gte' : ISODate('" + new BsonDateTime(fromDt.Value).ToString()
                                 + @"')}},{'DATE' : { '$lte' : ISODate('" + new BsonDateTime(toDt.Value).ToString() + @"')}}] } },
                          { '$unwind' : '$multipleServiceList'},
                          {

@@ -451,12 +451,15 @@ namespace SPA_API.DataAccess
                     }
                     else
                     {
-                        // On a clash the loop start time jumps to the clashing booking's start,
-                        // and the loop step then adds one service duration. Example: 30-minute
-                        // service, clash with a booking starting at 10:15, so the next start tried
-                        // is 10:45. Later resource pairs in the same pass are tested from the
-                        // moved start.
-                        startTime = validation.exeptionSchedule.StartTime;
+                        // On a clash the loop start time moves forward so that, after the loop
+                        // step adds one service duration, the next start tried is the clashing
+                        // booking's end. Example: 30-minute service, clash with a booking ending
+                        // at 11:15, so the next start tried is 11:15. It never moves back, so the
+                        // loop always advances. Later resource pairs in the same pass are tested
+                        // from the moved start.
+                        var next = validation.exeptionSchedule.EndTime.Subtract(TimeSpan.FromMinutes(service.TIMEDURATION_MIN));
+                        if (next > startTime)
+                            startTime = next;
                     }
                 }
             }
@@ -747,7 +750,7 @@ namespace SPA_API.DataAccess
         public async Task<IEnumerable<object>> GetCustomerSchedules(JObject param)
         {
             DateTime? FDate = (DateTime?)param["FDate"];
-            int? CUSID = (int?)param["CUSID"];
+            string CUSID = (string)param["CUSID"];
             string CUSTOMER = (string)param["CUSTOMER"];
 
             // Without a date, every schedule from 2000 onward matches.
@@ -765,9 +768,9 @@ namespace SPA_API.DataAccess
                 opt = "'DATE' : ISODate('" + utcDateTime.ToString() + "')";
             }
 
-            if (CUSID.HasValue)
+            if (!string.IsNullOrEmpty(CUSID))
             {
-                opt += ", 'CUSTOMER._id' : " + CUSID.Value.ToString();
+                opt += ", 'CUSTOMER._id' : " + ToJsonString(CUSID);
             }
 
             // The array is unwound before the match, so each service line becomes its own row and
@@ -1002,7 +1005,7 @@ namespace SPA_API.DataAccess
             var employeeSchedules = await GetEmpSchedules(Newtonsoft.Json.Linq.JObject.FromObject(new
             {
                 FDate = appointmentDate,
-                BRANCHES = new[] { branchId }
+                branches = new[] { branchId }
             }));
             var empsch = employeeSchedules.FirstOrDefault();
             if (empsch == null)

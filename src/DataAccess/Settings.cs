@@ -16,6 +16,15 @@ namespace SPA_API.DataAccess
         public string Warehouse { get; set; }
         public string SMSFrom { get; set; }
         public string SMSTemplate { get; set; }
+        /// <summary>
+        /// Scheme and host of the SMS gateway; empty means the gateway's public address.
+        /// </summary>
+        public string SMSUrl { get; set; }
+        /// <summary>
+        /// SMTP server and port the treatment e-mail goes through; empty means the mailbox's own.
+        /// </summary>
+        public string SMTPServer { get; set; }
+        public int? SMTPPort { get; set; }
         public string OpenTime { get; set; }
         public string CloseTime { get; set; }
         /// <summary>

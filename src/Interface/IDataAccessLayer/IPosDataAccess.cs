@@ -2,7 +2,6 @@ using BelneRa.Models;
 using SPA_API.DataAccess;
 using SPA_API.Helper;
 using SPA_API.Models;
-using SPA_API.ReturnModel;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -18,7 +17,13 @@ namespace SPA_API.Interface.IDataAccessLayer
         Task<string> GetWebPosLogin(PosClients client, bool resetCache=false);
         Task<List<ProductDto>> GetProduct();
         Task<List<ItemPrice>> GetProductDetails(string branch,string[] items);
+        /// <summary>
+        /// Returns the scheme lines together with the amount already paid.
+        /// </summary>
         Task<(List<SchemeDetail>, decimal)> GetSchemeDetailsForBill(dynamic body);
+        /// <summary>
+        /// dbId selects the database the proforma is written to.
+        /// </summary>
         Task<FunctionResponse> SaveProforma(SPA_API.Models.CheckOut checkOut,string dbId);
         /// <summary>
         /// Adds newly found branches to the given list and returns it; errors are logged, not

@@ -1,0 +1,7 @@
+namespace SPA_API.ModelsForMapper
+{
+    public class addredd_detail
+    {
+        public string street { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+using System.Threading.Tasks;
+using Xunit;
+
+namespace SPA_API.Tests
+{
+    public class ValuesTests
+    {
+        [Fact]
+        public async Task ValuesAnswersAsTheControllerSays()
+        {
+            using var api = new Api();
+            var client = api.CreateClient();
+            Assert.Equal("[\"value1\",\"value2\"]", await client.GetStringAsync("api/values"));
+            Assert.Equal("value", await client.GetStringAsync("api/values/5"));
+        }
+    }
+}
