@@ -42,7 +42,7 @@ namespace SPA_API.Tests
             var client = CreateClient();
             var res = await client.PostAsync("api/jwt", Json(new { UserId = user, Password = password }));
             Assert.True(res.IsSuccessStatusCode, await res.Content.ReadAsStringAsync());
-            var body = JObject.Parse(JsonConvert.DeserializeObject<string>(await res.Content.ReadAsStringAsync()));
+            var body = JObject.Parse(await res.Content.ReadAsStringAsync());
             client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", (string)body["accessToken"]);
             return client;
         }
