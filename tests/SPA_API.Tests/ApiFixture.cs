@@ -34,6 +34,13 @@ namespace SPA_API.Tests
             builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(settings));
         }
 
+        /// <summary>The in-memory host has no remote address; a real client always has one.</summary>
+        protected override void ConfigureClient(HttpClient client)
+        {
+            base.ConfigureClient(client);
+            client.DefaultRequestHeaders.Add("X-Forwarded-For", "127.0.0.1");
+        }
+
         public static IMongoDatabase Db => new MongoClient("mongodb://localhost:27017").GetDatabase("SKINCLINIC");
 
         /// <summary>A client logged in with the seeded staff login.</summary>
