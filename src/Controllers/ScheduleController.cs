@@ -1090,7 +1090,6 @@ namespace SPA_API.Controllers
 
             SPA_API.DataAccess.PdfGenerateClass pdf = new SPA_API.DataAccess.PdfGenerateClass();
             var file = pdf.generatePdf(pdf.Html(treatment), pdfDirectory, treatment.Patient.MOBILE, "A4");
-            HttpContext.Response.ContentType = "application/pdf";
             FileContentResult response = new FileContentResult(System.IO.File.ReadAllBytes(file), "application/pdf");
             response.FileDownloadName = treatment.Patient.MOBILE + ".pdf";
             return response;

@@ -296,6 +296,8 @@ namespace SPA_API.DataAccess
 
             var cursor = await this.CartCollection.FindAsync(filter);
             CartDto cart = cursor.FirstOrDefault();
+            if (cart == null)
+                return null;
 
             var allservices = await this.GetServices("");
             // This is an inner join on the service id. Cart items whose service is not in the full
@@ -331,7 +333,7 @@ namespace SPA_API.DataAccess
                 // Only the net amount is rounded to two decimals. The rate, amount, discount and
                 // VAT keep full precision, so the summed totals below can differ slightly from the
                 // sum of the rounded net amounts.
-                newItem.netAmount = Math.Round(newItem.amount + newItem.vat, 2);
+                newItem.netAmount = Math.Round(newItem.amount - newItem.discount + newItem.vat, 2);
 
                 request.items.Add(newItem);
             }

@@ -143,10 +143,9 @@ namespace SPA_API.DataAccess
                 dto.amount = dto.rate * dto.quantity;
                 dto.discount = sc.DISAMOUNT;
                 dto.vat = (dto.amount - dto.discount) * .13M;
-                // VAT is 13% of the amount after discount, but the net adds VAT to the
-                // undiscounted amount. Example: amount 1000, discount 100 gives vat 117 and
-                // netAmount 1117.
-                dto.netAmount = dto.amount + dto.vat;
+                // VAT is 13% of the amount after discount, and the net is that amount plus VAT.
+                // Example: amount 1000, discount 100 gives vat 117 and netAmount 1017.
+                dto.netAmount = dto.amount - dto.discount + dto.vat;
 
                 checkOut.Services[index++] = dto;
             }

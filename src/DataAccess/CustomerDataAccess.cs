@@ -96,8 +96,9 @@ namespace SPA_API.DataAccess
                 // Without POS integration the next id is the highest _id plus one, left-padded to
                 // five digits: a highest _id of 41 gives "00042", an empty collection gives
                 // "00001". The $max compares stored _id values as strings, so ids only order
-                // correctly while they all share the same padded width.
-                var maxPipelineDefinition = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
+                // correctly while they all share the same padded width; ids with the Division
+                // prefix (from POS integration) are left out, as they are not numbers.
+                var maxPipelineDefinition = "[{'$match': {'_id': {'$regex': '^[0-9]+$'}}}, {'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
                 var maxPipelineBsonArray = BsonSerializer.Deserialize<BsonArray>(maxPipelineDefinition);
                 var maxPipeline = maxPipelineBsonArray.Select(x => x as BsonDocument).ToList();
                 var max = await CustomerCollection.AggregateAsync<dynamic>(maxPipeline);
@@ -119,7 +120,7 @@ namespace SPA_API.DataAccess
         /// <returns></returns>
         public async Task<int> maxPatientid()
         {
-            var maxPipelineDefinition = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
+            var maxPipelineDefinition = "[{'$match': {'_id': {'$regex': '^[0-9]+$'}}}, {'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
             var maxPipelineBsonArray = BsonSerializer.Deserialize<BsonArray>(maxPipelineDefinition);
             var maxPipeline = maxPipelineBsonArray.Select(x => x as BsonDocument).ToList();
             var max = await CustomerCollection.AggregateAsync<dynamic>(maxPipeline);
@@ -208,6 +209,11 @@ namespace SPA_API.DataAccess
             if (!canDelete)
             {
                 throw new Exception("An appintment has already been booked for this customer and cannot be deleted.");
+            }
+
+            if (getSetting().IntegratePos)
+            {
+                DeleteCustomerInSqlDatabase(c);
             }
 
             var filter = new BsonDocument();

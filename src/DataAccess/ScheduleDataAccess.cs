@@ -935,7 +935,7 @@ namespace SPA_API.DataAccess
             else
             {
                 _client = new MongoClient(@"mongodb://localhost:27017");
-                _database = _client.GetDatabase("SPA");
+                _database = _client.GetDatabase("SKINCLINIC");
             }
 
             try

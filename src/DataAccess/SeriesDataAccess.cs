@@ -70,7 +70,7 @@ namespace SPA_API.DataAccess
                 // CheckActivation can change a sale's flags, so the collection is queried again
                 // below. Reusing SeriesList would return sales that this loop has already moved
                 // out of the pending set.
-                CheckActivation(item);
+                CheckActivation(item).GetAwaiter().GetResult();
             }
 
             // Newest sales first, ordered by TranId, which is also the document _id.

@@ -4,7 +4,7 @@ using SPA_API.Interface.IDataAccessLayer;
 using SPA_API.Models;
 using System;
 using System.Collections.Generic;
-using System.Text.Json.Serialization;
+using Newtonsoft.Json;
 
 namespace SPA_API.Dtos
 {
@@ -33,7 +33,7 @@ namespace SPA_API.Dtos
         public PaymentRequestDto payment { get; set; } = null;
         /// <summary>
         /// Stored fields with no matching property are kept here on load and written back on save.
-        /// The System.Text.Json attribute keeps them out of API output.
+        /// The JsonIgnore attribute keeps them out of API output.
         /// </summary>
         [JsonIgnore]
         [BsonExtraElements]
