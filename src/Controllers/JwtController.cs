@@ -82,8 +82,8 @@ namespace SPA_API.Controllers
 
                 // The JSON is built by hand with indentation, so Ok returns it as a string.
                 var setting = dAccess.getSetting();
-                // The session is kept under the token as the client sends it back, so that other
-                // requests find their user and logout can end it.
+                // The session is kept under the token as the client sends it back, so that logout
+                // can end it.
                 _appState.setUser(accessToken, user.UserId, user.Password, _config.GetSection("JwtIssuerOptions").GetValue<int>("Expires"), DateTime.Now, user, setting);
 
                 var json = JsonConvert.SerializeObject(new { accessToken = accessToken, user = user, role = role, setting = setting }, _serializerSettings);
@@ -143,6 +143,9 @@ namespace SPA_API.Controllers
                 var response = await dAccess.RefreshToken(refreshToken, ipAddress());
                 var user = await dAccess.GetUser(response.UserId);
                 var newToken = GenerateToken(user);
+                // Registered as at login, so that logout can end this session too.
+                user.Password = String.Empty;
+                _appState.setUser(newToken, user.UserId, user.Password, _config.GetSection("JwtIssuerOptions").GetValue<int>("Expires"), DateTime.Now, user, dAccess.getSetting());
 
                 // add refresh token to cookie
                 setTokenCookie(response.Token);

@@ -154,7 +154,7 @@ namespace SPA_API.DataAccess
             if (cart != null)
             {
                 // Clearing marks the cart as cancelled instead of deleting it. This frees the
-                // customer to create a new inCart cart.
+                // customer to create a new active cart.
                 cart.status = (byte)CartStatus.Cancelled;
                 await this.CartCollection.ReplaceOneAsync(x => x.cartId == cart.cartId, cart);
             }
@@ -170,7 +170,7 @@ namespace SPA_API.DataAccess
             //VALIDATE DUPLICATE CART IF ANY
             CartDto cart = await this.GetUserCartAsync(customer.CUSID);
 
-            // At most one inCart cart per customer. AddItemToCartAsync reaches here only after
+            // At most one active cart per customer. AddItemToCartAsync reaches here only after
             // finding none.
             if (cart != null)
                 throw new Exception("Cart already exists for this user.");
@@ -211,7 +211,7 @@ namespace SPA_API.DataAccess
 
         public async Task<CartDto> GetUserCartAsync(string userId)
         {
-            // Only carts still in the inCart state count as the user's active cart. If several
+            // Only carts still in the Active state count as the user's active cart. If several
             // match, the first one returned is used.
             var carts = await this.GetUserCartAsync(userId, (byte)CartStatus.Active);
             return carts.FirstOrDefault();
@@ -263,6 +263,7 @@ namespace SPA_API.DataAccess
                 if (cartitem != null)
                 {
                     cartitem.quantity = service.quantity;
+                    cartitem.totalPrice = cartitem.unitPrice * cartitem.quantity;
                     await this.CartCollection.ReplaceOneAsync(x => x.cartId == cart.cartId, cart);
                     return cart;
 

@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace SPA_API.DataAccess
@@ -120,12 +121,17 @@ namespace SPA_API.DataAccess
         /// <returns></returns>
         public async Task<int> maxPatientid()
         {
-            var maxPipelineDefinition = "[{'$match': {'_id': {'$regex': '^[0-9]+$'}}}, {'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
+            var maxPipelineDefinition = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
             var maxPipelineBsonArray = BsonSerializer.Deserialize<BsonArray>(maxPipelineDefinition);
             var maxPipeline = maxPipelineBsonArray.Select(x => x as BsonDocument).ToList();
+            // With POS integration the ids carry the Division prefix ("MMX000054" gives 54);
+            // without it they are plain numbers ("00042" gives 42).
+            var setting = getSetting();
+            var idPattern = setting.IntegratePos ? "^" + setting.Division + "[0-9]+$" : "^[0-9]+$";
+            maxPipeline.Insert(0, new BsonDocument("$match", new BsonDocument("_id", new BsonRegularExpression(idPattern))));
             var max = await CustomerCollection.AggregateAsync<dynamic>(maxPipeline);
             var first = max.FirstOrDefault();
-            var maxCid = Convert.ToInt32(first != null ? first.Max : 0);
+            var maxCid = first != null ? Convert.ToInt32(Regex.Match((string)first.Max, "[0-9]+$").Value) : 0;
             return maxCid;
         }
 

@@ -374,17 +374,17 @@ namespace SPA_API.DataAccess
 
             if (SERVICEID.HasValue)
             {
-                doc += ", 'SERVICE._id' : " + SERVICEID.Value;
+                doc += ", 'multipleServiceList.SERVICE._id' : " + SERVICEID.Value;
             }
 
             if (EMPLOYEEID.HasValue)
             {
-                doc += ", 'EMPLOYEE._id' : " + EMPLOYEEID.Value;
+                doc += ", 'multipleServiceList.EMPLOYEE._id' : " + EMPLOYEEID.Value;
             }
 
             if (!string.IsNullOrEmpty(ROOMNO))
             {
-                doc += ", 'ROOM._id' : " + ToJsonString(ROOMNO);
+                doc += ", 'multipleServiceList.ROOM._id' : " + ToJsonString(ROOMNO);
             }
 			if (!string.IsNullOrEmpty(BranchId))
 			{
@@ -491,7 +491,7 @@ namespace SPA_API.DataAccess
             'MOBILE' : '$CUSTOMER.MOBILE',
             'HH' : {'$cond' :[ {'$eq' : [{'$substr' : ['$multipleServiceList.STARTTIME',1 , 1]},':']},{'$concat' : ['0' , {'$substr' : ['$multipleServiceList.STARTTIME',0 , 1]}]},{'$substr' : ['$multipleServiceList.STARTTIME',0 , 2]}]},           
             'MM' : {'$cond' :[ {'$eq' : [{'$substr' : ['$multipleServiceList.STARTTIME',1 , 1]},':']},{'$substr' : ['$multipleServiceList.STARTTIME',2 , 2]},{'$substr' : ['$multipleServiceList.STARTTIME',3 , 2]}]},           
-            'AMPM' : {'$cond' :[ {'$eq' : [{'$substr' : ['$multipleServiceList.STARTTIME',1 , 1]},':']},{'$substr' : ['$multipleServiceList.STARTTIME',4 , 2]},{'$substr' : ['$multipleServiceList.STARTTIME',5 , 2]}]},                       
+            'AMPM' : {'$cond' :[ {'$eq' : [{'$substr' : ['$multipleServiceList.STARTTIME',1 , 1]},':']},{'$substr' : ['$multipleServiceList.STARTTIME',5 , 2]},{'$substr' : ['$multipleServiceList.STARTTIME',6 , 2]}]},                       
             'STARTTIME': '$multipleServiceList.STARTTIME', 
             'ENDTIME': '$multipleServiceList.ENDTIME', 
             'EMPLOYEE_BOOKED_BYCUSTOMER': '$multipleServiceList.EMPLOYEE_BOOKED_BYCUSTOMER',

@@ -91,12 +91,11 @@ namespace SPA_API.DataAccess
 
             var TabList = await _database.GetCollection<Holiday>("Holiday").FindAsync(filter);
 
-            // Only the first matching holiday is checked; other holidays overlapping the same date
-            // are ignored.
-            var holiday = TabList.FirstOrDefault();
-
-            if(holiday != null)
+            // Every holiday covering the date is checked, until one applies.
+            foreach (var holiday in TabList.ToList())
             {
+                TimeMatch = true;
+                EmpMatch = true;
                 response.Item2 = holiday.DESCRIPTION;
 
                 // A holiday with neither hours nor an employee list blocks the whole day for
@@ -154,13 +153,10 @@ namespace SPA_API.DataAccess
 
 
                     response.Item1 = TimeMatch & EmpMatch;
-                    return response;
+                    if (response.Item1) return response;
                 }
             }
-            else
-            {
-                return response;
-            }
+            return response;
         }
     }
 }

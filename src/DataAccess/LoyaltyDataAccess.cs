@@ -202,6 +202,7 @@ namespace SPA_API.DataAccess {
             if (!result.isSuccess) {
                 throw new HttpRequestException("Loyalty Api Error. " + Environment.NewLine + result.message);
             }
+            customer.CUSID = posCustomer.memid;
         }
 
         private CustomerL getCustomerForSave(Customer customer) {

@@ -6,7 +6,6 @@ const http = require('node:http');
 const data = require('./loyalty-data.json');
 
 const members = JSON.parse(JSON.stringify(data.members));
-const validations = [];            // every gift card check it was sent
 const headerOf = { xClientId: 'x-clientid', xApiKey: 'x-api-key', xApiSecret: 'x-api-secret', xCompanyId: 'x-companyid', Referer: 'referer' };
 const noSlash = (s) => String(s || '').replace(/\/+$/, '');
 
@@ -60,8 +59,8 @@ const routes = {
     reply(res, 200, memid);   // LoyaltyDataAccess reads the body as a JSON string
   },
   'POST UpdateLoyaltyMemberFromAppointX': (q, body, res) => {
-    // The caller sets memid from the (possibly new) mobile, so the old mobile also finds the member.
-    const m = members.find((x) => x.memid === body.memid) || members.find((x) => body.oldmob && x.mob === body.oldmob);
+    // The caller sets memid from the (possibly new) mobile, so the old mobile, when sent, finds the member.
+    const m = body.oldmob ? members.find((x) => x.mob === body.oldmob) : members.find((x) => x.memid === body.memid);
     if (!m) return fail(res, 404, `Member ${body.memid} not found`);
     if (!saveCheck(res, body, m)) return;
     Object.assign(m, { ...body, memid: m.memid, registerDate: m.registerDate });
@@ -69,7 +68,6 @@ const routes = {
     reply(res, 200, m.memid);
   },
   'POST GiftCardValidation': (q, body, res) => {
-    validations.push({ ...body, at: new Date().toISOString() });
     const card = data.giftCards.find((g) => g.gcno === body.gcno);
     if (!card) return fail(res, 404, `Gift card ${body.gcno} not found`);
     if (card.expiry && new Date(card.expiry) < new Date()) return fail(res, 400, `Gift card ${body.gcno} has expired`);

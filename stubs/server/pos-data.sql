@@ -7,6 +7,8 @@ INSERT INTO MENUITEM (MCODE, DESCA, PTYPE, BASEUNIT, VAT, RATE_A, PRATE_A, CRATE
   ('SV001', 'Facial Cleanup',            10, 'PC', 1, 1500, 0,   0),
   ('SV002', 'Hair Spa',                  10, 'PC', 1, 2000, 0,   0),
   ('SV003', 'Full Body Massage',         10, 'PC', 1, 3000, 0,   0),
+  ('SV004', 'Laser Hair Removal',        10, 'PC', 1, 8000, 0,   0),
+  ('SV005', 'Dermatologist Consultation', 10, 'PC', 1, 1000, 0,  0),
   ('SR001', 'Facial Package 5 Sessions', 11, 'PC', 1, 6000, 0,   0),
   ('SR002', 'Hair Spa Package 5 Sessions', 11, 'PC', 1, 8000, 0, 0),
   ('RM001', 'Cleansing Gel',              0, 'ML', 1, 5,    2,   2.5),

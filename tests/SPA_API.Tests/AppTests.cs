@@ -39,6 +39,7 @@ namespace SPA_API.Tests
         /// <summary>Two services (SV001, SV002) at KTM with a room and an employee; returns their ids.</summary>
         private static async Task<int[]> Services(HttpClient staff, string name)
         {
+            await staff.GetStringAsync("api/GetOutlet");   // syncs the Branch collection with the POS outlets
             foreach (var code in new[] { "SV001", "SV002" })
             {
                 var body = Api.Json(new { mode = "add", data = new {
@@ -46,9 +47,7 @@ namespace SPA_API.Tests
                     branches = new[] { new { branchId = "KTM", branchName = "Kathmandu" } },
                     employees = new[] { new { id = 1, name = "Emp " + name } },
                     rooms = new[] { new { id = "R" + name, name = "Room " + name } } } });
-                // The next id is the highest plus one, so a save beside another tester's may collide once.
                 var res = await staff.PostAsync("api/SaveService", body);
-                if (!res.IsSuccessStatusCode) res = await staff.PostAsync("api/SaveService", body);
                 Assert.True(res.IsSuccessStatusCode, await res.Content.ReadAsStringAsync());
             }
             var docs = await Api.Db.GetCollection<BsonDocument>("Service")
@@ -59,8 +58,8 @@ namespace SPA_API.Tests
         private static async Task<string> Customer(string u)
         {
             await Api.Db.GetCollection<BsonDocument>("Customer").InsertOneAsync(
-                new BsonDocument { { "_id", "H6" + u }, { "NAME", "Cust " + u }, { "MOBILE", "97" + u } });
-            return "H6" + u;
+                new BsonDocument { { "_id", "C" + u }, { "NAME", "Cust " + u }, { "MOBILE", "97" + u } });
+            return "C" + u;
         }
 
         private static async Task<string> Cart(HttpClient app, int[] ids)
@@ -81,18 +80,18 @@ namespace SPA_API.Tests
             Api.Db.GetCollection<BsonDocument>("Cart").Find(new BsonDocument("_id", cartId)).FirstAsync();
 
         [Fact]
-        public async Task Catalogue_PagesSearchesWithPosPricesAndGivesOutlets()
+        public async Task CataloguePagesSearchesWithPosPricesAndGivesOutlets()
         {
             using var api = new Api();
-            var name = "h6cat" + Api.Unique();
+            var name = "Cat" + Api.Unique();
             var ids = await Services(await api.Staff(), name);
-            var app = App(api, "H6" + Api.Unique());
+            var app = App(api, "C" + Api.Unique());
 
             var page = await Get(app, $"api/GetServiceListForApp?branchId=KTM&pageNo=2&pageSize=1&serviceName={name}");
             Assert.Equal(2, (int)page["pageInfo"]["totalRecords"]);
             var item = Assert.Single(page["data"]);
             Assert.Equal(ids[1], (int)item["id"]);
-            Assert.Equal(6000m, (decimal)item["mrp"]);
+            Assert.Equal(2000m, (decimal)item["mrp"]);
             Assert.EndsWith("images/SV002.jpg", (string)item["imagePath"]);
 
             var none = await Get(app, $"api/GetServiceListForApp?branchId=KTM&pageNo=1&pageSize=10&serviceName=none{name}");
@@ -102,16 +101,16 @@ namespace SPA_API.Tests
             Assert.Equal("KTM", (string)Assert.Single(await Get(app, $"api/GetServiceOutlets?serviceId={ids[0]}"))["branchId"]);
 
             Assert.Equal(HttpStatusCode.Unauthorized, (await api.CreateClient().GetAsync("api/GetServiceOutlets?serviceId=1")).StatusCode);
-            var forged = App(api, "H6x", "another key of at least thirty two bytes long");
+            var forged = App(api, "Cx", "another key of at least thirty two bytes long");
             Assert.Equal(HttpStatusCode.Unauthorized, (await forged.GetAsync("api/getCart")).StatusCode);
         }
 
         [Fact]
-        public async Task Cart_ShowsEachStepAndClearCancelsIt()
+        public async Task CartShowsEachStepAndClearCancelsIt()
         {
             using var api = new Api();
             var u = Api.Unique();
-            var ids = await Services(await api.Staff(), "h6cart" + u);
+            var ids = await Services(await api.Staff(), "Cart" + u);
             var app = App(api, await Customer(u));
 
             Assert.Equal(HttpStatusCode.NotFound, (await app.GetAsync("api/getCart")).StatusCode);
@@ -122,11 +121,12 @@ namespace SPA_API.Tests
             var cartId = await Cart(app, ids);
             var cart = await Get(app, "api/getCart");
             Assert.Equal(cartId, (string)cart["cartId"]);
-            Assert.Equal(new[] { 2500m, 6000m }, cart["items"].Select(i => (decimal)i["unitPrice"]));
+            Assert.Equal(new[] { 1500m, 2000m }, cart["items"].Select(i => (decimal)i["unitPrice"]));
             Assert.Null(cart["extraElements"]);
 
             await app.PostAsync("api/updateCartItem", Api.Json(new { serviceId = ids[1], quantity = 3 }));
-            Assert.Equal(3, (int)(await Get(app, "api/getCart"))["items"][1]["quantity"]);
+            var updated = (await Get(app, "api/getCart"))["items"][1];
+            Assert.Equal((3, 6000m), ((int)updated["quantity"], (decimal)updated["totalPrice"]));
             await app.GetAsync($"api/removeCartItem/{ids[0]}");
             Assert.Equal(ids[1], (int)Assert.Single((await Get(app, "api/getCart"))["items"])["serviceId"]);
 
@@ -136,11 +136,11 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task Cart_RefusesOtherOutletDateDuplicateSecondCartAndZeroQuantity()
+        public async Task CartRefusesOtherOutletDateDuplicateSecondCartAndZeroQuantity()
         {
             using var api = new Api();
             var u = Api.Unique();
-            var ids = await Services(await api.Staff(), "h6rule" + u);
+            var ids = await Services(await api.Staff(), "Rule" + u);
             var app = App(api, await Customer(u));
             await Cart(app, ids.Take(1).ToArray());
 
@@ -159,12 +159,12 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task Request_SubmittedApprovedBilledWithSchemeAndPaid()
+        public async Task RequestIsSubmittedApprovedBilledWithSchemeAndPaid()
         {
             // Customer from the loyalty store; 9841000001 is a GOLD (15%) member at the POS.
             using var api = new Api(new Dictionary<string, string> { ["LoyaltySettings:LoyaltyEnable"] = "true" });
             var staff = await api.Staff();
-            var ids = await Services(staff, "h6req" + Api.Unique());
+            var ids = await Services(staff, "Req" + Api.Unique());
             var app = App(api, "9841000001");
             await app.GetAsync("api/clearCart");
             var cartId = await Cart(app, ids);
@@ -177,21 +177,12 @@ namespace SPA_API.Tests
             Assert.Equal(cartId, (string)(await Get(staff, $"api/AppointmentRequest/Detail?cartId={cartId}"))["cartId"]);
 
             var schedules = Api.Db.GetCollection<BsonDocument>("Schedule");
-            var scheduleId = 0;
-            for (var tries = 0; scheduleId == 0; tries++)
-            {
-                var last = await schedules.Find(new BsonDocument()).Sort("{_id: -1}").Limit(1).FirstOrDefaultAsync();
-                var id = (last?["_id"].ToInt32() ?? 0) + 1;
-                try
-                {
-                    await schedules.InsertOneAsync(new BsonDocument { { "_id", id }, { "GUID", Guid.NewGuid().ToString() },
-                        { "CUSTOMER", new BsonDocument("_id", "9841000001") },
-                        { "DATE", DateTime.Parse(Date) }, { "branch", new BsonDocument("_id", "KTM") },
-                        { "multipleServiceList", new BsonArray() }, { "STATUS", 2 } });
-                    scheduleId = id;
-                }
-                catch (MongoWriteException) when (tries < 5) { }
-            }
+            var last = await schedules.Find(new BsonDocument()).Sort("{_id: -1}").Limit(1).FirstOrDefaultAsync();
+            var scheduleId = (last?["_id"].ToInt32() ?? 0) + 1;
+            await schedules.InsertOneAsync(new BsonDocument { { "_id", scheduleId }, { "GUID", Guid.NewGuid().ToString() },
+                { "CUSTOMER", new BsonDocument("_id", "9841000001") },
+                { "DATE", DateTime.Parse(Date) }, { "branch", new BsonDocument("_id", "KTM") },
+                { "multipleServiceList", new BsonArray() }, { "STATUS", 2 } });
             try
             {
                 Assert.Equal(HttpStatusCode.NotFound, (await app.GetAsync($"api/getApprovedCart?cartId={cartId}")).StatusCode);
@@ -201,12 +192,12 @@ namespace SPA_API.Tests
                 Assert.Equal("Request is already processed or does not exists", (string)detail["result"]);
 
                 var bill = await Get(app, $"api/getApprovedCart?cartId={cartId}");
-                Assert.Equal(8500m, (decimal)bill["totalAmount"]);
-                Assert.Equal(1275m, (decimal)bill["discount"]);
-                Assert.Equal(939.25m, (decimal)bill["vat"]);
-                Assert.Equal(8164.25m, (decimal)bill["grandTotal"]);
-                Assert.Equal(2450m, (decimal)bill["minAdvanceDue"]);
-                Assert.Equal(2401.25m, (decimal)bill["items"].Single(i => (int)i["serviceId"] == ids[0])["netAmount"]);
+                Assert.Equal(3500m, (decimal)bill["totalAmount"]);
+                Assert.Equal(525m, (decimal)bill["discount"]);
+                Assert.Equal(386.75m, (decimal)bill["vat"]);
+                Assert.Equal(3361.75m, (decimal)bill["grandTotal"]);
+                Assert.Equal(1009m, (decimal)bill["minAdvanceDue"]);
+                Assert.Equal(1440.75m, (decimal)bill["items"].Single(i => (int)i["serviceId"] == ids[0])["netAmount"]);
 
                 var other = App(api, "9841000002");
                 Assert.Equal(HttpStatusCode.NotFound, (await other.GetAsync($"api/getApprovedCart?cartId={cartId}")).StatusCode);
@@ -226,13 +217,13 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task Request_RejectCancelsWithRemarks()
+        public async Task RequestRejectCancelsWithRemarks()
         {
             using var api = new Api();
             var staff = await api.Staff();
             var u = Api.Unique();
             var app = App(api, await Customer(u));
-            var cartId = await Cart(app, await Services(staff, "h6rej" + u));
+            var cartId = await Cart(app, await Services(staff, "Rej" + u));
             await app.PostAsync("api/confirmCart", null);
 
             var res = await staff.PostAsync("api/AppointmentRequest/Reject", Api.Json(new { cartId, remarks = "No slot " + u }));

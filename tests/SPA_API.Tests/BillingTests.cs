@@ -53,7 +53,7 @@ namespace SPA_API.Tests
             var room = new Room { ROOMNO = "R" + u, DESCRIPTION = "Room " + u, branch = ltp };
             var emp = new Employee { EMPLOYEEID = Rnd.Next(100000, 900000000), NAME = "Emp " + u, branch = ltp };
             var svc = new Service { SERVICEID = Rnd.Next(100000, 900000000), DESCRIPTION = "Facial " + u, MappingCode = "SV001", TIMEDURATION_MIN = 30, RATE = 1500, branches = new[] { ltp } };
-            var cus = new Customer { CUSID = "H8" + u, NAME = "Cust " + u, ADDRESS = "Patan", MOBILE = "02" + u };
+            var cus = new Customer { CUSID = "C" + u, NAME = "Cust " + u, ADDRESS = "Patan", MOBILE = "02" + u };
             await Api.Db.GetCollection<Room>("Room").InsertOneAsync(room);
             await Api.Db.GetCollection<Employee>("Employees").InsertOneAsync(emp);
             await Api.Db.GetCollection<Service>("Service").InsertOneAsync(svc);
@@ -95,7 +95,7 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task SeriesMaster_AddEditDelete()
+        public async Task SeriesMasterAddEditDelete()
         {
             using var api = new Api();
             var c = await api.Staff();
@@ -113,7 +113,7 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task ItemLists_AreMenuItemsOfTheirType()
+        public async Task ItemListsAreMenuItemsOfTheirType()
         {
             using var api = new Api();
             var c = await api.Staff();
@@ -123,11 +123,11 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task SeriesSale_WritesActiveKot_CancelMarksItCancelledOnce()
+        public async Task SeriesSaleWritesActiveKotAndCancelMarksItCancelledOnce()
         {
             using var api = new Api();
             var c = await api.Staff();
-            var customer = JObject.FromObject(new { CUSID = "H8S" + Api.Unique(), NAME = "Sale Cust", ADDRESS = "Patan", MOBILE = "0299" });
+            var customer = JObject.FromObject(new { CUSID = "CS" + Api.Unique(), NAME = "Sale Cust", ADDRESS = "Patan", MOBILE = "0299" });
             var kot = await Sell(c, customer, 7);
 
             using (var pos = Pos())
@@ -149,11 +149,11 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task SeriesSale_ActivatedOnlyWhenPosBilledItWithReference()
+        public async Task SeriesSaleIsActivatedOnlyWhenPosBilledItWithReference()
         {
             using var api = new Api();
             var c = await api.Staff();
-            var customer = JObject.FromObject(new { CUSID = "H8A" + Api.Unique(), NAME = "Act Cust" });
+            var customer = JObject.FromObject(new { CUSID = "CA" + Api.Unique(), NAME = "Act Cust" });
             var kot = await Sell(c, customer, 7);
 
             SetStatus(kot, "BILLED", null);
@@ -169,7 +169,7 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task BillingAppointment_UsesActivatedPackageAndChargesTheRest()
+        public async Task BillingAppointmentUsesActivatedPackageAndChargesTheRest()
         {
             using var api = new Api();
             var c = await api.Staff();
@@ -206,7 +206,7 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task CancelBill_CancelsActiveBill_RefusesBilledOrMissing()
+        public async Task CancelBillCancelsActiveBillAndRefusesBilledOrMissing()
         {
             using var api = new Api();
             var c = await api.Staff();

@@ -148,9 +148,8 @@ namespace SPA_API.Tests
             Assert.Empty(paged["result"]);
             Assert.Equal(0, (int)paged["total"]);
 
-            // Division ids are not numbers: the highest id still answers.
-            var max = await c.GetAsync("api/getMaxCustomerid");
-            Assert.True(max.IsSuccessStatusCode, await max.Content.ReadAsStringAsync());
+            // The highest id is the number of the highest Division id.
+            Assert.Equal(int.Parse(b.Substring(3)), (int)(await Get(c, "api/getMaxCustomerid"))["result"]);
         }
 
         [Fact]
@@ -188,6 +187,7 @@ namespace SPA_API.Tests
             string tag = Api.Unique(), mob = Mobile();
             var (code, body) = await Save(c, "add", new { NAME = "Loy " + tag, MOBILE = mob, ADDRESS = "Thamel", OCCUPATION = "Nurse" });
             Assert.True(code == HttpStatusCode.OK, body.ToString());
+            Assert.Equal(mob, (string)body["result"]["cusid"]);
 
             var got = await Get(c, "api/GetCustomer?id=" + mob);
             Assert.Equal("Loy " + tag, (string)got["NAME"]);
@@ -199,6 +199,10 @@ namespace SPA_API.Tests
             (code, body) = await Save(c, "edit", new { CUSID = mob, NAME = "Loyal " + tag, MOBILE = mob, ADDRESS = "Patan", OCCUPATION = "Nurse" });
             Assert.True(code == HttpStatusCode.OK, body.ToString());
             Assert.Equal("Loyal " + tag, (string)(await Get(c, "api/GetCustomer?id=" + mob))["NAME"]);
+            // Another member's mobile is refused, and that member stays as it was.
+            (code, _) = await Save(c, "edit", new { CUSID = mob, NAME = "Loyal " + tag, MOBILE = "9841000002", IMOBILE = mob });
+            Assert.Equal(HttpStatusCode.BadRequest, code);
+            Assert.Equal("Bikash Thapa", (string)(await Get(c, "api/GetCustomer?id=9841000002"))["NAME"]);
 
             Assert.Contains(await Get(c, "api/GetCustomerList"), x => (string)x["CUSID"] == mob && (string)x["NAME"] == "Loyal " + tag);
             Assert.Contains(await Get(c, "api/GetCustomerListMin"), x => (string)x["CUSID"] == mob);
@@ -211,21 +215,6 @@ namespace SPA_API.Tests
             var missing = await c.GetAsync("api/GetCustomer?id=none" + tag);
             Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
             Assert.Contains("not found", (string)(await Api.Read(missing))["result"]);
-        }
-
-        [Fact]
-        public async Task LoyaltyStoreDeleteAndMaxIdAnswerAsTheCodeSays()
-        {
-            using var api = new Api(new() { ["LoyaltySettings:LoyaltyEnable"] = "true" });
-            var c = await api.Staff();
-            var (code, body) = await Save(c, "delete", new { CUSID = "9841000001" });
-            Assert.Equal(HttpStatusCode.BadRequest, code);
-            Assert.Equal("The method or operation is not implemented.", (string)body["result"]);
-
-            var max = await Get(c, "api/getMaxCustomerid");
-            Assert.Equal("ok", (string)max["status"]);
-            Assert.Equal(0, (int)max["result"]);
-            Assert.Equal("Asha Shrestha", (string)(await Get(c, "api/GetCustomer?id=9841000001"))["NAME"]);
         }
     }
 }

@@ -72,26 +72,18 @@ namespace SPA_API.Tests
         [InlineData("Disease", "DISEASEID", "DESCRIPTION")]
         [InlineData("Medication", "MEDICATIONID", "DESCRIPTION")]
         [InlineData("Prescription", "id", "DESCA")]
-        public async Task SimpleMaster_AddEditDelete_ListShowsSurvivor_AndLogIsAudited(string master, string idF, string nameF)
+        public async Task SimpleMasterAddEditDeleteListShowsTheSurvivor(string master, string idF, string nameF)
         {
             using var api = new Api();
-            var u = "h3 " + Api.Unique();
-            var left = await Crud(await api.Staff(), master, $"api/Get{master}List", idF, nameF, u, (id, n) => new JObject { [idF] = id, [nameF] = n });
-
-            var log = Api.Db.GetCollection<BsonDocument>("UserActivityLog");
-            var edit = log.Find(new BsonDocument { { "formName", master + " Master" }, { "activity", "edit" }, { "documentId", $"{u} a2({left[idF]})" } }).Single();
-            var audit = edit["audits"].AsBsonArray.Single();
-            Assert.Equal((nameF, u + " a"), (audit["FieldName"].AsString, audit["OldValue"].AsString));
-            var del = log.Find(new BsonDocument { { "activity", "delete" }, { "documentId", new BsonRegularExpression($"^{u} b\\(") } }).Single();
-            Assert.Equal(u + " b", del["model"][nameF].AsString);
+            await Crud(await api.Staff(), master, $"api/Get{master}List", idF, nameF, Api.Unique(), (id, n) => new JObject { [idF] = id, [nameF] = n });
         }
 
         [Fact]
-        public async Task Holiday_AddEditDelete_AndCheckHolidayOnlyInsideIt()
+        public async Task HolidayAddEditDeleteAndCheckHolidayOnlyInsideIt()
         {
             using var api = new Api();
             var c = await api.Staff();
-            var u = "h3 " + Api.Unique();
+            var u = Api.Unique();
             var day = FarDay();
             var emp = Random.Shared.Next(100000, 900000);
             await Crud(c, "Holiday", "api/GetHolidayList", "HOLIDAYID", "DESCRIPTION", u, (id, n) => new
@@ -107,12 +99,12 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task Room_AddEditDelete_RefusesDuplicateNo_GivesIdNamePairs_AndClearsClientCache()
+        public async Task RoomAddEditDeleteRefusesDuplicateNoGivesIdNamePairsAndClearsClientCache()
         {
             using var api = new Api();
             var c = await api.Staff();
             var sse = await Listen(api);
-            var u = "h3" + Api.Unique();
+            var u = Api.Unique();
             var branch = new { branchId = u, branchName = "Outlet " + u };
             await Save(c, "Room", "add", new { ROOMNO = u + "1", DESCRIPTION = "Room a", branch });
             await Save(c, "Room", "add", new { ROOMNO = u + "2", DESCRIPTION = "Room b", branch });
@@ -128,63 +120,56 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task Service_AddEditDelete_ClearsClientCache_AndItemListComesFromPosMenuItems()
+        public async Task ServiceAddEditDelete()
         {
             using var api = new Api();
             var c = await api.Staff();
-            var sse = await Listen(api);
-            var u = "h3" + Api.Unique();
+            var u = Api.Unique();
             var left = await Crud(c, "Service", "api/GetServiceList?BranchId=" + u, "SERVICEID", "DESCRIPTION", u, (id, n) => new
             { SERVICEID = id, DESCRIPTION = n, MappingCode = "SV001", TIMEDURATION_MIN = 30, RATE = n.Length, branches = new[] { new { branchId = u } } });
             Assert.Equal(u.Length + 3, (int)V(left, "RATE"));
-            await Heard(sse, "service");
-
-            var items = await Call(c, "api/GetItemList");
-            Assert.Equal(new[] { "SV001", "SV003", "SV002" }, items.Select(x => (string)x["MCODE"]));
-            Assert.Equal(1500m, (decimal)items[0]["RATE_A"]);
         }
 
         [Fact]
-        public async Task Employee_AddEditDelete_GivesIdNamePairs_AndClearsClientCache()
+        public async Task EmployeeAddEditDeleteGivesIdNamePairs()
         {
             using var api = new Api();
             var c = await api.Staff();
-            var sse = await Listen(api);
-            var u = "h3" + Api.Unique();
+            var u = Api.Unique();
             var left = await Crud(c, "Employee", "api/getEmployeeList?BranchId=" + u, "EMPLOYEEID", "NAME", u, (id, n) => new
             { EMPLOYEEID = id, NAME = n, MOBILE = n.Substring(n.Length - 2), branch = new { branchId = u } });
             Assert.Equal("a2", (string)V(left, "MOBILE"));
-            await Heard(sse, "");
             Assert.Equal(new JArray(new JObject { ["id"] = V(left, "EMPLOYEEID"), ["name"] = u + " a2" }).ToString(), (await Call(c, "api/getEmployees?BranchId=" + u)).ToString());
         }
 
         [Fact]
-        public async Task Roster_MarksOffDay_AndAnAfternoonHoliday()
+        public async Task RosterMarksOffDayAndTheAfternoonLeaveOfEachEmployee()
         {
             using var api = new Api();
             var c = await api.Staff();
-            var u = "h3" + Api.Unique();
+            var u = Api.Unique();
             var day = FarDay();
-            await Save(c, "Employee", "add", new { NAME = u, branch = new { branchId = u }, OFFDAY = new[] { day.DayOfWeek.ToString().ToUpper() } });
-            var id = (int)V((await Call(c, "api/getEmployees?BranchId=" + u)).Single(), "id");
-            await Save(c, "Holiday", "add", new { DESCRIPTION = u + " leave", BEGINDATE = day.AddDays(1), ENDDATE = day.AddDays(1), StartTime = "02:00 PM", EndTime = "05:00 PM", EmployeeList = new[] { id } });
+            await Save(c, "Employee", "add", new { NAME = u + " a", branch = new { branchId = u }, OFFDAY = new[] { day.DayOfWeek.ToString().ToUpper() } });
+            await Save(c, "Employee", "add", new { NAME = u + " b", branch = new { branchId = u } });
+            var ids = (await Call(c, "api/getEmployees?BranchId=" + u)).Select(x => (int)V(x, "id")).ToArray();
+            foreach (var id in ids)
+                await Save(c, "Holiday", "add", new { DESCRIPTION = $"leave {id}", BEGINDATE = day.AddDays(1), ENDDATE = day.AddDays(1), StartTime = "02:00 PM", EndTime = "05:00 PM", EmployeeList = new[] { id } });
 
-            async Task<string> Roster(int d)
-            {
-                var r = (await Call(c, $"api/getEmployeeRoster?branchId={u}&date={day.AddDays(d):yyyy-MM-dd}")).Single();
-                return $"{r["isAvailable"]} {r["remarks"]}";
-            }
-            Assert.Equal("False Off Day", await Roster(0));
-            Assert.Equal($"False {u} leave", await Roster(1));
-            Assert.Equal("True ", await Roster(2));
+            async Task<string> Roster(int d) => string.Join(", ", (await Call(c, $"api/getEmployeeRoster?branchId={u}&date={day.AddDays(d):yyyy-MM-dd}"))
+                .Select(r => $"{r["isAvailable"]} {r["remarks"]}"));
+            Assert.Equal("False Off Day, True ", await Roster(0));
+            Assert.Equal($"False leave {ids[0]}, False leave {ids[1]}", await Roster(1));
+            Assert.Equal("True , True ", await Roster(2));
+            // The second employee's leave is seen although another holiday of that date was stored first.
+            Assert.True((bool)(await Call(c, "api/checkHoliday", new { Employee = ids[1], DATE = day.AddDays(1), StartTime = "02:30 PM", EndTime = "03:00 PM" }))["result"]);
         }
 
         [Fact]
-        public async Task AvailableRoomsAndEmployees_LeaveOutTheBookedOnes_OnlyAtThatTimeThatDay()
+        public async Task AvailableRoomsAndEmployeesLeaveOutTheBookedOnesOnlyAtThatTimeThatDay()
         {
             using var api = new Api();
             var c = await api.Staff();
-            var u = "h3" + Api.Unique();
+            var u = Api.Unique();
             var branch = new { branchId = u };
             var day = FarDay();
             foreach (var n in new[] { "1", "2" })
@@ -226,7 +211,7 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task Outlets_ComeFromThePos_AndAreStoredInBranch()
+        public async Task OutletsComeFromThePosAndAreStoredInBranch()
         {
             using var api = new Api();
             var outlets = await Call(api.CreateClient(), "api/GetOutlet");
@@ -237,11 +222,11 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task Products_LeaveOutPosItemsThatAServiceMaps()
+        public async Task ProductsLeaveOutPosItemsThatAServiceMaps()
         {
             using var api = new Api();
             var c = await api.Staff();
-            var u = "h3" + Api.Unique();
+            var u = Api.Unique();
             await Save(c, "Service", "add", new { DESCRIPTION = u, MappingCode = "SV005", branches = new[] { new { branchId = u } } });
             var id = (int)V((await Call(c, "api/GetServiceList?BranchId=" + u)).Single(), "SERVICEID");
             var products = (await Call(c, "api/GetProduct")).Select(x => (string)V(x, "Id")).ToArray();

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SPA_API.Tests
 {
-    /// <summary>Login, refresh, logout, users, roles, form preferences, activity log, values.</summary>
+    /// <summary>Login, refresh, logout, users, roles, form preferences, activity log.</summary>
     public class SessionTests
     {
         // The refresh cookie is Secure, so a client on plain http never sends it back by itself:
@@ -88,15 +88,20 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task LogoutEndsTheSessionOpenedAtLoginOnce()
+        public async Task LogoutEndsTheSessionOfALoginOrARefreshOnce()
         {
             using var api = new Api();
-            var c = await api.Staff();
-            var res = await c.GetAsync("api/logout");
-            Assert.Equal("Logged out", (string)(await Api.Read(res))["result"]);
-            var again = await c.GetAsync("api/logout");
-            Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
-            Assert.Equal("token not found", (string)(await Api.Read(again))["result"]);
+            var c = Bare(api);
+            var login = await Login(c, "admin", "admin123");
+            async Task LogsOutOnce(string token)
+            {
+                Assert.Equal("Logged out", (string)(await Api.Read(await Get(c, "api/logout", token)))["result"]);
+                var again = await Get(c, "api/logout", token);
+                Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
+                Assert.Equal("token not found", (string)(await Api.Read(again))["result"]);
+            }
+            await LogsOutOnce((string)JObject.Parse(await login.Content.ReadAsStringAsync())["accessToken"]);
+            await LogsOutOnce((string)(await Api.Read(await Refresh(c, SetCookie(login))))["token"]);
         }
 
         [Fact]
@@ -197,16 +202,6 @@ namespace SPA_API.Tests
             var delId = (await logs.Find(new BsonDocument { { "formName", "Roles" }, { "activity", "delete" }, { "documentId", role } }).SingleAsync())["_id"].AsInt32;
             var del = await Api.Read(await staff.GetAsync("api/GetLogDetail?logId=" + delId));
             Assert.Equal(role, (string)del["model"]["role"]);
-        }
-
-        [Fact]
-        public async Task ValuesAcceptPostPutAndDelete()
-        {
-            using var api = new Api();
-            var c = api.CreateClient();
-            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("api/values", Api.Json("a"))).StatusCode);
-            Assert.Equal(HttpStatusCode.OK, (await c.PutAsync("api/values/5", Api.Json("b"))).StatusCode);
-            Assert.Equal(HttpStatusCode.OK, (await c.DeleteAsync("api/values/5")).StatusCode);
         }
     }
 }

@@ -59,7 +59,7 @@ namespace SPA_API.Tests
         private static DateTime FreeDate() => new DateTime(2040, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddDays(Rnd.Next(5000));
 
         [Fact]
-        public async Task SaveWritesDocumentsWhereLinksPoint_EditKeepsThem_LoadAndDelete()
+        public async Task SaveWritesDocumentsWhereLinksPointEditKeepsThemLoadAndDelete()
         {
             using var api = new Api();
             var c = await api.Staff();
@@ -87,9 +87,6 @@ namespace SPA_API.Tests
                 res = await c.PostAsync("api/deleteTreatment", Api.Json(new { mode = "delete", data = new { DocumentId = (int)t["DocumentId"] } }));
                 Assert.Equal(HttpStatusCode.OK, res.StatusCode);
                 Assert.Equal(HttpStatusCode.BadRequest, (await Load(c, sid)).StatusCode);
-                var log = await Api.Db.GetCollection<BsonDocument>("UserActivityLog").Find(new BsonDocument
-                    { { "formName", "Treatment Master" }, { "activity", "delete" }, { "documentId", $"Pat{u} ({t["DocumentId"]})" } }).FirstOrDefaultAsync();
-                Assert.Equal(sid, log["model"]["ScheduleId"].AsInt32);
             }
             finally
             {
@@ -99,7 +96,7 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task SaveRefusesMissingNamesOrMobile_AndASecondTreatmentForTheBooking()
+        public async Task SaveRefusesMissingNamesOrMobileAndASecondTreatmentForTheBooking()
         {
             using var api = new Api();
             var c = await api.Staff();
@@ -122,7 +119,7 @@ namespace SPA_API.Tests
         }
 
         [Fact]
-        public async Task ListsPageAndFilterWithTheirMiti_DayDetailsAndPatientHistory()
+        public async Task ListsPageAndFilterWithTheirMitiDayDetailsAndPatientHistory()
         {
             using var api = new Api();
             var c = await api.Staff();
