@@ -7,7 +7,5 @@ dir=${1:-.}
 store="$dir/.credentials/gmail-dotnet-quickstart.json"
 mkdir -p "$store"
 [ -f "$dir/client_secret.json" ] || echo '{"installed":{"client_id":"local-client","client_secret":"local-secret","auth_uri":"http://localhost/auth","token_uri":"http://localhost/token","redirect_uris":["http://localhost"]}}' >"$dir/client_secret.json"
-for user in ${GMAIL_USERS:-clinic-mailbox@mail.example}; do
-  f="$store/Google.Apis.Auth.OAuth2.Responses.TokenResponse-$user"
-  [ -f "$f" ] || echo '{"access_token":"local-token","token_type":"Bearer","expires_in":3600,"refresh_token":"local-refresh","scope":"https://www.googleapis.com/auth/gmail.send","Issued":"2026-01-01T00:00:00","IssuedUtc":"2026-01-01T00:00:00Z"}' >"$f"
-done
+f="$store/Google.Apis.Auth.OAuth2.Responses.TokenResponse-clinic-mailbox@mail.example"
+[ -f "$f" ] || echo '{"access_token":"local-token","token_type":"Bearer","expires_in":3600,"refresh_token":"local-refresh","scope":"https://www.googleapis.com/auth/gmail.send","Issued":"2026-01-01T00:00:00","IssuedUtc":"2026-01-01T00:00:00Z"}' >"$f"

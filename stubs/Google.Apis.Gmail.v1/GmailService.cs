@@ -1,6 +1,6 @@
 // Stand-in for the Gmail client (Google.Apis.Gmail.v1): Users.Messages.Send(message, userId).Execute()
-// writes the raw message, decoded from base64url, as an .eml file into a local outbox folder
-// (setting GMAIL_OUTBOX, else ./outbox/gmail under the working directory). Nothing is sent.
+// writes the raw message, decoded from base64url, as an .eml file into the folder outbox/gmail under
+// the working directory. Nothing is sent.
 using System;
 using System.IO;
 using Google.Apis.Services;
@@ -55,8 +55,7 @@ namespace Google.Apis.Gmail.v1
 
             public Message Execute()
             {
-                var folder = Environment.GetEnvironmentVariable("GMAIL_OUTBOX")
-                    ?? Path.Combine(Directory.GetCurrentDirectory(), "outbox", "gmail");
+                var folder = Path.Combine(Directory.GetCurrentDirectory(), "outbox", "gmail");
                 Directory.CreateDirectory(folder);
                 var raw = body.Raw.Replace('-', '+').Replace('_', '/');
                 raw = raw.PadRight(raw.Length + (4 - raw.Length % 4) % 4, '=');

@@ -1,7 +1,7 @@
 // Stands in for the MongoDB server of the SPA API: a MongoDB wire-protocol server on this machine
 // that keeps every database in memory (nothing is written to disk). It answers the .NET driver's
-// OP_QUERY handshake and its OP_MSG commands (find, aggregate, insert, update, delete,
-// findAndModify, count, distinct and the handshake/session commands). Documents are read and
+// OP_QUERY handshake and the OP_MSG commands the program sends (hello, find, aggregate, insert,
+// update, delete). Documents are read and
 // written with the `bson` package; query matching, updates and aggregation are done by `mingo`.
 // At start it loads the seed file (collection name -> documents, MongoDB Extended JSON) into the
 // database SKINCLINIC; every other database name the client uses starts empty.
@@ -33,10 +33,6 @@ function store(db, name) {
 // ---- views: mingo works on plain JS values (numbers, Dates, RegExps). A view remembers where it came
 // from (ctx.raw) and which BSON number type each field/value had (ctx.types), so that results get
 // their stored BSON types back.
-class Bin { // binary data (GUIDs) in a view; mingo compares such objects by toString()
-  constructor(b) { this.b = b; }
-  toString() { return `${this.b.sub_type}:${this.b.toString('hex')}`; }
-}
 const NUM = { Int32: w => w.value, Double: w => w.value, Long: w => w.toNumber(), Decimal128: w => Number(w.toString()) };
 const isPlain = v => v !== null && typeof v === 'object' && !Array.isArray(v) &&
   [Object.prototype, null].includes(Object.getPrototypeOf(v));
@@ -51,8 +47,7 @@ function toView(v, ctx, key = '') {
     return n;
   }
   if (t === 'BSONRegExp') return new RegExp(v.pattern, v.options.replace(/[^imsu]/g, ''));
-  if (t === 'Binary') return new Bin(v);
-  if (t || v instanceof Date || v instanceof RegExp || v instanceof Bin) return v;
+  if (t || v instanceof Date || v instanceof RegExp) return v;
   const out = Array.isArray(v) ? v.map(x => toView(x, ctx, key))
     : Object.fromEntries(Object.entries(v).map(([k, x]) => [k, toView(x, ctx, k)]));
   ctx.raw.set(out, v);
@@ -73,7 +68,6 @@ function fromView(v, ctx, guide, key = '') {
     return new Double(v);
   }
   if (v === null || typeof v !== 'object') return v;
-  if (v instanceof Bin) return v.b;
   if (v instanceof RegExp) return new BSONRegExp(v.source, v.flags);
   if (v._bsontype || v instanceof Date) return v;
   guide = ctx.raw.get(v) ?? guide;
@@ -95,7 +89,6 @@ function rank(v) {
   if (t === 'string') return 3;
   if (t === 'boolean') return 8;
   if (Array.isArray(v)) return 5;
-  if (v instanceof Bin) return 6;
   if (v instanceof Date) return 9;
   if (v instanceof RegExp) return 11;
   return RANK[v._bsontype] ?? 4;
@@ -167,83 +160,39 @@ const matcher = (q, db, ctx) => new Query(filter(q), options(db, ctx));
 const isOpDoc = u => Object.keys(u).some(k => k.startsWith('$'));
 const fail = (code, msg) => Object.assign(new Error(msg), { code });
 
-// Applies one update (operators, replacement or pipeline) to a stored document; returns the new
-// document, or null when nothing changed.
-function modify(raw, uRaw, uView, arrayFilters, db, ctx) {
+// Applies one update (operators or replacement) to a stored document; returns the new document,
+// or null when nothing changed.
+function modify(raw, uRaw, uView, db, ctx) {
   let next;
-  if (Array.isArray(uView)) next = fromView(run([toView(raw, ctx)], uView, db, ctx)[0], ctx);
-  else if (!isOpDoc(uRaw)) {
+  if (!isOpDoc(uRaw)) {
     if ('_id' in uRaw && raw._id !== undefined && !same(uRaw._id, raw._id))
       throw fail(66, "Performing an update on the path '_id' would modify the immutable field '_id'");
     next = raw._id === undefined ? uRaw : Object.assign({ _id: raw._id }, uRaw);
   } else {
     const view = toView(raw, ctx);
-    const { $setOnInsert, ...mods } = uView;
-    if (!applyUpdate(view, mods, arrayFilters, undefined, { queryOptions: options(db, ctx) }).length) return null;
+    if (!applyUpdate(view, uView, undefined, undefined, { queryOptions: options(db, ctx) }).length) return null;
     next = fromView(view, ctx, raw);
   }
   return Buffer.compare(BSON.serialize(next), BSON.serialize(raw)) ? next : null;
-}
-// A new document for an upsert: the query's equality fields, then the update
-function upsert(qView, uRaw, uView, arrayFilters, db, ctx) {
-  const base = {};
-  for (const [k, v] of Object.entries(qView))
-    if (!k.startsWith('$') && !k.includes('.') && !(isPlain(v) && isOpDoc(v))) base[k] = v;
-  const set = isPlain(uView) && isOpDoc(uView) ? { ...uView, $set: { ...uView.$setOnInsert, ...uView.$set } } : uView;
-  let doc = fromView(base, ctx);
-  doc = modify(doc, uRaw, set, arrayFilters, db, ctx) ?? doc;
-  return doc._id === undefined ? { _id: new ObjectId(), ...doc } : doc;
 }
 const idFirst = d => (isPlain(d) && '_id' in d ? { _id: d._id, ...d } : d); // as MongoDB orders fields
 const cursor = (db, coll, docs, ctx) => ({ cursor: { firstBatch: docs.map(d => idFirst(fromView(d, ctx))), id: Long.ZERO, ns: `${db}.${coll}` } });
 
 // ---- commands: (raw command, command in view form, database, context, connection id) -> reply
-let started = new Date();
 const hello = (c, o, db, ctx, connectionId) => ({
   helloOk: true, ismaster: true, isWritablePrimary: true, maxBsonObjectSize: 16777216,
   maxMessageSizeBytes: 48000000, maxWriteBatchSize: 100000, localTime: new Date(),
   connectionId, minWireVersion: 0, maxWireVersion: 21, readOnly: false,
 });
 const COMMANDS = {
-  hello, isMaster: hello, ismaster: hello,
-  buildInfo: () => ({ version: '7.0.0', versionArray: [7, 0, 0, 0], gitVersion: 'stand-in', bits: 64, maxBsonObjectSize: 16777216 }),
-  ping: () => ({}),
-  endSessions: () => ({}),
-  getLastError: () => ({ err: null, n: 0 }),
-  serverStatus: () => ({ host: 'localhost', version: '7.0.0', uptime: (Date.now() - started) / 1000, localTime: new Date() }),
-  listCollections: (c, o, db) => cursor(db, '$cmd.listCollections',
-    [...(dbs.get(db)?.keys() ?? [])].map(name => ({ name, type: 'collection', options: {}, info: { readOnly: false } })), newCtx()),
-  listDatabases: () => ({ databases: [...dbs.keys()].map(name => ({ name, sizeOnDisk: 0, empty: false })), totalSize: 0 }),
-  create: (c, o, db) => (store(db, o.create), {}),
-  createIndexes: () => ({ numIndexesBefore: 1, numIndexesAfter: 1 }),
-  drop: (c, o, db) => (dbs.get(db)?.delete(o.drop), { ns: `${db}.${o.drop}`, nIndexesWas: 1 }),
-  dropDatabase: (c, o, db) => (dbs.delete(db), { dropped: db }),
-  killCursors: (c, o) => ({ cursorsKilled: [], cursorsNotFound: c.cursors ?? [], cursorsAlive: [], cursorsUnknown: [] }),
-  getMore: c => { throw fail(43, `cursor id ${c.getMore} not found`); },
+  hello, isMaster: hello,
   find(c, o, db, ctx) {
     const p = [{ $match: o.filter ?? {} }];
     if (isPlain(o.sort) && Object.keys(o.sort).length) p.push({ $sort: o.sort });
-    if (o.skip) p.push({ $skip: o.skip });
     if (o.limit) p.push({ $limit: Math.abs(o.limit) });
-    if (isPlain(o.projection) && Object.keys(o.projection).length) p.push({ $project: o.projection });
     return cursor(db, o.find, run(views(db, o.find, ctx), p, db, ctx), ctx);
   },
-  aggregate(c, o, db, ctx) {
-    const input = typeof o.aggregate === 'string' ? views(db, o.aggregate, ctx) : [];
-    return cursor(db, typeof o.aggregate === 'string' ? o.aggregate : '$cmd.aggregate', run(input, o.pipeline ?? [], db, ctx), ctx);
-  },
-  count(c, o, db, ctx) {
-    const p = [{ $match: o.query ?? {} }, ...(o.skip ? [{ $skip: o.skip }] : []), ...(o.limit ? [{ $limit: Math.abs(o.limit) }] : [])];
-    return { n: run(views(db, o.count, ctx), p, db, ctx).length };
-  },
-  distinct(c, o, db, ctx) {
-    const values = [];
-    for (const d of run(views(db, o.distinct, ctx), [{ $match: o.query ?? {} }], db, ctx)) {
-      const v = resolve(d, o.key);
-      for (const x of Array.isArray(v) ? v : [v]) if (x !== undefined && !values.some(y => cmp(x, y) === 0)) values.push(x);
-    }
-    return { values: fromView(values, ctx, undefined, o.key.split('.').pop()) };
-  },
+  aggregate: (c, o, db, ctx) => cursor(db, o.aggregate, run(views(db, o.aggregate, ctx), o.pipeline ?? [], db, ctx), ctx),
   insert(c, o, db) {
     const docs = store(db, o.insert), writeErrors = [];
     let n = 0;
@@ -259,20 +208,15 @@ const COMMANDS = {
     return { n, ...(writeErrors.length && { writeErrors }) };
   },
   update(c, o, db, ctx) {
-    const docs = store(db, o.update), writeErrors = [], upserted = [];
+    const docs = store(db, o.update), writeErrors = [];
     let n = 0, nModified = 0;
     for (const [index, u] of (o.updates ?? []).entries()) {
       try {
         const uRaw = c.updates[index].u, q = matcher(u.q, db, ctx);
         const hits = [];
         for (let i = 0; i < docs.length && (u.multi || !hits.length); i++) if (q.test(toView(docs[i], ctx))) hits.push(i);
-        if (!hits.length && u.upsert) {
-          const doc = upsert(u.q, uRaw, u.u, u.arrayFilters, db, ctx);
-          if (docs.some(x => same(x._id, doc._id))) throw fail(11000, 'E11000 duplicate key error on upsert');
-          docs.push(doc); n++; upserted.push({ index, _id: doc._id });
-        }
         for (const i of hits) {
-          const next = modify(docs[i], uRaw, u.u, u.arrayFilters, db, ctx);
+          const next = modify(docs[i], uRaw, u.u, db, ctx);
           n++;
           if (next) { docs[i] = next; nModified++; }
         }
@@ -281,7 +225,7 @@ const COMMANDS = {
         if (o.ordered !== false) break;
       }
     }
-    return { n, nModified, ...(upserted.length && { upserted }), ...(writeErrors.length && { writeErrors }) };
+    return { n, nModified, ...(writeErrors.length && { writeErrors }) };
   },
   delete(c, o, db, ctx) {
     const docs = store(db, o.delete);
@@ -294,22 +238,6 @@ const COMMANDS = {
     }
     return { n };
   },
-  findAndModify(c, o, db, ctx) {
-    const docs = store(db, o.findAndModify), all = docs.map(d => toView(d, ctx));
-    const p = [{ $match: o.query ?? {} }, ...(isPlain(o.sort) && Object.keys(o.sort).length ? [{ $sort: o.sort }] : []), { $limit: 1 }];
-    const i = all.indexOf(run(all, p, db, ctx)[0]);
-    let before = i >= 0 ? docs[i] : null, after = before, upserted;
-    if (before && o.remove) docs.splice(i, 1);
-    else if (before && o.update) after = docs[i] = modify(before, c.update, o.update, o.arrayFilters, db, ctx) ?? before;
-    else if (!before && o.upsert && o.update) {
-      after = upsert(o.query ?? {}, c.update, o.update, o.arrayFilters, db, ctx);
-      docs.push(after); upserted = after._id;
-    }
-    let value = o.new && !o.remove ? after : before;
-    if (value && isPlain(o.fields) && Object.keys(o.fields).length) value = fromView(run([toView(value, ctx)], [{ $project: o.fields }], db, ctx)[0], ctx);
-    const lastErrorObject = { n: before || upserted ? 1 : 0, updatedExisting: !!before && !o.remove, ...(upserted && { upserted }) };
-    return { lastErrorObject, value: value ?? null };
-  },
 };
 
 function command(cmd, db, connectionId) {
@@ -320,7 +248,7 @@ function command(cmd, db, connectionId) {
     const ctx = newCtx();
     return { ...handler(cmd, toView(cmd, ctx), typeof cmd.$db === 'string' ? cmd.$db : db, ctx, connectionId), ok: 1 };
   } catch (e) {
-    return { ok: 0, errmsg: String(e?.message ?? e), code: Number.isInteger(e?.code) ? e.code : 2, codeName: e?.code === 43 ? 'CursorNotFound' : 'BadValue' };
+    return { ok: 0, errmsg: String(e?.message ?? e), code: Number.isInteger(e?.code) ? e.code : 2, codeName: 'BadValue' };
   }
 }
 
@@ -369,7 +297,6 @@ function start(port = 27017, seedPath) {
     for (const [name, docs] of Object.entries(seed))
       store(SEED_DB, name).push(...docs.map(d => (d._id === undefined ? { _id: new ObjectId(), ...d } : d)));
   }
-  started = new Date();
   let connections = 0;
   const onConnection = sock => {
     const id = ++connections;

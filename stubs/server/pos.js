@@ -1,14 +1,13 @@
 // Stand-in for the point-of-sale (WebPOS) web API that DataAccess/PosDataAccess.cs calls:
 // POST jwt, GET getServiceItemList, POST getItemDetailsForTranquility,
 // POST calculateMembershipSchemeDiscount, POST SaveTransactionWrapper, GET getDivisionList.
-// Users, outlets (divisions), items and schemes come from pos-data.json; tokens and proformas are kept in memory.
+// Users, outlets (divisions), items and schemes come from pos-data.json; tokens and proforma numbers are kept in memory.
 const http = require('node:http');
 const crypto = require('node:crypto');
 const data = require('./pos-data.json');
 
 const round2 = (n) => Math.round(n * 100) / 100;
 const tokens = new Map();          // token -> user
-const bills = new Map();           // guid -> saved proforma
 const seq = {};                    // db -> last proforma number
 
 function reply(res, code, body) {
@@ -33,7 +32,7 @@ const routes = {
   },
   'GET getServiceItemList': (body, res) => reply(res, 200, {
     status: 'ok',
-    result: data.items.map(({ MCODE, MENUCODE, DESCA, BASEUNIT, RATE_A }) => ({ MCODE, MENUCODE, DESCA, BASEUNIT, RATE_A })),
+    result: data.items.map(({ MCODE, MENUCODE, DESCA }) => ({ MCODE, MENUCODE, DESCA })),
   }),
   'POST getItemDetailsForTranquility': (body, res) => {
     const result = [];
@@ -59,11 +58,8 @@ const routes = {
       const rate = rateOf(item, branch);
       let dis = 0;
       if (scheme) dis = scheme.DISMODE === 'PERCENT' ? round2((rate * scheme.value) / 100) : Math.min(scheme.value, rate);
-      const net = round2((rate - dis) * (1 + vat));
-      grandTotal += net;
-      result.push({ MCODE: item.MCODE, DESCA: item.DESCA, BASEUNIT: item.BASEUNIT, RATE_A: rate,
-        DISMODE: scheme ? scheme.DISMODE : null, DISAMOUNT: dis, SCHEME: scheme ? scheme.name : null,
-        VAT: round2((rate - dis) * vat), NETAMOUNT: net });
+      grandTotal += round2((rate - dis) * (1 + vat));
+      result.push({ MCODE: item.MCODE, BASEUNIT: item.BASEUNIT, RATE_A: rate, DISAMOUNT: dis });
     }
     grandTotal = round2(grandTotal);
     // With a gift-card balance, result2 is the part of it the bill uses; otherwise the grand total.
@@ -71,8 +67,6 @@ const routes = {
     reply(res, 200, { status: 'ok', result, result2 });
   },
   'POST SaveTransactionWrapper': (body, res, user) => {
-    const saved = body.guid && bills.get(body.guid);
-    if (saved) return reply(res, 200, { status: 'ok', result: { RefNo: saved.RefNo, total: saved.total } });
     if (!data.divisions.some((d) => d.db === user.db && d.INITIAL === body.branchCode)) {
       return fail(res, 400, `Branch ${body.branchCode} is not a division of ${user.db}`);
     }
@@ -81,10 +75,8 @@ const routes = {
     if (unknown) return fail(res, 400, `Unknown item ${unknown.MCODE}`);
     seq[user.db] = (seq[user.db] || 0) + 1;
     const RefNo = `${body.voucherType || 'PP'}${seq[user.db]}-${body.branchCode}`;
-    const total = round2(body.items.reduce((s, p) => s + (p.RATE * p.Quantity - (p.INDDISCOUNT || 0)) * 1.13, 0));
-    bills.set(body.guid || RefNo, { ...body, RefNo, db: user.db, total });
-    console.log(`pos: proforma ${RefNo} for ${body.customerName} (${body.items.length} items, ${total})`);
-    reply(res, 200, { status: 'ok', result: { RefNo, total } });
+    console.log(`pos: proforma ${RefNo} for ${body.customerName} (${body.items.length} items)`);
+    reply(res, 200, { status: 'ok', result: { RefNo } });
   },
   // A bare array: PosDataAccess reads it as List<CompanyDTO>.
   'GET getDivisionList': (body, res, user) => reply(res, 200,

@@ -65,32 +65,27 @@ function sqlError(e) { // SQLite messages -> SQL Server error numbers
 }
 
 // ---- dates: SQLite keeps 'YYYY-MM-DD HH:MM:SS.fff' text ----
-const DAY = 864e5, EPOCH1900 = Date.UTC(1900, 0, 1), EPOCH1 = Date.UTC(2000, 0, 1) - 730119 * DAY;
+const DAY = 864e5, EPOCH1900 = Date.UTC(1900, 0, 1);
 const fmtDate = (ms) => new Date(Math.round(ms)).toISOString().replace('T', ' ').slice(0, 23);
 function parseDate(s) {
   const m = /^(\d{4})-(\d\d)-(\d\d)(?:[ T](\d\d):(\d\d)(?::(\d\d)(?:\.(\d{1,7}))?)?)?$/.exec(s);
   return m && Date.UTC(+m[1], m[2] - 1, +m[3], +(m[4] || 0), +(m[5] || 0), +(m[6] || 0), Math.round(+`0.${m[7] || 0}` * 1000));
 }
 
-// ---- reading parameters (TYPE_INFO + value) ----
-const FIXED = { 0x30: 1, 0x32: 1, 0x34: 2, 0x38: 4, 0x7f: 8, 0x3b: 4, 0x3e: 8, 0x3d: 8, 0x3a: 4, 0x3c: 8, 0x7a: 4 };
+// ---- reading parameters (TYPE_INFO + value): the types the program binds, intn (int, bigint),
+// decimal/numeric, floatn, datetimen and nvarchar ----
 function readTypeInfo(r) {
   const m = r.m, t = { id: m[r.o++] };
-  if (FIXED[t.id]) t.fixed = FIXED[t.id];
-  else if ([0x26, 0x68, 0x6d, 0x6f, 0x6e, 0x24].includes(t.id)) r.o++;
+  if ([0x26, 0x6d, 0x6f].includes(t.id)) r.o++;
   else if (t.id === 0x6a || t.id === 0x6c) { t.scale = m[r.o + 2]; r.o += 3; }
-  else if (t.id === 0x28) t.date = true;
-  else if (t.id >= 0x29 && t.id <= 0x2b) t.scale = m[r.o++];
-  else if ([0xa7, 0xaf, 0xe7, 0xef, 0xa5, 0xad].includes(t.id)) {
-    t.max = m.readUInt16LE(r.o); r.o += t.id === 0xa5 || t.id === 0xad ? 2 : 7;
-  } else throw new SqlError(8016, `Unsupported parameter type 0x${t.id.toString(16)}.`);
+  else if (t.id === 0xe7) { t.max = m.readUInt16LE(r.o); r.o += 7; }
+  else throw new SqlError(8016, `Unsupported parameter type 0x${t.id.toString(16)}.`);
   return t;
 }
 function readValue(r, t) {
   const m = r.m;
   let len;
-  if (t.fixed) len = t.fixed;
-  else if (t.max === 0xffff) { // PLP (nvarchar(max) and the like)
+  if (t.max === 0xffff) { // PLP (nvarchar(max) and the like)
     if (m.readBigUInt64LE(r.o) === 0xffffffffffffffffn) { r.o += 8; return null; }
     const parts = [];
     for (r.o += 8; ;) { const n = m.readUInt32LE(r.o); r.o += 4; if (!n) break; parts.push(m.subarray(r.o, r.o += n)); }
@@ -99,38 +94,19 @@ function readValue(r, t) {
   else { len = m[r.o++]; if (!len) return null; }
   return decode(t, m.subarray(r.o, r.o += len));
 }
-function timeOf(b, scale) { let v = 0; for (let i = b.length - 1; i >= 0; i--) v = v * 256 + b[i]; return v / 10 ** scale * 1000; }
 function decode(t, b) {
   const id = t.id, n = b.length;
-  if ([0x30, 0x34, 0x38, 0x7f, 0x26].includes(id)) {
-    const v = n === 1 ? b[0] : n === 2 ? b.readInt16LE(0) : n === 4 ? b.readInt32LE(0) : b.readBigInt64LE(0);
+  if (id === 0x26) {
+    const v = n === 4 ? b.readInt32LE(0) : b.readBigInt64LE(0);
     return typeof v === 'bigint' && v >= BigInt(Number.MIN_SAFE_INTEGER) && v <= BigInt(Number.MAX_SAFE_INTEGER) ? Number(v) : v;
   }
-  if (id === 0x32 || id === 0x68) return b[0] ? 1 : 0;
-  if ([0x3b, 0x3e, 0x6d].includes(id)) return n === 4 ? b.readFloatLE(0) : b.readDoubleLE(0);
-  if ([0x3c, 0x7a, 0x6e].includes(id)) return (n === 4 ? b.readInt32LE(0) : b.readInt32LE(0) * 2 ** 32 + b.readUInt32LE(4)) / 1e4;
+  if (id === 0x6d) return n === 4 ? b.readFloatLE(0) : b.readDoubleLE(0);
   if (id === 0x6a || id === 0x6c) {
     let v = 0n; for (let i = n - 1; i >= 1; i--) v = v * 256n + BigInt(b[i]);
     return (b[0] ? 1 : -1) * Number(v) / 10 ** t.scale;
   }
-  if ([0x3d, 0x6f, 0x3a].includes(id)) return fmtDate(n === 4
-    ? EPOCH1900 + b.readUInt16LE(0) * DAY + b.readUInt16LE(2) * 6e4
-    : EPOCH1900 + b.readInt32LE(0) * DAY + b.readUInt32LE(4) / 0.3);
-  if (id === 0x28) return fmtDate(EPOCH1 + b.readUIntLE(0, 3) * DAY).slice(0, 10);
-  if (id === 0x29) return fmtDate(timeOf(b, t.scale)).slice(11);
-  if (id === 0x2a || id === 0x2b) { // datetime2, datetimeoffset (UTC + offset minutes)
-    const tl = n - 3 - (id === 0x2b ? 2 : 0);
-    const off = id === 0x2b ? b.readInt16LE(n - 2) * 6e4 : 0;
-    return fmtDate(EPOCH1 + b.readUIntLE(tl, 3) * DAY + timeOf(b.subarray(0, tl), t.scale) + off);
-  }
-  if (id === 0x24) {
-    const h = b.toString('hex');
-    const le = (s) => s.match(/../g).reverse().join('');
-    return `${le(h.slice(0, 8))}-${le(h.slice(8, 12))}-${le(h.slice(12, 16))}-${h.slice(16, 20)}-${h.slice(20)}`.toUpperCase();
-  }
-  if (id === 0xe7 || id === 0xef) return b.toString('ucs2');
-  if (id === 0xa7 || id === 0xaf) return b.toString('latin1');
-  return new Uint8Array(b); // binary
+  if (id === 0x6f) return fmtDate(EPOCH1900 + b.readInt32LE(0) * DAY + b.readUInt32LE(4) / 0.3);
+  return b.toString('ucs2');
 }
 
 // ---- T-SQL -> SQLite ----
