@@ -94,19 +94,11 @@ namespace SPA_API.DataAccess
             }
             else
             {
-                // Without POS integration the next id is the highest _id plus one, left-padded to
-                // five digits: a highest _id of 41 gives "00042", an empty collection gives
-                // "00001". The $max compares stored _id values as strings, so ids only order
-                // correctly while they all share the same padded width; ids with the Division
-                // prefix (from POS integration) are left out, as they are not numbers.
-                var maxPipelineDefinition = "[{'$match': {'_id': {'$regex': '^[0-9]+$'}}}, {'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
-                var maxPipelineBsonArray = BsonSerializer.Deserialize<BsonArray>(maxPipelineDefinition);
-                var maxPipeline = maxPipelineBsonArray.Select(x => x as BsonDocument).ToList();
-                var max = await CustomerCollection.AggregateAsync<dynamic>(maxPipeline);
-                var first = max.FirstOrDefault();
-                // When the collection is empty the aggregation returns no document, so the maximum
-                // falls back to 0.
-                var maxCid = Convert.ToInt32(first != null ? first.Max : 0);
+                // Without POS integration the next id is the highest plain-number _id plus one,
+                // left-padded to five digits: a highest _id of 41 gives "00042", an empty
+                // collection gives "00001". The $max compares stored _id values as strings, so ids
+                // only order correctly while they all share the same padded width.
+                var maxCid = await maxPatientid();
 
                 autoId = (maxCid > 0 ? maxCid + 1 : 1).ToString().PadLeft(5, '0');
             }

@@ -76,8 +76,6 @@ namespace SPA_API.DataAccess
         /// </summary>
         public async Task<(bool, string)> CheckEmployeeHoliday(int EmpId, DateTime AppDate, string StartTime, string EndTime)
         {
-            bool TimeMatch =  true;
-            bool EmpMatch = true;
             var startTime = AppDate.Add(DateTime.Parse(StartTime).TimeOfDay);
             var endTime = AppDate.Add(DateTime.Parse(EndTime).TimeOfDay);
             (bool, string) response = (false, null);
@@ -94,8 +92,8 @@ namespace SPA_API.DataAccess
             // Every holiday covering the date is checked, until one applies.
             foreach (var holiday in TabList.ToList())
             {
-                TimeMatch = true;
-                EmpMatch = true;
+                bool TimeMatch =  true;
+                bool EmpMatch = true;
                 response.Item2 = holiday.DESCRIPTION;
 
                 // A holiday with neither hours nor an employee list blocks the whole day for
