@@ -6,6 +6,8 @@ using SPA_API.DataAccess;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 
 [ApiController]
@@ -14,6 +16,8 @@ public class EventsController : ControllerBase
 {
     // This static list will hold all currently connected clients (browsers)
     private static readonly List<HttpResponse> Clients = new List<HttpResponse>();
+    // One write at a time on each client's response: keep-alives and notifications interleave.
+    private static readonly ConditionalWeakTable<HttpResponse, SemaphoreSlim> WriteLocks = new ConditionalWeakTable<HttpResponse, SemaphoreSlim>();
 
 
     [HttpGet("AppointmentNotification")]
@@ -34,8 +38,7 @@ public class EventsController : ControllerBase
         {
             while (!HttpContext.RequestAborted.IsCancellationRequested)
             {
-                await Response.Body.WriteAsync(System.Text.Encoding.UTF8.GetBytes(":\n\n"));
-                await Response.Body.FlushAsync();
+                await Send(Response, ":\n\n");
                 await Task.Delay(TimeSpan.FromSeconds(30));
             }
         }
@@ -53,6 +56,21 @@ public class EventsController : ControllerBase
         }
     }
 
+
+    private static async Task Send(HttpResponse response, string text)
+    {
+        var writeLock = WriteLocks.GetValue(response, _ => new SemaphoreSlim(1, 1));
+        await writeLock.WaitAsync();
+        try
+        {
+            await response.WriteAsync(text);
+            await response.Body.FlushAsync();
+        }
+        finally
+        {
+            writeLock.Release();
+        }
+    }
 
     // This method can be called from other controllers to notify connected clients
     public static async Task NotifyClientsAsync<T>(Notification<T> message, DAccess da = null)
@@ -73,8 +91,7 @@ public class EventsController : ControllerBase
             try
             {
                 var json = JsonConvert.SerializeObject(message);
-                await client.WriteAsync($"data: {json}\n\n");
-                await client.Body.FlushAsync();
+                await Send(client, $"data: {json}\n\n");
             }
             catch
             {

@@ -153,12 +153,12 @@ namespace SPA_API.Controllers
                 var startTime = Convert.ToDateTime(request.appTime).TimeOfDay;
                 var endTime = startTime.Add(TimeSpan.FromMinutes(service.TIMEDURATION_MIN));
 
-                // Bounds are inclusive, so an appointment ending exactly at 10:30 or starting
-                // exactly at 11:30 still counts as a clash for that slot.
+                // Bounds are exclusive, so an appointment ending exactly at 10:30 or starting
+                // exactly at 11:30 does not clash with that slot.
                 var empToReturn = employees.Where(emp => !apps.Any(appt =>
                             appt.EMPLOYEE.EMPLOYEEID == emp.EMPLOYEEID &&
-                            appt.StartTime <= endTime &&
-                            appt.EndTime >= startTime));
+                            appt.StartTime < endTime &&
+                            appt.EndTime > startTime));
 
                 return Ok(empToReturn);
             }

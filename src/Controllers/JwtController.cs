@@ -28,13 +28,9 @@ namespace SPA_API.Controllers
     {
         private readonly ILogger _logger;
         private readonly JsonSerializerSettings _serializerSettings;
-        /// <summary>
-        /// These fields are static, so every new controller instance overwrites them for all
-        /// requests.
-        /// </summary>
-        private static IAppState _appState;
-        private static IAuthService dAccess;
-        private static ICustomerDataAccess _customer;
+        private readonly IAppState _appState;
+        private readonly IAuthService dAccess;
+        private readonly ICustomerDataAccess _customer;
         private readonly IConfiguration _config;
 
         public JwtController(IConfiguration config, ILoggerFactory loggerFactory,

@@ -72,7 +72,7 @@ namespace SPA_API.Controllers
                 }
                 else
                 {
-                    return null;
+                    return new BadRequestObjectResult(new FunctionResponse { status = "error", result = "Unknown report " + reportName });
                 }
             }
             catch (Exception e)
@@ -86,6 +86,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpGet]
+        [Authorize]
         [Route("api/GetForms")]
 
         public async Task<IActionResult> GetForms()
@@ -104,6 +105,7 @@ namespace SPA_API.Controllers
 
 
         [HttpGet]
+        [Authorize]
         [Route("api/GetLogDetail")]
 
         public async Task<IActionResult> GetLogDetail(int logId)

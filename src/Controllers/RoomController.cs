@@ -156,8 +156,8 @@ namespace SPA_API.Controllers
                 var availableRooms = rooms.Where(room =>
                     !apps.Any(appt =>
                         appt.ROOM.ROOMNO == room.ROOMNO
-                        && appt.StartTime <= endTime
-                        && appt.EndTime >= startTime
+                        && appt.StartTime < endTime
+                        && appt.EndTime > startTime
                     ));
 
                 // Return the result

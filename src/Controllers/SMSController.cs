@@ -65,7 +65,7 @@ namespace SPA_API.Controllers
                 req.Method = "GET";
                 // The timeout is in milliseconds: 500000 ms is about 8.3 minutes.
                 req.Timeout = 500000;
-                HttpWebResponse webResp = await req.GetResponseAsync() as HttpWebResponse;
+                using HttpWebResponse webResp = await req.GetResponseAsync() as HttpWebResponse;
 
                 if (webResp.StatusCode == HttpStatusCode.OK)
                 {

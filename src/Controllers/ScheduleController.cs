@@ -367,8 +367,8 @@ namespace SPA_API.Controllers
                     await daSchedule.SetUserActivityLog(user.user, "NEW", "Schedule Master", $"{Schedule.CUSTOMER.NAME} ({Schedule.ScheduleId})");
 
                     // Notify
-                    Notification notificationData = new Notification(RecepientType.Branch, Schedule.branch.branchId,
-                        "New Appointment", new { Schedule.ScheduleId, customerName = Schedule.CUSTOMER.NAME, Schedule.branch.branchId });
+                    Notification notificationData = new Notification(RecepientType.Branch, Schedule.branch?.branchId,
+                        "New Appointment", new { Schedule.ScheduleId, customerName = Schedule.CUSTOMER.NAME, Schedule.branch?.branchId });
                     await EventsController.NotifyClientsAsync(new Notification<Notification>(NotificationType.Notification, notificationData), _dAccess);
                    
                     await sendSMS(Schedule.CUSTOMER.MOBILE, Schedule.CUSTOMER.NAME, smsMessage, "new");
@@ -678,7 +678,7 @@ namespace SPA_API.Controllers
 
         [Route("api/sendSms")]
         [HttpGet]
-        [AllowAnonymous]
+        [Authorize]
         public async Task sendSMS(string mobiles, string cname, string message, string flag)
         {
             try
@@ -691,7 +691,7 @@ namespace SPA_API.Controllers
 
                 string url = $"{s.SMSUrl ?? "http://api.sparrowsms.com"}/v2/sms/?token={s.SMSToken}&from={s.SMSFrom}&to={mobiles}&text={Uri.EscapeDataString(message ?? string.Empty)}";
                 _logger.LogInformation($"Sending SMS from {s.SMSFrom} to {mobiles}");
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
 
                 var result = await client.GetAsync(url);
                 List<Models.Messages> list = new List<Messages>();
@@ -893,7 +893,7 @@ namespace SPA_API.Controllers
                             {
                                 Directory.CreateDirectory(filepath1);
                             }
-                            int len = prevTreatment.TreatmentDocuments.Length, i = len + 1;
+                            int len = prevTreatment.TreatmentDocuments?.Length ?? 0, i = len + 1;
                             foreach (var file in Request.Form.Files)
                             {
                                 if (file.Length > 0)
@@ -1057,7 +1057,7 @@ namespace SPA_API.Controllers
             }
             catch (Exception ex)
             {
-                return new OkObjectResult(ex.Message);
+                return new BadRequestObjectResult(ex.Message);
             }
         }
 

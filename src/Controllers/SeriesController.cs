@@ -92,8 +92,8 @@ namespace SPA_API.Controllers
                 Series.UserId = user.user;
                 if (mode == "delete")
                 {
-                    // Delete and save are not awaited, so their failures do not reach this catch
-                    // and the activity log is written whether or not they succeed.
+                    // Delete, save and update run synchronously, so their failures reach this
+                    // catch before the activity log is written.
                     daSeries.DeleteSeries(Series);
                 }
                 else if (mode.Equals("add", StringComparison.CurrentCultureIgnoreCase))
@@ -124,7 +124,7 @@ namespace SPA_API.Controllers
         {
             try
             {
-                // Not awaited, so whatever GetSeriesSalesList returns is serialized directly.
+                // GetSeriesSalesList runs synchronously, so its list is serialized directly.
                 var data = daSeries.GetSeriesSalesList();
                 return new OkObjectResult(JsonConvert.SerializeObject(data));
             }
@@ -171,8 +171,8 @@ namespace SPA_API.Controllers
                 }
                 
                 Series.TranId = (int)tranId;
-                // Not awaited: the response reports "ok" once billing succeeds, even if storing
-                // the sale later fails, which would leave a bill with no matching sale.
+                // Runs synchronously: if storing the sale fails, the error is returned, although
+                // the bill above is already posted.
                 daSeries.SaveSeriesSale(Series);
                 return new OkObjectResult(new FunctionResponse() { status = "ok" });
             }
@@ -214,8 +214,8 @@ namespace SPA_API.Controllers
                 }
 
                 Series.Cancelled = true;
-                // Not awaited, so a failed update still returns "ok" after billing has already
-                // been cancelled.
+                // Runs synchronously, so a failed update is returned as an error, although billing
+                // has already been cancelled.
                 daSeries.UpdateSeriesSale(Series);
                 return new OkObjectResult(new FunctionResponse() { status = "ok" });
             }

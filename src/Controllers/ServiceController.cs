@@ -131,9 +131,9 @@ namespace SPA_API.Controllers
             {
                 PagedResult<Service> result = await daService.GetServices(branchId,  pageNo,  pageSize,serviceName);
                 Service[] services = result.data;
-                // Prices and image paths come from the POS store, matched on MappingCode. A
-                // service with no POS entry gives a null priceItem, and the loop then throws,
-                // turning the whole request into a 400.
+                // Prices and image paths come from the POS store, matched on MappingCode. Every
+                // code asked for comes back, so a service with no POS entry gets mrp 0 and no
+                // image.
                 var priceDtl = await posDataAccess.GetProductDetails(branchId, services.Select(x=>x.MappingCode).ToArray());
                 ServiceDtos[] response = _mapper.Map<ServiceDtos[]>(services);
 
@@ -164,9 +164,8 @@ namespace SPA_API.Controllers
             try
             {
                 Service result = await daService.GetService(serviceId);
-               
-                // An unknown serviceId makes result null, so the request fails as a 400 instead of
-                // returning a 404.
+                if (result == null)
+                    return NotFound(new FunctionResponse() { status = "error", result = "Service not found." });
                 return Ok(result.branches);
             }
             catch (Exception e)

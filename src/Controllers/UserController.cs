@@ -54,6 +54,8 @@ namespace SPA_API.Controllers
             try
             {
                 User model = await da.GetUser(id);
+                if (model != null)
+                    model.Password = string.Empty;
                 return new OkObjectResult(JsonConvert.SerializeObject(model));
             }
             catch (Exception ex)

@@ -26,6 +26,7 @@ namespace SPA_API.DataAccess
         {
             this.config = config;
             rTokenLifeTime = Convert.ToInt16(config.GetSection("RefreshToken:Expires").Value);
+            rTokenTTL = Convert.ToInt16(config.GetSection("RefreshToken:TTL").Value);
         }
         public AuthService(IAppState _appState, IMemoryCache _memoryCache) : base(_appState,_memoryCache)
         {

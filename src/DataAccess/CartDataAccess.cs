@@ -234,7 +234,10 @@ namespace SPA_API.DataAccess
             if (cart != null)
             {
                 //UPDATE THE LIST OF ITEMS
-                cart.items.RemoveAt(cart.items.FindIndex(x => x.serviceId == serviceId));
+                int index = cart.items.FindIndex(x => x.serviceId == serviceId);
+                if (index < 0)
+                    throw new Exception("Service not found in the cart.");
+                cart.items.RemoveAt(index);
 
                 await this.CartCollection.ReplaceOneAsync(x => x.cartId == cart.cartId, cart);
 
@@ -322,12 +325,12 @@ namespace SPA_API.DataAccess
             foreach (var service in items)
             {
                 // The scheme row is matched to the item by mapping code, and its rate replaces the
-                // price stored in the cart.
+                // price stored in the cart; an item with no scheme row keeps that price, undiscounted.
                 var currentscheme = schemedetails.FirstOrDefault(x => x.MCODE == service.MCODE);
                 ApprovedCartItemDto newItem = this.mapper.Map<ApprovedCartItemDto>(service.service);
-                newItem.rate = currentscheme.RATE_A;
+                newItem.rate = currentscheme?.RATE_A ?? newItem.unitPrice;
                 newItem.amount = newItem.rate * newItem.quantity;
-                newItem.discount = currentscheme.DISAMOUNT;
+                newItem.discount = currentscheme?.DISAMOUNT ?? 0;
                 // VAT is 13% of the amount after the scheme discount. For example, an amount of
                 // 1000 with a discount of 100 gives VAT of 117.
                 newItem.vat = (newItem.amount - newItem.discount) * (decimal)0.13;

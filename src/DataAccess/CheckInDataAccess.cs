@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Linq.Expressions;
 
@@ -26,6 +27,8 @@ namespace SPA_API.DataAccess
         readonly IScheduleDataAccess daSchedule;
         readonly IPosDataAccess daPOS;
         readonly IMapper mapper;
+        static readonly SemaphoreSlim checkInIdLock = new SemaphoreSlim(1, 1);
+        static readonly SemaphoreSlim checkOutIdLock = new SemaphoreSlim(1, 1);
         public CheckInDataAccess(IAppState _appState, IMapper mapper, Startup.CustomerResolver serviceResolver,
             IPosDataAccess daPOS, IScheduleDataAccess daschedule, IHttpContextAccessor contextAccessor,
             Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache) : base(_appState, memoryCache)
@@ -70,23 +73,31 @@ namespace SPA_API.DataAccess
 
         public async Task SaveCheckIn(CheckIn e)
         {
-            if (e.checkInId <= 0)
+            await checkInIdLock.WaitAsync();
+            try
             {
-                // New ids are the current maximum _id plus one, or 1 on an empty collection. The
-                // read and the insert are separate calls, so two concurrent saves can compute the
-                // same id.
-                string scriptMax = "[" +
-                           "{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}" +
-                           "]";
-                var pipe = BsonSerializer.Deserialize<BsonArray>(scriptMax)
-                                .Select(x => x as BsonDocument).ToList();
-                var rsMax = await CheckInCollection.AggregateAsync<dynamic>(pipe);
-                var objMax = rsMax.FirstOrDefault();
-                int latest =objMax == null || objMax.Max == null? 0 : (int)objMax.Max;
-                e.checkInId = latest + 1;
+                if (e.checkInId <= 0)
+                {
+                    // New ids are the current maximum _id plus one, or 1 on an empty collection. The
+                    // read and the insert run under one lock, so two concurrent saves get different
+                    // ids.
+                    string scriptMax = "[" +
+                               "{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}" +
+                               "]";
+                    var pipe = BsonSerializer.Deserialize<BsonArray>(scriptMax)
+                                    .Select(x => x as BsonDocument).ToList();
+                    var rsMax = await CheckInCollection.AggregateAsync<dynamic>(pipe);
+                    var objMax = rsMax.FirstOrDefault();
+                    int latest =objMax == null || objMax.Max == null? 0 : (int)objMax.Max;
+                    e.checkInId = latest + 1;
                     
+                }
+                await CheckInCollection.InsertOneAsync(e);
             }
-            await CheckInCollection.InsertOneAsync(e);
+            finally
+            {
+                checkInIdLock.Release();
+            }
         }
 
         public async Task UpdateCheckIn(CheckIn e)
@@ -154,29 +165,37 @@ namespace SPA_API.DataAccess
 
         public async Task SaveCheckOut(CheckOut e)
         {
-            if (e.checkOutId <= 0)
+            await checkOutIdLock.WaitAsync();
+            try
             {
-                // Same max-plus-one numbering as check-ins, applied to the CheckOut collection.
-                string scriptMax = "[" +
-                           "{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}" +
-                           "]";
-                var pipe = BsonSerializer.Deserialize<BsonArray>(scriptMax)
-                                .Select(x => x as BsonDocument).ToList();
-                var rsMax = await CheckOutCollection.AggregateAsync<dynamic>(pipe);
-                var objMax = rsMax.FirstOrDefault();
-                int latest = objMax == null || objMax.Max == null ? 0 : (int)objMax.Max;
-                e.checkOutId = latest + 1;
-            }
-            var customer = ((await daCustomer.GetCustomers(1, 1, null,null,e.CUSTOMER.CUSID))?.result as IEnumerable<Customer>)?.FirstOrDefault();
-            var balance = await daCustomer.getCustomerBalance(customer.couponNo, new HttpContextAccessor().HttpContext?.User?.Identity?.Name ?? "", 0);
+                if (e.checkOutId <= 0)
+                {
+                    // Same max-plus-one numbering as check-ins, applied to the CheckOut collection.
+                    string scriptMax = "[" +
+                               "{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}" +
+                               "]";
+                    var pipe = BsonSerializer.Deserialize<BsonArray>(scriptMax)
+                                    .Select(x => x as BsonDocument).ToList();
+                    var rsMax = await CheckOutCollection.AggregateAsync<dynamic>(pipe);
+                    var objMax = rsMax.FirstOrDefault();
+                    int latest = objMax == null || objMax.Max == null ? 0 : (int)objMax.Max;
+                    e.checkOutId = latest + 1;
+                }
+                var customer = ((await daCustomer.GetCustomers(1, 1, null,null,e.CUSTOMER.CUSID))?.result as IEnumerable<Customer>)?.FirstOrDefault();
+                var balance = await daCustomer.getCustomerBalance(customer.couponNo, new HttpContextAccessor().HttpContext?.User?.Identity?.Name ?? "", 0);
 
-            var branches = await (daCustomer as DAccess).GetBranches();
-            var outletId = branches?.FirstOrDefault(x => x.branchId == e.branch.branchId)?.dbId;
-            // The proforma is saved first so its number can be stored on the check-out record.
-            // outletId is null when the branch is not found in the branch list.
-            var rs = await daPOS.SaveProforma(e, outletId);
-            e.proformaNo = rs.result.ToString();
-            await CheckOutCollection.InsertOneAsync(e);
+                var branches = await (daCustomer as DAccess).GetBranches();
+                var outletId = branches?.FirstOrDefault(x => x.branchId == e.branch.branchId)?.dbId;
+                // The proforma is saved first so its number can be stored on the check-out record.
+                // outletId is null when the branch is not found in the branch list.
+                var rs = await daPOS.SaveProforma(e, outletId);
+                e.proformaNo = rs.result.ToString();
+                await CheckOutCollection.InsertOneAsync(e);
+            }
+            finally
+            {
+                checkOutIdLock.Release();
+            }
 
             // The check-in is closed only after the check-out is inserted. A failure between these
             // steps leaves a stored check-out with its check-in still open.

@@ -246,7 +246,7 @@ namespace SPA_API.DataAccess
         {
             // This matches on the exact stored string, so the same number written in two different
             // formats is not detected as a duplicate.
-            var filter = new BsonDocument("MOBILE", Mobile);
+            var filter = new BsonDocument("MOBILE", Mobile ?? string.Empty);
             var result = await CustomerCollection.FindAsync(filter);
             return result.ToList().Count() > 0;
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using BelneRa.Models;
@@ -35,6 +36,12 @@ namespace SPA_API.DataAccess
 		protected IMongoCollection<UserActivityLog> LogCollection;
 		private IMongoCollection<TokenInfo> _currentLogins;
 		public IDictionary<string, TokenInfo> users;
+		private static readonly SemaphoreSlim logIdLock = new SemaphoreSlim(1, 1);
+		/// <summary>
+		/// Held from reading the next POS bill number (KOTID) until its bill is committed, by the
+		/// appointment and the series sale billing alike.
+		/// </summary>
+		protected static readonly SemaphoreSlim billingLock = new SemaphoreSlim(1, 1);
 
 
 		public DAccess(IAppState _appState, IMemoryCache _memoryCache)
@@ -197,7 +204,7 @@ namespace SPA_API.DataAccess
             var skip = (currentPage - 1) * maxResultCount;
             // The $match stage is only added when some filter is set. The date condition is left
             // out when date equals 2000-01-01.
-            if (!string.IsNullOrEmpty(Mobile) || !string.IsNullOrEmpty(Patient) || !string.IsNullOrEmpty(Healer) || date != new DateTime(2000, 1, 2))
+            if (!string.IsNullOrEmpty(Mobile) || !string.IsNullOrEmpty(Patient) || !string.IsNullOrEmpty(Healer) || date != new DateTime(2000, 1, 1))
             {
                 var sMobile = string.IsNullOrEmpty(Mobile) ? "" : "'Patient.MOBILE' : {'$regex' : " + ToJsonString(Mobile) + "},";
                 var sPatient = string.IsNullOrEmpty(Patient) ? "" : "'Patient.NAME' : {'$regex' : " + ToJsonString(Patient) + ", '$options' : 'i'},";
@@ -716,17 +723,18 @@ namespace SPA_API.DataAccess
         {
             try {
 				var ar = _database.GetCollection<BsonDocument>("setting");
+                // Upsert creates the document on the first call, and the updated document is
+                // returned, so currentDate is the time of this call.
+                var options = new FindOneAndUpdateOptions<BsonDocument> { IsUpsert = true, ReturnDocument = ReturnDocument.After };
                 BsonDocument result = ar.FindOneAndUpdate(
                                    new BsonDocument("_id", 1),
                                    new BsonDocument("$currentDate", new BsonDocument
                                    {
-                                            { "currentDate",  true },
-                                            { "upsert",  true },
-                                            { "new",  true }
-                                   })
+                                            { "currentDate",  true }
+                                   }),
+                                   options
                                );
                 
-                // The first call finds no document, so one is inserted and the update is repeated.
                 if (result == null)
                 {
                     // Not found, need to insert it.
@@ -735,10 +743,9 @@ namespace SPA_API.DataAccess
                                        new BsonDocument("_id", 1),
                                        new BsonDocument("$currentDate", new BsonDocument
                                        {
-                                            { "currentDate",  true },
-                                            { "upsert",  true },
-                                            { "new",  true }
-                                       })
+                                            { "currentDate",  true }
+                                       }),
+                                       options
                                    );
                 }
 
@@ -945,15 +952,24 @@ namespace SPA_API.DataAccess
             }
 
             // Same max-plus-one numbering as message ids. The first log entry gets logId 1;
-            // otherwise the new logId is one past the highest _id.
-            var str = @"[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
-            var array = BsonSerializer.Deserialize<BsonArray>(str);
-            var bArray = array.Select(x => x as BsonDocument).ToList();
-            var result = await LogCollection.AggregateAsync<object>(bArray);
-            dynamic c = result.FirstOrDefault();
-            var max = c == null ? 0 : c.Max;
-            activityLog.logId = max != null ? max + 1 : 1;
-            await LogCollection.InsertOneAsync(activityLog);
+            // otherwise the new logId is one past the highest _id. The lock keeps two saves at the
+            // same moment from taking the same logId.
+            await logIdLock.WaitAsync();
+            try
+            {
+                var str = @"[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
+                var array = BsonSerializer.Deserialize<BsonArray>(str);
+                var bArray = array.Select(x => x as BsonDocument).ToList();
+                var result = await LogCollection.AggregateAsync<object>(bArray);
+                dynamic c = result.FirstOrDefault();
+                var max = c == null ? 0 : c.Max;
+                activityLog.logId = max != null ? max + 1 : 1;
+                await LogCollection.InsertOneAsync(activityLog);
+            }
+            finally
+            {
+                logIdLock.Release();
+            }
         }
 
         /// <summary>

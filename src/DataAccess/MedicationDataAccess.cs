@@ -4,6 +4,7 @@ using SPA_API.Interface;
 using SPA_API.Interface.IDataAccessLayer;
 using SPA_API.Models;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using IMSExtentionLibrary;
@@ -15,6 +16,7 @@ namespace SPA_API.DataAccess
 {
     public class MedicationDataAccess : DAccess, IMedicationDataAccess {
         private IMongoCollection<Medication> MedicationCollection;
+        private static readonly SemaphoreSlim idLock = new SemaphoreSlim(1, 1);
         public MedicationDataAccess(IAppState _appstate, IMemoryCache _memoryCache)
            : base(_appstate, _memoryCache) {
             MedicationCollection = _database.GetCollection<Medication>("Medication");
@@ -36,20 +38,28 @@ namespace SPA_API.DataAccess
         }
 
         public async Task SaveMedication(Medication entity) {
-            // Ids are sequential integers: the highest _id plus one, or 1 for an empty collection.
-            // The read and the insert are separate steps, so two saves at the same moment can
-            // compute the same id, and the second insert then fails on the duplicate _id.
-            var agg = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
-            var pipeline = MongoDB.Bson.Serialization.BsonSerializer.Deserialize<MongoDB.Bson.BsonArray>(agg);
-            var result_ = pipeline.Select(x => x as BsonDocument).ToList();
-            var result = await MedicationCollection.AggregateAsync<dynamic>(result_);
-            var data = result.FirstOrDefault();
-            // With no documents, the aggregate yields nothing and max starts at 0, so the first id
-            // becomes 1.
-            var max = (data != null) ? data.Max : 0;
+            await idLock.WaitAsync();
+            try
+            {
+                // Ids are sequential integers: the highest _id plus one, or 1 for an empty collection.
+                // The read and the insert run under one lock, so two saves at the same moment get
+                // different ids.
+                var agg = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
+                var pipeline = MongoDB.Bson.Serialization.BsonSerializer.Deserialize<MongoDB.Bson.BsonArray>(agg);
+                var result_ = pipeline.Select(x => x as BsonDocument).ToList();
+                var result = await MedicationCollection.AggregateAsync<dynamic>(result_);
+                var data = result.FirstOrDefault();
+                // With no documents, the aggregate yields nothing and max starts at 0, so the first id
+                // becomes 1.
+                var max = (data != null) ? data.Max : 0;
 
-            entity.MEDICATIONID = (max != null) ? max + 1 : 1;
-            await MedicationCollection.InsertOneAsync(entity);
+                entity.MEDICATIONID = (max != null) ? max + 1 : 1;
+                await MedicationCollection.InsertOneAsync(entity);
+            }
+            finally
+            {
+                idLock.Release();
+            }
         }
 
         /// <summary>

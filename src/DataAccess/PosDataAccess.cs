@@ -65,10 +65,10 @@ namespace SPA_API.DataAccess
             if (response.isSuccess)
             {
                 string token = response.result.token;
-                // The token slides for 30 minutes, so a client that keeps calling keeps reusing
-                // the same token until the server rejects it.
+                // The token is kept for 30 minutes from login, however often it is used, so a
+                // client that keeps calling logs in again before the server expires it.
                 _memoryCache.Set(cacheKey, token, new MemoryCacheEntryOptions()
-               .SetSlidingExpiration(TimeSpan.FromMinutes(30)));
+               .SetAbsoluteExpiration(TimeSpan.FromMinutes(30)));
                 return token;
             }
             else
@@ -165,10 +165,11 @@ namespace SPA_API.DataAccess
                         itm.mrp = x.mrp;
                         itm.imagePath = x.imagePath;
                     });
-                    // New prices are appended to the shared list, and the cache entry is reset to
-                    // an absolute 10 minutes, so every stored price is refetched within ten
-                    // minutes of the latest write.
-                    cachedProduct.AddRange(response.result.result);
+                    // New prices go into a copy of the shared list, so a request still reading
+                    // the cached list is not disturbed, and the cache entry is reset to an
+                    // absolute 10 minutes, so every stored price is refetched within ten minutes of
+                    // the latest write.
+                    cachedProduct = cachedProduct.Concat(response.result.result).ToList();
                     _memoryCache.Set("itemPrice", cachedProduct, new MemoryCacheEntryOptions()
                  .SetAbsoluteExpiration(TimeSpan.FromMinutes(10)));
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using SPA_API.Interface.IDataAccessLayer;
 using SPA_API.Models;
@@ -20,6 +21,7 @@ namespace SPA_API.DataAccess
     public class PrescriptionDataAccess : DAccess, IPrescriptionDataAccess
     {
         IMongoCollection<Prescription> PrescriptionCollection;
+        private static readonly SemaphoreSlim idLock = new SemaphoreSlim(1, 1);
         
         public PrescriptionDataAccess(IAppState _appstate, IMemoryCache _memoryCache) : 
             base(_appstate, _memoryCache)
@@ -48,20 +50,28 @@ namespace SPA_API.DataAccess
 
         public async Task SavePrescription(Prescription e)
         {
-            // Takes the highest existing _id so the new record gets the next number, e.g. ids 3, 7
-            // and 9 give 10. Two concurrent saves can read the same maximum and pick the same id.
-            var Query = @"[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
-            var BsonArray = BsonSerializer.Deserialize<BsonArray>(Query, null);
-            var updatedSchedules = BsonArray.Select(x => x as BsonDocument).ToList();
-            var id = await PrescriptionCollection.AggregateAsync<dynamic>(updatedSchedules);
-            var aid = id.FirstOrDefault();
-            // An empty collection yields no group document, so the maximum falls back to 0 and the
-            // first record gets id 1.
-            var max = aid == null ? 0 : aid.Max;
-            // Assigns the id on the passed object before insert, so the caller sees the number
-            // that was stored.
-            e.id = max != null ? max + 1 : 1;
-            await PrescriptionCollection.InsertOneAsync(e);
+            await idLock.WaitAsync();
+            try
+            {
+                // Takes the highest existing _id so the new record gets the next number, e.g. ids 3, 7
+                // and 9 give 10. The lock keeps two concurrent saves from reading the same maximum.
+                var Query = @"[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
+                var BsonArray = BsonSerializer.Deserialize<BsonArray>(Query, null);
+                var updatedSchedules = BsonArray.Select(x => x as BsonDocument).ToList();
+                var id = await PrescriptionCollection.AggregateAsync<dynamic>(updatedSchedules);
+                var aid = id.FirstOrDefault();
+                // An empty collection yields no group document, so the maximum falls back to 0 and the
+                // first record gets id 1.
+                var max = aid == null ? 0 : aid.Max;
+                // Assigns the id on the passed object before insert, so the caller sees the number
+                // that was stored.
+                e.id = max != null ? max + 1 : 1;
+                await PrescriptionCollection.InsertOneAsync(e);
+            }
+            finally
+            {
+                idLock.Release();
+            }
         }
 
         public async Task UpdatePrescription(Prescription e)

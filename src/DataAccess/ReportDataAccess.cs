@@ -206,8 +206,8 @@ namespace SPA_API.DataAccess
 
         public async Task<IEnumerable<object>> GetFollowUpReport(JToken rparam)
         {
-            // The cast throws if Date1 is missing. Only one date is used, and follow-ups are
-            // matched to that exact instant.
+            // The cast throws if Date1 is missing. Only one date is used, and follow-ups due at
+            // any time of that day match.
             DateTime? fromDt = new DateTime?((DateTime)rparam["Date1"]);
 
             // Unwinding Patient and then grouping on the entry fields gives one row per distinct
@@ -217,7 +217,7 @@ namespace SPA_API.DataAccess
                         {'$project':{'_id':'$_id.id','Customer':'$_id.Customer','Mobile':'$_id.Mobile','EntryDate':'$_id.Date','FollowUp':'$_id.FollowUp',
                         'FollowUpDate':{'$add':['$_id.Date',{'$multiply':['$_id.FollowUp',24,60,60000]}]}}},
                         { '$match':{ 'FollowUp' : { '$gt':0},
-                         'FollowUpDate' : ISODate('" + new BsonDateTime(fromDt.Value.ToLocalTime())?.ToString() + @"')}}]";
+                         'FollowUpDate' : { '$gte' : ISODate('" + new BsonDateTime(fromDt.Value.Date.ToLocalTime())?.ToString() + @"'), '$lt' : ISODate('" + new BsonDateTime(fromDt.Value.Date.AddDays(1).ToLocalTime())?.ToString() + @"')}}}]";
 
             var jsonArray = BsonSerializer.Deserialize<BsonArray>(jsonQuery);
             var pipelineStages = jsonArray.Select(x => x as BsonDocument).ToList();

@@ -58,7 +58,8 @@ namespace SPA_API.DataAccess
             var filter = new BsonDocument { { "_id", ScheduleId } };
             var result = await ScheduleCollection.FindAsync<ScheduleInterface>(filter);
             var Schedule = result.FirstOrDefault();
-            Schedule.checkInTime = await getCheckInTime(ScheduleId);
+            if (Schedule != null)
+                Schedule.checkInTime = await getCheckInTime(ScheduleId);
             return Schedule;
         }
         public async Task<IEnumerable<ScheduleInterface>> GetUpcomingSchedules(string customerId)
@@ -204,6 +205,7 @@ namespace SPA_API.DataAccess
 
             string opt = "[{'$match':{'DATE' : ISODate('" + utcDateTime.ToString() + "'), 'multipleServiceList.EMPLOYEE._id' : " + empId.ToString() + filterService + editValidate + "}}, \r\n" +
                           "{'$unwind':'$multipleServiceList'},\r\n" +
+                          "{'$match':{'multipleServiceList.EMPLOYEE._id' : " + empId.ToString() + "}},\r\n" +
                           "{'$project': {'_id':0,'DATE' : '$DATE', 'STARTTIME' : '$multipleServiceList.STARTTIME', 'ENDTIME' : '$multipleServiceList.ENDTIME'}}]";
             var bsonOpt = BsonSerializer.Deserialize<BsonArray>(opt);
             List<BsonDocument> Opt = bsonOpt.Select(x => x as BsonDocument).ToList();
@@ -252,6 +254,7 @@ namespace SPA_API.DataAccess
 
             string opt = "[{'$match':{'DATE' : ISODate('" + utcDateTime.ToString() + "'), 'multipleServiceList.ROOM._id' : " + ToJsonString(roomNo) + filterService + editValidate + "}}, \r\n" +
                           "{'$unwind':'$multipleServiceList'},\r\n" +
+                          "{'$match':{'multipleServiceList.ROOM._id' : " + ToJsonString(roomNo) + "}},\r\n" +
                           "{'$project': {'_id':0, 'DATE' : '$DATE', 'STARTTIME' : '$multipleServiceList.STARTTIME', 'ENDTIME' : '$multipleServiceList.ENDTIME'}}]";
             var bsonOpt = BsonSerializer.Deserialize<BsonArray>(opt);
             List<BsonDocument> Opt = bsonOpt.Select(x => x as BsonDocument).ToList();
@@ -538,89 +541,97 @@ namespace SPA_API.DataAccess
                         DIVISION = setting.Division,
                         MEMID = schedule.CUSTOMER.MOBILE
                     };
-                    // The voucher number is built from the stock-settlement counter, division and
-                    // fiscal id. Example: CurNo 12 in division D1 gives "DM12-D1-" followed by the
-                    // fiscal id.
-                    invMain.PhiscalID = await conn.ExecuteScalarAsync<string>("SELECT DBO.GetPhiscalId()");
-                    var max_Sno = await conn.ExecuteScalarAsync<int>("SELECT CurNo FROM RMD_SEQUENCES WHERE VNAME = 'StockSettlement' AND DIVISION = @DIVISION AND PhiscalID = @PhiscalID", invMain);
-                    invMain.VCHRNO = "DM" + max_Sno.ToString() + "-" + invMain.DIVISION + "-" + invMain.PhiscalID;
-                    // The KOT id is the table's maximum plus one; an empty table starts at 1.
-                    Main.KOTID = await conn.ExecuteScalarAsync<int>("SELECT ISNULL(MAX(KOTID), 0) + 1 FROM RMD_KOTMAIN");
-
-                    string currentBsDate = await conn.ExecuteScalarAsync<string>("SELECT MITI FROM DATEMITI WHERE AD = @AD", new { AD = DateTime.Today });
-                    invMain.BS_DATE = currentBsDate;
-                    invMain.BSDATE = currentBsDate;
-                    Main.BSDATE = currentBsDate;
-
-                    // Each line first tries to use a prepaid package. Only lines with no usable
-                    // package become charged KOT lines.
-                    foreach (var item in schedule.multipleServiceList)
+                    await billingLock.WaitAsync();
+                    try
                     {
-                        item.CUSTOMERID = schedule.CUSTOMER.CUSID;
-                        bool anySeriesSaled = await CheckSeries(item, invMain, setting.Warehouse, conn);
-                        if (!anySeriesSaled)
+                        // The voucher number is built from the stock-settlement counter, division and
+                        // fiscal id. Example: CurNo 12 in division D1 gives "DM12-D1-" followed by the
+                        // fiscal id.
+                        invMain.PhiscalID = await conn.ExecuteScalarAsync<string>("SELECT DBO.GetPhiscalId()");
+                        var max_Sno = await conn.ExecuteScalarAsync<int>("SELECT CurNo FROM RMD_SEQUENCES WHERE VNAME = 'StockSettlement' AND DIVISION = @DIVISION AND PhiscalID = @PhiscalID", invMain);
+                        invMain.VCHRNO = "DM" + max_Sno.ToString() + "-" + invMain.DIVISION + "-" + invMain.PhiscalID;
+                        // The KOT id is the table's maximum plus one; an empty table starts at 1.
+                        Main.KOTID = await conn.ExecuteScalarAsync<int>("SELECT ISNULL(MAX(KOTID), 0) + 1 FROM RMD_KOTMAIN");
+
+                        string currentBsDate = await conn.ExecuteScalarAsync<string>("SELECT MITI FROM DATEMITI WHERE AD = @AD", new { AD = DateTime.Today });
+                        invMain.BS_DATE = currentBsDate;
+                        invMain.BSDATE = currentBsDate;
+                        Main.BSDATE = currentBsDate;
+
+                        // Each line first tries to use a prepaid package. Only lines with no usable
+                        // package become charged KOT lines.
+                        foreach (var item in schedule.multipleServiceList)
                         {
-                            double prate = await conn.ExecuteScalarAsync<double>("SELECT RATE_A FROM MENUITEM WHERE MCODE = @MCODE", new { @MCODE = item.SERVICE.MappingCode });
-                            double qty = 1;
-                            double amount = qty * prate;
-                            // Charged lines carry a flat 13% VAT. Example: rate 1000 gives VAT 130
-                            // and a net of 1130.
-                            double vat = amount * 0.13;
-                            Main.KotProdList.Add(new KotProd
+                            item.CUSTOMERID = schedule.CUSTOMER.CUSID;
+                            bool anySeriesSaled = await CheckSeries(item, invMain, setting.Warehouse, conn);
+                            if (!anySeriesSaled)
                             {
-                                KOTID = Main.KOTID,
-                                TABLENO = Main.TABLENO,
-                                MCODE = item.SERVICE.MappingCode,
-                                Quantity = qty,
-                                RealQty = qty,
-                                SNO = item.SNO,
-                                DIVISION = Main.DIVISION,
-                                UNIT = "PC",
-                                RATE = prate,
-                                AMOUNT = amount,
-                                VAT = vat,
-                                NAMNT = amount + vat,
-                                WAITERNAME = item.EMPLOYEE.EMPLOYEEID.ToString(),
-                                KOTTIME = item.STARTTIME,
-                                DISPATCHTIME = item.ENDTIME
-                            });
+                                double prate = await conn.ExecuteScalarAsync<double>("SELECT RATE_A FROM MENUITEM WHERE MCODE = @MCODE", new { @MCODE = item.SERVICE.MappingCode });
+                                double qty = 1;
+                                double amount = qty * prate;
+                                // Charged lines carry a flat 13% VAT. Example: rate 1000 gives VAT 130
+                                // and a net of 1130.
+                                double vat = amount * 0.13;
+                                Main.KotProdList.Add(new KotProd
+                                {
+                                    KOTID = Main.KOTID,
+                                    TABLENO = Main.TABLENO,
+                                    MCODE = item.SERVICE.MappingCode,
+                                    Quantity = qty,
+                                    RealQty = qty,
+                                    SNO = item.SNO,
+                                    DIVISION = Main.DIVISION,
+                                    UNIT = "PC",
+                                    RATE = prate,
+                                    AMOUNT = amount,
+                                    VAT = vat,
+                                    NAMNT = amount + vat,
+                                    WAITERNAME = item.EMPLOYEE.EMPLOYEEID.ToString(),
+                                    KOTTIME = item.STARTTIME,
+                                    DISPATCHTIME = item.ENDTIME
+                                });
+                            }
                         }
-                    }
 
-                    // All lookups run before the transaction. The KOT and inventory inserts then
-                    // commit or fail together; the package updates already written to Mongo are
-                    // not part of this SQL transaction.
-                    conn.Open();
-                    using var tran = conn.BeginTransaction();
-                    // The KOT header, lines and ACTIVE status are written only when at least one
-                    // line is charged.
-                    if (Main.KotProdList.Count > 0)
+                        // All lookups run before the transaction. The KOT and inventory inserts then
+                        // commit or fail together; the package updates already written to Mongo are
+                        // not part of this SQL transaction.
+                        conn.Open();
+                        using var tran = conn.BeginTransaction();
+                        // The KOT header, lines and ACTIVE status are written only when at least one
+                        // line is charged.
+                        if (Main.KotProdList.Count > 0)
+                        {
+                            Main.TOTAMNT = Main.KotProdList.Sum(x => x.AMOUNT);
+                            Main.VATAMNT = Main.KotProdList.Sum(x => x.VAT);
+                            Main.NETAMNT = Main.KotProdList.Sum(x => x.NAMNT);
+
+                            await conn.ExecuteAsync(InsertQueryForKotMain, Main, tran);
+                            await conn.ExecuteAsync(InsertQueryForKotProd, Main.KotProdList, tran);
+                            await conn.ExecuteAsync(InsertQueryForKotStatus, Main, tran);
+                        }
+                        if (invMain.ProdList.Count > 0)
+                        {
+                            invMain.TOTAMNT = invMain.ProdList.Sum(x => x.Amount);
+                            invMain.VATAMNT = invMain.ProdList.Sum(x => x.VAT);
+                            invMain.NETAMNT = invMain.ProdList.Sum(x => x.NETAMOUNT);
+                            invMain.TAXABLE = invMain.ProdList.Sum(x => x.TAXABLE);
+
+                            await conn.ExecuteAsync(InsertQueryForInvMain, invMain, tran);
+                            await conn.ExecuteAsync(InsertQueryForInvProd, invMain.ProdList, tran);
+                            // The voucher counter moves only when an inventory voucher is actually
+                            // written, so the number read above is the one used.
+                            await conn.ExecuteAsync("UPDATE RMD_SEQUENCES SET CURNO = CURNO + 1 WHERE VNAME = 'StockSettlement' AND DIVISION = @DIVISION AND PhiscalID = @PhiscalID", invMain, tran);
+                        }
+                        tran.Commit();
+                        // KOTID is set on the schedule only after commit. If no line was charged, it
+                        // still receives the computed id.
+                        schedule.KOTID = Main.KOTID;
+                    }
+                    finally
                     {
-                        Main.TOTAMNT = Main.KotProdList.Sum(x => x.AMOUNT);
-                        Main.VATAMNT = Main.KotProdList.Sum(x => x.VAT);
-                        Main.NETAMNT = Main.KotProdList.Sum(x => x.NAMNT);
-
-                        await conn.ExecuteAsync(InsertQueryForKotMain, Main, tran);
-                        await conn.ExecuteAsync(InsertQueryForKotProd, Main.KotProdList, tran);
-                        await conn.ExecuteAsync(InsertQueryForKotStatus, Main, tran);
+                        billingLock.Release();
                     }
-                    if (invMain.ProdList.Count > 0)
-                    {
-                        invMain.TOTAMNT = invMain.ProdList.Sum(x => x.Amount);
-                        invMain.VATAMNT = invMain.ProdList.Sum(x => x.VAT);
-                        invMain.NETAMNT = invMain.ProdList.Sum(x => x.NETAMOUNT);
-                        invMain.TAXABLE = invMain.ProdList.Sum(x => x.TAXABLE);
-
-                        await conn.ExecuteAsync(InsertQueryForInvMain, invMain, tran);
-                        await conn.ExecuteAsync(InsertQueryForInvProd, invMain.ProdList, tran);
-                        // The voucher counter moves only when an inventory voucher is actually
-                        // written, so the number read above is the one used.
-                        await conn.ExecuteAsync("UPDATE RMD_SEQUENCES SET CURNO = CURNO + 1 WHERE VNAME = 'StockSettlement' AND DIVISION = @DIVISION AND PhiscalID = @PhiscalID", invMain, tran);
-                    }
-                    tran.Commit();
-                    // KOTID is set on the schedule only after commit. If no line was charged, it
-                    // still receives the computed id.
-                    schedule.KOTID = Main.KOTID;
                 }
                 else
                 {
@@ -714,9 +725,9 @@ namespace SPA_API.DataAccess
 
                         MCODE = item.RMCODE,
                         Unit = item.BASEUNIT,
-                        Quantity = item.QUANTITY,
-                        RealQty = item.QUANTITY,
-                        AltQty = item.QUANTITY,
+                        Quantity = item.QTY,
+                        RealQty = item.QTY,
+                        AltQty = item.QTY,
                         Rate = item.PRATE,
                         REALRATE = item.PRATE,
                         ALTRATE = item.PRATE,
@@ -856,14 +867,14 @@ namespace SPA_API.DataAccess
             var cursor = await TreatmentCollection.FindAsync<Treatment>(filter);
             Treatment result = cursor.FirstOrDefault();
             Customer CustomerInfo = result.Patient;
-            // If the stored patient has no CUSID, the customer is looked up by mobile number. That
-            // lookup may return null.
+            // If the stored patient has no CUSID, the customer is looked up by mobile number. When
+            // that lookup finds no one, the stored patient is kept.
             if (string.IsNullOrEmpty(CustomerInfo.CUSID))
             {
                 var filter1 = new BsonDocument();
                 filter1.Add("MOBILE", CustomerInfo.MOBILE);
                 var cursor1 = await _database.GetCollection<Customer>("Customer").FindAsync<Customer>(filter1);
-                CustomerInfo = cursor1.FirstOrDefault();
+                CustomerInfo = cursor1.FirstOrDefault() ?? CustomerInfo;
                 result.Patient = CustomerInfo;
             }
             if (string.IsNullOrEmpty(result.Patient.Age) && result.Patient.DOB != DateTime.MinValue)
@@ -907,7 +918,7 @@ namespace SPA_API.DataAccess
         {
             var utcDateTime = new BsonDateTime(TreatmentDate.ToLocalTime());
 
-            string opt = @"[{'$match' :{'DATE' : ISODate('" + utcDateTime.ToString() + @"')}},
+            string opt = @"[{'$match' :{'DATE' : {'$gte' : ISODate('" + utcDateTime.ToString() + @"'), '$lt' : ISODate('" + new BsonDateTime(TreatmentDate.AddDays(1).ToLocalTime()).ToString() + @"')}}},
 {'$project':{_id:1, 'Patient' : 1, 'Healer' : 1,  'PatientName' : '$Patient.NAME', 'Mobile' : '$Patient.MOBILE', 'Staff' : '$Healer.NAME', 'TreatmentDate':'', 'FollowupDate':'', 'Time' : '10:00am', 
     'FollowUpPeriod' : 1, 'DATE' : 1, 'ScheduleId' : 1}}]";
             var bsonOpt = BsonSerializer.Deserialize<BsonArray>(opt);
@@ -963,9 +974,9 @@ namespace SPA_API.DataAccess
         {
             try
             {
-                // documentId is matched as a regex over the id text. The lookup finds an edit that
-                // set STATUS to 1.
-                var filter = string.Format(@"{{ documentId:/{0}/, formName : 'Schedule Master', 'activity' : 'EDIT', 'audits.FieldName' : 'STATUS', 'audits.NewValue':1}}", documentId);
+                // documentId is "NAME (id)", so the regex matches the id in brackets at its end.
+                // The lookup finds an edit that set STATUS to 1.
+                var filter = string.Format(@"{{ documentId:/\({0}\)$/, formName : 'Schedule Master', 'activity' : 'EDIT', 'audits.FieldName' : 'STATUS', 'audits.NewValue':1}}", documentId);
                 BsonDocument doc = BsonSerializer.Deserialize<BsonDocument>(filter);
                 var resLog = await LogCollection.FindAsync<UserActivityLog>(doc);
                 var UserActivity = resLog.FirstOrDefault();
@@ -1095,8 +1106,8 @@ namespace SPA_API.DataAccess
 
         /// <summary>
         /// Example: range 09:00–12:00, 60 minutes, one busy period 10:00–10:30. This gives 09:00,
-        /// then the cursor moves to 10:30, then 10:30 and 11:30. A slot is added whenever its start
-        /// is before the boundary, so the last one may run past it.
+        /// then the cursor moves to 10:30, then 10:30. A slot is added only when it ends by the
+        /// boundary, so 11:30 is not offered.
         /// </summary>
         public static List<TimeSlot> GetFreeTimeBlocks(List<TimeSlot> busySlots,
                                               DateTime rangeStart, DateTime rangeEnd,
@@ -1117,7 +1128,7 @@ namespace SPA_API.DataAccess
                 var boundedStart = busySlot.Start < rangeStart ? rangeStart : busySlot.Start;
                 var boundedEnd = busySlot.End > rangeEnd ? rangeEnd : busySlot.End;
 
-                while (timeCursor < boundedStart)
+                while (timeCursor + jobDuration <= boundedStart)
                 {
                     resultSlots.Add(new TimeSlot { Start = timeCursor, Duration = jobDuration });
                     timeCursor += jobDuration;
@@ -1128,7 +1139,7 @@ namespace SPA_API.DataAccess
                 timeCursor = boundedEnd <= timeCursor ? timeCursor : boundedEnd;
             }
 
-            while (timeCursor < rangeEnd)
+            while (timeCursor + jobDuration <= rangeEnd)
             {
                 resultSlots.Add(new TimeSlot { Start = timeCursor, Duration = jobDuration });
                 timeCursor += jobDuration;

@@ -148,62 +148,70 @@ namespace SPA_API.DataAccess
                         KotMain.DIVISION = $"{obj.Division}";
                         KotMain.MEMID = schedule.customer.MOBILE;
 
-                        // Next KOTID is the current maximum plus one, or 1 when the table is
-                        // empty. It is read before the transaction opens, so two sales posted at
-                        // the same moment can get the same id.
-                        KotMain.KOTID = conn.ExecuteScalar<int>("SELECT ISNULL(MAX(KOTID), 0) + 1 FROM RMD_KOTMAIN");
-
-                        // If MENUITEM has no row for the MappingCode, ExecuteScalar gives the
-                        // default of 0, and the bill is posted with zero amounts and no error.
-                        var RATE_A = conn.ExecuteScalar<double>("SELECT RATE_A FROM MENUITEM WHERE MCODE = @MCODE", new { MCODE = schedule.series.MappingCode });
-
-                        var Quantity = 1;
-
-                        var calculatedAmount = Quantity * RATE_A;
-                        // Flat 13% VAT on top of the menu rate. For example, RATE_A 1000 with
-                        // Quantity 1 gives AMOUNT 1000, VAT 130 and NAMNT 1130.
-                        var vatAmount = calculatedAmount * 0.13;
-
-                        KotMain.KotProdList.Add(new KotProd
+                        await billingLock.WaitAsync();
+                        try
                         {
-                            KOTID = KotMain.KOTID,
-                            TABLENO = KotMain.TABLENO,
-                            MCODE = schedule.series.MappingCode,
-                            Quantity = Quantity,
-                            RealQty = Quantity,
-                            SNO = 1,
-                            DIVISION = KotMain.DIVISION,
-                            UNIT = "PC",
-                            RATE = RATE_A,
-                            AMOUNT = calculatedAmount,
-                            VAT = vatAmount,
-                            NAMNT = calculatedAmount + vatAmount,
-                            WAITERNAME = schedule.salesman.EMPLOYEEID + "," + schedule.employee.EMPLOYEEID,
-                        });
+                            // Next KOTID is the current maximum plus one, or 1 when the table is
+                            // empty. It is read before the transaction opens, under the billing lock,
+                            // so two sales posted at the same moment get different ids.
+                            KotMain.KOTID = conn.ExecuteScalar<int>("SELECT ISNULL(MAX(KOTID), 0) + 1 FROM RMD_KOTMAIN");
 
-                        // Header totals are the sums of the product lines. With the single line
-                        // above, they equal that line's values.
-                        KotMain.TOTAMNT = KotMain.KotProdList.Sum(x => x.AMOUNT);
-                        KotMain.VATAMNT = KotMain.KotProdList.Sum(x => x.VAT);
-                        KotMain.NETAMNT = KotMain.KotProdList.Sum(x => x.NAMNT);
+                            // If MENUITEM has no row for the MappingCode, ExecuteScalar gives the
+                            // default of 0, and the bill is posted with zero amounts and no error.
+                            var RATE_A = conn.ExecuteScalar<double>("SELECT RATE_A FROM MENUITEM WHERE MCODE = @MCODE", new { MCODE = schedule.series.MappingCode });
 
-                        conn.Open();
+                            var Quantity = 1;
 
-                        // The header, product and status rows are inserted together, so a failure
-                        // in any of them leaves none of the three in place.
-                        using (var transaction = conn.BeginTransaction())
-                        {
-                            conn.Execute(InsertQueryForKotMain, KotMain, transaction);
-                            // Dapper runs the insert once for each item in the list.
-                            conn.Execute(InsertQueryForKotProd, KotMain.KotProdList, transaction);
-                            // The status row starts as 'ACTIVE'. CancelBilling only cancels bills
-                            // in that state.
-                            conn.Execute(InsertQueryForKotStatus, KotMain, transaction);
+                            var calculatedAmount = Quantity * RATE_A;
+                            // Flat 13% VAT on top of the menu rate. For example, RATE_A 1000 with
+                            // Quantity 1 gives AMOUNT 1000, VAT 130 and NAMNT 1130.
+                            var vatAmount = calculatedAmount * 0.13;
 
-                            transaction.Commit();
+                            KotMain.KotProdList.Add(new KotProd
+                            {
+                                KOTID = KotMain.KOTID,
+                                TABLENO = KotMain.TABLENO,
+                                MCODE = schedule.series.MappingCode,
+                                Quantity = Quantity,
+                                RealQty = Quantity,
+                                SNO = 1,
+                                DIVISION = KotMain.DIVISION,
+                                UNIT = "PC",
+                                RATE = RATE_A,
+                                AMOUNT = calculatedAmount,
+                                VAT = vatAmount,
+                                NAMNT = calculatedAmount + vatAmount,
+                                WAITERNAME = schedule.salesman.EMPLOYEEID + "," + schedule.employee.EMPLOYEEID,
+                            });
+
+                            // Header totals are the sums of the product lines. With the single line
+                            // above, they equal that line's values.
+                            KotMain.TOTAMNT = KotMain.KotProdList.Sum(x => x.AMOUNT);
+                            KotMain.VATAMNT = KotMain.KotProdList.Sum(x => x.VAT);
+                            KotMain.NETAMNT = KotMain.KotProdList.Sum(x => x.NAMNT);
+
+                            conn.Open();
+
+                            // The header, product and status rows are inserted together, so a failure
+                            // in any of them leaves none of the three in place.
+                            using (var transaction = conn.BeginTransaction())
+                            {
+                                conn.Execute(InsertQueryForKotMain, KotMain, transaction);
+                                // Dapper runs the insert once for each item in the list.
+                                conn.Execute(InsertQueryForKotProd, KotMain.KotProdList, transaction);
+                                // The status row starts as 'ACTIVE'. CancelBilling only cancels bills
+                                // in that state.
+                                conn.Execute(InsertQueryForKotStatus, KotMain, transaction);
+
+                                transaction.Commit();
+                            }
+
+                            return $"{KotMain.KOTID}";
                         }
-
-                        return $"{KotMain.KOTID}";
+                        finally
+                        {
+                            billingLock.Release();
+                        }
                     }
                 }
 

@@ -17,6 +17,7 @@ namespace SPA_API.DataAccess
     public class ServiceDataAccess : DAccess, IServiceDataAccess
     {
         private IMongoCollection<Models.Service> ServiceCollection;
+        private static readonly object idLock = new object();
         public ServiceDataAccess(IAppState _appState, IMemoryCache _memoryCache) :base(_appState,_memoryCache)
         {
             ServiceCollection = _database.GetCollection<Models.Service>("Service");
@@ -31,18 +32,21 @@ namespace SPA_API.DataAccess
         }
         public void SaveService(Models.Service s)
         {
-            if (s.SERVICEID <= 0)
+            lock (idLock)
             {
-                string jsonPipeLine = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
-                var rBPagePipeLineDoc =
-                    MongoDB.Bson.Serialization.BsonSerializer.Deserialize<MongoDB.Bson.BsonArray>(jsonPipeLine);
+                if (s.SERVICEID <= 0)
+                {
+                    string jsonPipeLine = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
+                    var rBPagePipeLineDoc =
+                        MongoDB.Bson.Serialization.BsonSerializer.Deserialize<MongoDB.Bson.BsonArray>(jsonPipeLine);
 
-                var documents = rBPagePipeLineDoc.Select(x => x as MongoDB.Bson.BsonDocument).ToList();
-                dynamic r = ServiceCollection.Aggregate<object>(documents).ToList().FirstOrDefault();
-                var max = r == null ? 0 : r.Max;
-                s.SERVICEID = max != null ? max + 1 : 1;
+                    var documents = rBPagePipeLineDoc.Select(x => x as MongoDB.Bson.BsonDocument).ToList();
+                    dynamic r = ServiceCollection.Aggregate<object>(documents).ToList().FirstOrDefault();
+                    var max = r == null ? 0 : r.Max;
+                    s.SERVICEID = max != null ? max + 1 : 1;
+                }
+                ServiceCollection.InsertOne(s);
             }
-            ServiceCollection.InsertOne(s);
         }
 
         public void UpdateService(Models.Service s)

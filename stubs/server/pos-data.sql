@@ -18,10 +18,11 @@ INSERT INTO MENUITEM (MCODE, DESCA, PTYPE, BASEUNIT, VAT, RATE_A, PRATE_A, CRATE
 -- Division MMX buys hair serum at its own rate (used before the item's CRATE/PRATE_A).
 INSERT INTO MENUITEM_DIVISIONWISE_RATE (MCODE, DIVISION, CRATE, PRATE) VALUES ('RM003', 'MMX', 0, 3.75);
 
--- Products a service consumes: one facial uses 20 ML gel and one mask; one hair spa 15 ML serum.
-INSERT INTO RECEIPEMAIN (ENO, MCODE, FACTOR) VALUES (1, 'SV001', 1), (2, 'SV002', 1);
+-- Products a service consumes: one facial uses 20 ML gel and one mask (its recipe is written for
+-- two facials, FACTOR 2); one hair spa 15 ML serum.
+INSERT INTO RECEIPEMAIN (ENO, MCODE, FACTOR) VALUES (1, 'SV001', 2), (2, 'SV002', 1);
 INSERT INTO RECEIPEPROD (ENO, RMCODE, QTY, IsTakeAwayItem) VALUES
-  (1, 'RM001', 20, 0), (1, 'RM002', 1, 0), (2, 'RM003', 15, 0);
+  (1, 'RM001', 40, 0), (1, 'RM002', 2, 0), (2, 'RM003', 15, 0);
 
 -- Nepali fiscal years run from 1 Shrawan to the end of Asar (mid-July to mid-July).
 INSERT INTO PHISCALYEAR (PhiscalID, BEGIN_DATE, END_DATE) VALUES

@@ -119,6 +119,14 @@ namespace SPA_API.Tests
             await Put("TempSchedule", new TempScheduleDetails { TrnDate = DateTime.UtcNow.AddMinutes(-11),
                 DATE = s.Date, GUID = G(), EMPLOYEE = new Employee { EMPLOYEEID = s.Emp }, STARTTIME = "04:00 PM", ENDTIME = "05:00 PM" });
             Assert.Null(await Hold(c, s, s, s, "04:00 PM", guid));
+
+            // Only a booking's own line for the employee or room keeps them busy.
+            var p = await Seed(date: s.Date);
+            var q = await Seed(date: s.Date);
+            var two = JObject.FromObject(Booking(p, G(), "12:00 PM"));
+            ((JArray)two["data"]["multipleServiceList"]).Add(JObject.FromObject(Booking(q, G(), "01:00 PM"))["data"]["multipleServiceList"][0]);
+            await Post(c, "api/SaveSchedule", two);
+            Assert.Null(await Hold(c, q, p, p, "01:00 PM"));
         }
 
         [Fact]
@@ -142,10 +150,16 @@ namespace SPA_API.Tests
             finally { await Api.Db.GetCollection<Holiday>("Holiday").DeleteOneAsync(new BsonDocument("_id", holiday.HOLIDAYID)); }
 
             await Post(c, "api/SaveSchedule", Booking(s, guid, "11:30 AM", id: first));
+            // The check-in time is the one logged for this booking, not for one whose id starts alike.
+            var logs = Api.Db.GetCollection<BsonDocument>("UserActivityLog");
+            foreach (var (doc, time) in new[] { ($"Other ({first}0)", "09:00:00"), ($"Cust ({first})", "10:15:00") })
+                await logs.InsertOneAsync(new BsonDocument { { "_id", -Id() }, { "formName", "Schedule Master" }, { "activity", "EDIT" }, { "documentId", doc },
+                    { "audits", new BsonArray { new BsonDocument { { "FieldName", "STATUS" }, { "NewValue", 1 } } } }, { "date", s.Date }, { "time", time } });
             var loaded = await Post(c, "api/loadScheduleById", new { data = new { sid = first.ToString() } });
             Assert.Equal("11:30 AM", (string)loaded["result"]["multipleServiceList"][0]["STARTTIME"]);
+            Assert.EndsWith("10:15 AM", (string)loaded["result"]["checkInTime"]);
             await Post(c, "api/DeleteSchedule", new { mode = "delete", data = new { ScheduleId = second, CUSTOMER = new { NAME = "x" } } });
-            await Post(c, "api/loadScheduleById", new { data = new { sid = second.ToString() } }, BadRequest);
+            Assert.Equal(JTokenType.Null, (await Post(c, "api/loadScheduleById", new { data = new { sid = second.ToString() } }))["result"].Type);
         }
 
         [Fact]
@@ -203,7 +217,7 @@ namespace SPA_API.Tests
             var free = new[] { "09:00 AM", "11:00 AM", "12:00 PM", "01:00 PM", "03:30 PM", "04:30 PM" };
             Assert.Equal(free, slots.Select(x => (string)x["fromTime"]));
             slots = (await Post(c, "api/getTimeSlotForService", req).WaitAsync(TimeSpan.FromSeconds(30)))["result"];
-            Assert.Equal(free.Append("05:30 PM"), slots.Select(x => (string)x["start"]));
+            Assert.Equal(free, slots.Select(x => (string)x["start"]));
         }
 
         [Fact]
@@ -254,6 +268,7 @@ namespace SPA_API.Tests
                     Assert.Equal(text, Sms(mobile, "new"));
                     Assert.Equal(JTokenType.Integer, (await Api.Read(await c.GetAsync("api/getSmsCredit")))["result"]["credits_available"].Type);
                     var bad = "0" + Api.Unique();
+                    Assert.Equal(Unauthorized, (await api.CreateClient().GetAsync($"api/sendSms?mobiles={bad}&cname=x&message=hello&flag=test")).StatusCode);
                     await c.GetAsync($"api/sendSms?mobiles={bad}&cname=x&message=hello&flag=test");
                     Assert.Equal("hello", Sms(bad, "failed"));
                 }

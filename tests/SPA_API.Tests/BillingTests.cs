@@ -146,6 +146,10 @@ namespace SPA_API.Tests
             Assert.True(Sale(kot)["Cancelled"].AsBoolean);
             Assert.False(await Pending(c, kot));
             Assert.Equal("Series sale is already CANCELLED", (string)(await Post(c, "api/CancelSeriesSale", new { mode = "cancel", data = sale }, false))["result"]);
+
+            // Sales billed at the same moment get bills of their own.
+            var kots = await Task.WhenAll(Enumerable.Range(0, 6).Select(i => Sell(c, JObject.FromObject(new { CUSID = "CS" + Api.Unique(), NAME = "Sale Cust " + i }), 7)));
+            Assert.Equal(6, kots.Distinct().Count());
         }
 
         [Fact]

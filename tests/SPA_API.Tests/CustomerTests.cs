@@ -164,7 +164,7 @@ namespace SPA_API.Tests
                 var c = await api.Staff();
                 string tag = Api.Unique(), mob = Mobile();
                 added.Add(await Add(c, "Nopos " + tag, mob));
-                added.Add(await Add(c, "Nopos2 " + tag, Mobile()));
+                added.Add(await Add(c, "Nopos2 " + tag, null));   // a customer may have no mobile
 
                 Assert.Matches("^[0-9]{5}$", added[0]);
                 Assert.Equal((int.Parse(added[0]) + 1).ToString("00000"), added[1]);

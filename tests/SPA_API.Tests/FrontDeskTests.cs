@@ -115,6 +115,12 @@ namespace SPA_API.Tests
             Assert.False(await Open("LTP"));
             (_, due) = await Post(c, "api/GetAppointmentForCheckIn", new { CUSID = cus });
             Assert.Equal("ok", (string)due["status"]);
+
+            // Walk-ins checked in at the same moment get ids of their own.
+            var walkIns = await Task.WhenAll(Enumerable.Range(0, 4).Select(i =>
+                Post(c, "api/SaveCheckIn", new { mode = "add", data = CheckIn(0, cus + "w" + i, "LTP", new JArray()) })));
+            Assert.All(walkIns, w => Assert.Equal(HttpStatusCode.OK, w.code));
+            Assert.Equal(4, walkIns.Select(w => (int)w.body["result"]["checkInId"]).Distinct().Count());
         }
 
         [Fact]

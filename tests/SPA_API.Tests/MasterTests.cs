@@ -78,6 +78,21 @@ namespace SPA_API.Tests
             await Crud(await api.Staff(), master, $"api/Get{master}List", idF, nameF, Api.Unique(), (id, n) => new JObject { [idF] = id, [nameF] = n });
         }
 
+        [Theory]
+        [InlineData("Medication", "MEDICATIONID", "DESCRIPTION")]
+        [InlineData("Prescription", "id", "DESCA")]
+        [InlineData("Service", "SERVICEID", "DESCRIPTION")]
+        public async Task AddsAtTheSameMomentGetIdsOfTheirOwn(string master, string idF, string nameF)
+        {
+            using var api = new Api();
+            var c = await api.Staff();
+            var u = Api.Unique();
+            await Task.WhenAll(Enumerable.Range(0, 4).Select(i =>
+                Save(c, master, "add", new JObject { [nameF] = u + i, ["branches"] = new JArray(new JObject { ["branchId"] = u }) })));
+            var list = master == "Service" ? "api/GetServiceList?BranchId=" + u : $"api/Get{master}List";
+            Assert.Equal(4, Mine(await Call(c, list), nameF, u).Select(x => (int)V(x, idF)).Distinct().Count());
+        }
+
         [Fact]
         public async Task HolidayAddEditDeleteAndCheckHolidayOnlyInsideIt()
         {
@@ -202,6 +217,9 @@ namespace SPA_API.Tests
                 Assert.Equal("1,2", await Free("Rooms", day.AddDays(1), "10:30 AM"));
                 Assert.Equal("1,2", await Free("Rooms", day, "02:00 PM"));
                 Assert.Equal("2", await Free("Employee", day, "09:30 AM"));
+                // A booking that ends as the slot starts, or starts as it ends, leaves the slot free.
+                Assert.Equal("1,2", await Free("Rooms", day, "11:00 AM"));
+                Assert.Equal("1,2", await Free("Employee", day, "09:00 AM"));
                 Assert.Equal("1,2", await Free("Employee", day.AddDays(-1), "09:30 AM"));
             }
             finally

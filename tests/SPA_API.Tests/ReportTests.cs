@@ -88,18 +88,18 @@ namespace SPA_API.Tests
             var client = await api.Staff();
             var u = Rnd.Next(10_000_000, 99_999_999).ToString();
             var d = FreeDate();
-            foreach (var (date, period, mobile) in new[] { (d, 7, "A"), (d.AddDays(2), 5, "B"), (d.AddDays(7), 0, "C"), (d, 8, "D") })
+            foreach (var (date, period, mobile) in new[] { (d, 7, "A"), (d.AddDays(2), 5, "B"), (d.AddDays(7), 0, "C"), (d, 8, "D"), (d.AddHours(15.5), 7, "E") })
             {
                 var t = JObject.FromObject(new
                 {
-                    ScheduleId = Id(), DATE = date.ToString("yyyy-MM-dd"), FollowUpPeriod = period,
+                    ScheduleId = Id(), DATE = date.ToString("s"), FollowUpPeriod = period,
                     Patient = new { CUSID = "C" + u, NAME = "Pat" + u, MOBILE = mobile + u }, Healer = new { EMPLOYEEID = 1, NAME = "Healer" }
                 });
                 var res = await client.PostAsync("api/saveTreatment", new MultipartFormDataContent { { new StringContent(t.ToString()), "data" } });
                 Assert.Equal(HttpStatusCode.OK, res.StatusCode);
             }
             var rows = await Report(client, "followupreport", new { Date1 = d.AddDays(7) });
-            Assert.Equal(new[] { "A" + u, "B" + u }, rows.Select(x => (string)x["Mobile"]).Where(m => m?.EndsWith(u) == true).OrderBy(x => x));
+            Assert.Equal(new[] { "A" + u, "B" + u, "E" + u }, rows.Select(x => (string)x["Mobile"]).Where(m => m?.EndsWith(u) == true).OrderBy(x => x));
         }
 
         [Fact]

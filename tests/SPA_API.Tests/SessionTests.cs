@@ -129,17 +129,19 @@ namespace SPA_API.Tests
             // Empty password on edit keeps the stored one.
             await Save(staff, "api/saveuser", "edit", new { UserId = id, Password = "", Role = "Admin", Name = "Second" });
             var user = await Api.Read(await staff.GetAsync("api/getUser/" + id));
-            Assert.Equal("Second", (string)user["Name"]);
+            Assert.Equal(("Second", ""), ((string)user["Name"], (string)user["Password"]));
             Assert.Equal(HttpStatusCode.OK, (await Login(anon, id, "pw1")).StatusCode);
 
-            await Save(staff, "api/saveuser", "edit", new { UserId = id, Password = "pw2", Role = "Admin", Name = "Second" });
+            // Letters outside ASCII are kept, so another letter in their place does not log in.
+            await Save(staff, "api/saveuser", "edit", new { UserId = id, Password = "pwä", Role = "Admin", Name = "Second" });
             Assert.Equal(HttpStatusCode.Unauthorized, (await Login(anon, id, "pw1")).StatusCode);
-            Assert.Equal(HttpStatusCode.OK, (await Login(anon, id, "pw2")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Login(anon, id, "pw?")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await Login(anon, id, "pwä")).StatusCode);
 
             await Save(staff, "api/saveuser", "delete", new { UserId = id, Name = "Second" });
             Assert.Equal("null", await staff.GetStringAsync("api/getUser/" + id));
             Assert.DoesNotContain(await Api.Read(await staff.GetAsync("api/getUserList")), u => (string)u["userId"] == id);
-            Assert.Equal(HttpStatusCode.Unauthorized, (await Login(anon, id, "pw2")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Login(anon, id, "pwä")).StatusCode);
         }
 
         [Fact]
@@ -196,6 +198,7 @@ namespace SPA_API.Tests
             var logs = Api.Db.GetCollection<BsonDocument>("UserActivityLog");
             var editId = (await logs.Find(new BsonDocument { { "formName", "User Management" }, { "activity", "edit" }, { "documentId", $"New({id})" } }).SingleAsync())["_id"].AsInt32;
             var edit = await Api.Read(await staff.GetAsync("api/GetLogDetail?logId=" + editId));
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.CreateClient().GetAsync("api/GetLogDetail?logId=" + editId)).StatusCode);
             Assert.Equal("admin", (string)edit["user"]);
             Assert.Contains(edit["audits"], a => (string)a["fieldName"] == "Name" && (string)a["oldValue"] == "Old" && (string)a["newValue"] == "New");
 

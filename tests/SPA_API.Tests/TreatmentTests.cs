@@ -87,6 +87,17 @@ namespace SPA_API.Tests
                 res = await c.PostAsync("api/deleteTreatment", Api.Json(new { mode = "delete", data = new { DocumentId = (int)t["DocumentId"] } }));
                 Assert.Equal(HttpStatusCode.OK, res.StatusCode);
                 Assert.Equal(HttpStatusCode.BadRequest, (await Load(c, sid)).StatusCode);
+
+                // A patient without id whom no customer's mobile matches is kept as stored; a
+                // treatment saved without documents takes its first ones on edit.
+                var plain = Treatment(sid, u, DateTime.UtcNow.Date);
+                plain["Patient"] = JObject.FromObject(new { NAME = "Walk-in " + u, MOBILE = "97" + u });
+                Assert.Equal(HttpStatusCode.OK, (await Save(c, plain)).StatusCode);
+                t = (await Api.Read(await Load(c, sid)))["result"];
+                Assert.Equal("Walk-in " + u, (string)t["Patient"]["NAME"]);
+                plain["DocumentId"] = t["DocumentId"];
+                Assert.Equal(HttpStatusCode.OK, (await Save(c, plain, "d.txt")).StatusCode);
+                Assert.Equal(new[] { $"/TreatmentDocs/{sid}/d.txt" }, (await Api.Read(await Load(c, sid)))["result"]["TreatmentDocuments"].Values<string>());
             }
             finally
             {
@@ -164,7 +175,13 @@ namespace SPA_API.Tests
             var u = Digits();
             var d = FreeDate();
             Assert.Equal(HttpStatusCode.OK, (await Save(c, Treatment(await Booking(u, d), u, d, followUp: 9))).StatusCode);
+            // A treatment entered at a time of day is on that day's list too.
+            var later = Digits();
+            var t = Treatment(await Booking(later, d), later, d);
+            t["DATE"] = d.AddHours(15.5).ToString("s");
+            Assert.Equal(HttpStatusCode.OK, (await Save(c, t)).StatusCode);
             var list = await Api.Read(await c.GetAsync($"api/getFollowUpList?TreatmentDate={d:yyyy-MM-dd}"));
+            Assert.Single(list, x => (string)x["Mobile"] == "98" + later);
             var row = list.Single(x => (string)x["Mobile"] == "98" + u);
             Assert.Equal(d.ToString("yyyy-MM-dd"), (string)row["TreatmentDate"]);
             Assert.Equal(d.AddDays(9).ToString("yyyy-MM-dd"), (string)row["FollowupDate"]);

@@ -47,8 +47,8 @@ namespace BelneRa.Helper
                     Keypos = i % Key.Length;
                     sKeychr = Key.Substring(Keypos);
 
-                    byte ibyte = Encoding.ASCII.GetBytes(sthischr)[0];
-                    byte iKeybyte = Encoding.ASCII.GetBytes(sKeychr)[0];
+                    int ibyte = sthischr[0];
+                    int iKeybyte = sKeychr[0];
 
                     Int32 encbyte = ibyte ^ iKeybyte;
                     result += Convert.ToChar(encbyte).ToString();
