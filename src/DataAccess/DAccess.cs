@@ -734,20 +734,6 @@ namespace SPA_API.DataAccess
                                    }),
                                    options
                                );
-                
-                if (result == null)
-                {
-                    // Not found, need to insert it.
-                    ar.InsertOne(new BsonDocument("_id", 1));
-                    result = ar.FindOneAndUpdate(
-                                       new BsonDocument("_id", 1),
-                                       new BsonDocument("$currentDate", new BsonDocument
-                                       {
-                                            { "currentDate",  true }
-                                       }),
-                                       options
-                                   );
-                }
 
                 DateTime dtValue = result.GetValue("currentDate").ToUniversalTime();
                 return dtValue;
