@@ -17,7 +17,7 @@ using Xunit;
 
 namespace SPA_API.Tests
 {
-    /// <summary>Customer app catalogue, cart and booking requests (P1-P4).</summary>
+    /// <summary>Customer app catalogue, cart and booking requests.</summary>
     public class AppTests
     {
         private const string Date = "2027-03-20T00:00:00";

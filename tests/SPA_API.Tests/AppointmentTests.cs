@@ -18,7 +18,7 @@ using static System.Net.HttpStatusCode;
 
 namespace SPA_API.Tests
 {
-    /// <summary>Appointments, jobs A1-A10.</summary>
+    /// <summary>Appointments: calendar, slots, booking, SMS, e-mail and live notifications.</summary>
     public class AppointmentTests
     {
         private static readonly Random Rnd = new Random();

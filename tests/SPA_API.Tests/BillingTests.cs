@@ -13,7 +13,7 @@ using Xunit;
 
 namespace SPA_API.Tests
 {
-    /// <summary>Series packages (M10) and billing into the POS database (B1-B5), checked in the POS tables.</summary>
+    /// <summary>Series packages and billing into the POS database, checked in the POS tables.</summary>
     public class BillingTests
     {
         private static readonly Random Rnd = new Random();

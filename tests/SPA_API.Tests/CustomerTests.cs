@@ -13,7 +13,7 @@ using Xunit;
 
 namespace SPA_API.Tests
 {
-    /// <summary>Jobs C1-C4 on the MongoDB store (with and without POS SQL) and on the loyalty store.</summary>
+    /// <summary>Customers on the MongoDB store (with and without POS SQL) and on the loyalty store.</summary>
     public class CustomerTests
     {
         private const string Pos = "Data Source=localhost,1433;Initial Catalog=POS;User Id=sa;Password=x";

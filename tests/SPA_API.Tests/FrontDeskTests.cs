@@ -76,13 +76,13 @@ namespace SPA_API.Tests
             await Book(c, cus, "LTP", DateTime.Today.AddDays(1), "09:00 AM", (s1, false));
             await Book(c, cus, "LTP", DateTime.Today, "11:59 PM", (s1, false));   // not yet due
 
-            // K1: only the two main services of today's due appointment
+            // Due for check-in: only the two main services of today's due appointment
             var (code, due) = await Post(c, "api/GetAppointmentForCheckIn", new { CUSID = cus });
             Assert.Equal("ok", (string)due["status"]);
             Assert.Equal(new[] { s1, s2 }, due["result"].Select(x => (int)x["service"]["id"]).OrderBy(x => x));
             Assert.All(due["result"], x => Assert.Equal(today, (int)x["scheduleId"]));
 
-            // K2 add: the appointment is marked checked in
+            // Check-in: the appointment is marked checked in
             (code, var saved) = await Post(c, "api/SaveCheckIn", new { mode = "add", data = CheckIn(0, cus, "LTP", due["result"]) });
             Assert.Equal(HttpStatusCode.OK, code);
             int id = (int)saved["result"]["checkInId"];
@@ -91,7 +91,7 @@ namespace SPA_API.Tests
             Assert.Equal(1, sched["STATUS"].AsInt32);
             Assert.Equal(id, sched["checkInId"].AsInt32);
 
-            // K1 for a checked-in customer: the open check-in to edit; a second check-in is refused
+            // For a checked-in customer: the open check-in to edit; a second check-in is refused
             (_, var edit) = await Post(c, "api/GetAppointmentForCheckIn", new { CUSID = cus });
             Assert.Equal("edit", (string)edit["status"]);
             Assert.Equal(id.ToString(), (string)edit["refNo"]);
@@ -99,13 +99,13 @@ namespace SPA_API.Tests
             Assert.Equal(HttpStatusCode.BadRequest, code);
             Assert.Equal("Customer has already Checked - In.", (string)again["result"]);
 
-            // K3: open check-ins of that branch only
+            // Open check-ins of that branch only
             async Task<bool> Open(string branch) =>
                 JArray.Parse(await c.GetStringAsync("api/GetCheckIns?BranchId=" + branch)).Any(x => (int)x["checkInId"] == id);
             Assert.True(await Open("LTP"));
             Assert.False(await Open("KTM"));
 
-            // K2 edit changes the services, delete removes the check-in
+            // Editing changes the services, delete removes the check-in
             var one = new JArray(due["result"].First(x => (int)x["service"]["id"] == s2));
             (code, _) = await Post(c, "api/SaveCheckIn", new { mode = "edit", data = CheckIn(id, cus, "LTP", one) });
             Assert.Equal(HttpStatusCode.OK, code);
@@ -146,14 +146,14 @@ namespace SPA_API.Tests
                 Assert.True(code == HttpStatusCode.OK, saved.ToString());
                 int id = (int)saved["result"]["checkInId"];
 
-                // K4: PKR rate 2200, GOLD 15% off, VAT 13% on the rest
+                // Check-out bill: PKR rate 2200, GOLD 15% off, VAT 13% on the rest
                 (code, var bill) = await Post(c, "api/GetDataForCheckOut", new { data = new { checkInId = id } });
                 Assert.True(code == HttpStatusCode.OK, bill.ToString());
                 var line = bill["result"]["services"].Single();
                 Assert.Equal(("SV001", 2200m, 330m, 243.1m, 2113.1m),
                     ((string)line["mcode"], (decimal)line["rate"], (decimal)line["discount"], (decimal)line["vat"], (decimal)line["netAmount"]));
 
-                // K5: the proforma of the PKR client is stored, the check-in closed, the appointment done
+                // Check-out: the proforma of the PKR client is stored, the check-in closed, the appointment done
                 (code, var outRes) = await Post(c, "api/SaveCheckOut", new { mode = "add", data = bill["result"] });
                 Assert.True(code == HttpStatusCode.OK, outRes.ToString());
                 var proforma = (string)outRes["result"]["proformaNo"];
