@@ -30,7 +30,7 @@ namespace SPA_API.Controllers
             this.mapper = mapper;
         }
 
-        private Microsoft.AspNetCore.Mvc.BadRequestObjectResult getError(Exception ex)
+        private BadRequestObjectResult getError(Exception ex)
         {
             return BadRequest(new FunctionResponse() { status = "error", result = ex.GetBaseException().Message });
         }

@@ -40,9 +40,9 @@ namespace SPA_API.Controllers
         private IHolidayDataAccess daHoliday;
         readonly IMapper _mapper;
         DAccess _dAccess;
-        Microsoft.AspNetCore.Hosting.IWebHostEnvironment env;
-        Newtonsoft.Json.JsonSerializerSettings _serializerSettings;
-        public ScheduleController(IMapper mapper, Microsoft.AspNetCore.Http.IHttpContextAccessor contextAccessor, IScheduleDataAccess daSchedule, CustomerResolver serviceResolver, IWebHostEnvironment _env,
+        IWebHostEnvironment env;
+        JsonSerializerSettings _serializerSettings;
+        public ScheduleController(IMapper mapper, IHttpContextAccessor contextAccessor, IScheduleDataAccess daSchedule, CustomerResolver serviceResolver, IWebHostEnvironment _env,
             ILoggerFactory loggerFactory, DAccess data, IHolidayDataAccess daHoliday)
         {
             _logger = loggerFactory.CreateLogger<ScheduleController>();
@@ -54,12 +54,12 @@ namespace SPA_API.Controllers
             daCustomer = serviceResolver(contextAccessor.HttpContext.User.Claims.FirstOrDefault(x => x.Type.Equals("LoyaltyEnabled"))?.Value ?? "1");
             this._serializerSettings = new JsonSerializerSettings()
             {
-                Formatting = Newtonsoft.Json.Formatting.Indented
+                Formatting = Formatting.Indented
             };
         }
 
         [HttpGet]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/GetGuid")]
         public async Task<IActionResult> GetGuid()
         {
@@ -83,7 +83,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/GetScheduleList")]
         public async Task<IActionResult> GetScheduleList([FromBody] JObject param)
         {
@@ -99,7 +99,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/GetEmpScheduleList")]
         public async Task<IActionResult> GetEmpScheduleList([FromBody] JObject param)
         {
@@ -115,7 +115,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/GetRoomScheduleList")]
         public async Task<IActionResult> GetRoomScheduleList([FromBody] JObject param)
         {
@@ -131,7 +131,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/GetCustomerSchedule")]
         public async Task<IActionResult> GetCustomerSchedule([FromBody] JObject param)
         {
@@ -153,7 +153,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/DeleteTempSchedule")]
         public async Task<IActionResult> DeleteTempSchedule([FromBody] object param)
         {
@@ -168,7 +168,7 @@ namespace SPA_API.Controllers
                 setts.NullValueHandling = NullValueHandling.Ignore;
 
                 string mode = SObject.GetValue("mode").ToString();
-                dynamic data1 = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(dataToken.ToString(), setts);
+                dynamic data1 = JsonConvert.DeserializeObject<dynamic>(dataToken.ToString(), setts);
                 await daSchedule.DeleteTempSchedule(new TempScheduleDetails
                 {
                     GUID = data1.GUID,
@@ -184,7 +184,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/ValidateSchedule")]
         public async Task<IActionResult> ValidateSchedule([FromBody] ApiModel<SVModel> param)
         {
@@ -215,8 +215,8 @@ namespace SPA_API.Controllers
                     TrnDate = DateTime.Now.ToLocalTime(),
                     DATE = Schedule.Date.ToLocalTime(),
                     CUSTOMERID = Schedule.CustomerId,
-                    EMPLOYEE = new Models.Employee { EMPLOYEEID = Schedule.EmployeeId },
-                    ROOM = new Models.Room { ROOMNO = Schedule.RoomNo },
+                    EMPLOYEE = new Employee { EMPLOYEEID = Schedule.EmployeeId },
+                    ROOM = new Room { ROOMNO = Schedule.RoomNo },
                     STARTTIME = Schedule.STARTTIME,
                     ENDTIME = Schedule.ENDTIME,
                     SERVICE = Schedule.Service,
@@ -292,7 +292,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/SaveSchedule")]
         public async Task<IActionResult> SaveSchedule([FromBody] object param)
         {
@@ -305,7 +305,7 @@ namespace SPA_API.Controllers
                 setts.NullValueHandling = NullValueHandling.Ignore;
 
                 string mode = SObject.GetValue("mode").ToString();
-                ScheduleInterface Schedule = Newtonsoft.Json.JsonConvert.DeserializeObject<ScheduleInterface>(dataToken.ToString(), setts);
+                ScheduleInterface Schedule = JsonConvert.DeserializeObject<ScheduleInterface>(dataToken.ToString(), setts);
 
                 var user = new ConnectingUser { user = User.Identity.Name };
                 if (user == null)
@@ -316,7 +316,7 @@ namespace SPA_API.Controllers
                 Settings settings;
                 if (Schedule.ScheduleId == 0 && await daSchedule.CheckGuid(Schedule.GUID))
                 {
-                    return BadRequest(new FunctionResponse { status = "error", result = (object)"Duplicate Entry" });
+                    return BadRequest(new FunctionResponse { status = "error", result = "Duplicate Entry" });
                 }
                 await daSchedule.DeleteTempSchedule(new TempScheduleDetails { GUID = Schedule.GUID });
                 if (Schedule.billableSchedule == 0)
@@ -343,7 +343,7 @@ namespace SPA_API.Controllers
                         {
                             if ((await daHoliday.CheckEmployeeHoliday(sd.EMPLOYEE.EMPLOYEEID, Schedule.DATE, sd.STARTTIME, sd.ENDTIME)).Item1)
                             {
-                                return BadRequest(new FunctionResponse { status = "error", result = (object)"Employee will not be available on selected date." });
+                                return BadRequest(new FunctionResponse { status = "error", result = "Employee will not be available on selected date." });
 
                             }
                         }
@@ -456,7 +456,7 @@ namespace SPA_API.Controllers
                     branch = service.branches.FirstOrDefault(x => x.branchId == branchId),
                     multipleServiceList = new List<ScheduleDetails>() {
                         new ScheduleDetails { SERVICE = service,
-                        EMPLOYEE = new Models.Employee { EMPLOYEEID = emp.id, NAME = emp.name }, ROOM = new Models.Room { ROOMNO = room.id, DESCRIPTION = room.name },
+                        EMPLOYEE = new Employee { EMPLOYEEID = emp.id, NAME = emp.name }, ROOM = new Room { ROOMNO = room.id, DESCRIPTION = room.name },
                         STARTTIME = startTime, ENDTIME = Convert.ToDateTime(startTime).AddMinutes(service.TIMEDURATION_MIN).ToString("HH:mm"), RATE = service.RATE }
                     }
                 };
@@ -540,7 +540,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/CancelBill")]
         public async Task<IActionResult> CancelBill([FromBody] object param)
         {
@@ -553,7 +553,7 @@ namespace SPA_API.Controllers
                 setts.NullValueHandling = NullValueHandling.Ignore;
 
                 string mode = SObject.GetValue("mode").ToString();
-                ScheduleInterface Schedule = Newtonsoft.Json.JsonConvert.DeserializeObject<ScheduleInterface>(dataToken.ToString(), setts);
+                ScheduleInterface Schedule = JsonConvert.DeserializeObject<ScheduleInterface>(dataToken.ToString(), setts);
 
                 var user = new ConnectingUser { user = User.Identity.Name };
                 if (user == null)
@@ -579,7 +579,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/DeleteSchedule")]
         public async Task<IActionResult> DeleteSchedule([FromBody] object param)
         {
@@ -598,7 +598,7 @@ namespace SPA_API.Controllers
                 setts.NullValueHandling = NullValueHandling.Ignore;
 
                 string mode = SObject.GetValue("mode").ToString();
-                ScheduleInterface Schedule = Newtonsoft.Json.JsonConvert.DeserializeObject<ScheduleInterface>(dataToken.ToString(), setts);
+                ScheduleInterface Schedule = JsonConvert.DeserializeObject<ScheduleInterface>(dataToken.ToString(), setts);
                 var prevSchdule = await daSchedule.GetSchedule(Schedule.ScheduleId);
 
                 await daSchedule.SetUserActivityLog(user.user, "Delete", "Appointment", $"{Schedule.CUSTOMER.NAME} ({Schedule.ScheduleId})", prevSchdule);
@@ -614,7 +614,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/loadScheduleById")]
         public async Task<IActionResult> GetScheduleById([FromBody] object SObject)
         {
@@ -638,7 +638,7 @@ namespace SPA_API.Controllers
 
         //send email
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/SendEmail")]
         public async Task<IActionResult> SendEmail([FromBody] object param)
         {
@@ -694,11 +694,11 @@ namespace SPA_API.Controllers
                 using HttpClient client = new HttpClient();
 
                 var result = await client.GetAsync(url);
-                List<Models.Messages> list = new List<Messages>();
+                List<Messages> list = new List<Messages>();
                 DateTime date = DateTime.Now.Date;
                 if (result != null)
                 {
-                    if (result.StatusCode == System.Net.HttpStatusCode.OK)
+                    if (result.StatusCode == HttpStatusCode.OK)
                     {
                         var dt = new Messages { messageSend = message, mobile = mobiles, customerName = cname == null ? "" : cname, status = flag, date = date };
                         daSchedule.SaveMessageLog(dt);
@@ -812,7 +812,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/saveTreatment")]
         public async Task<IActionResult> SaveTreatment()
         {
@@ -824,7 +824,7 @@ namespace SPA_API.Controllers
                 var setts = new JsonSerializerSettings();
                 setts.NullValueHandling = NullValueHandling.Ignore;
 
-                Models.Treatment treatment = JsonConvert.DeserializeObject<Models.Treatment>(dataToken, setts);
+                Treatment treatment = JsonConvert.DeserializeObject<Treatment>(dataToken, setts);
                 ConnectingUser user = daSchedule.GetConnectingUser(User.Identity.Name);
                 if (user == null)
                 {
@@ -883,7 +883,7 @@ namespace SPA_API.Controllers
                     }
                     else
                     {
-                        Models.Treatment prevTreatment = await daSchedule.GetTreatmentByScheduleId(treatment.ScheduleId);
+                        Treatment prevTreatment = await daSchedule.GetTreatmentByScheduleId(treatment.ScheduleId);
                         if (Request.Form.Files != null && Request.Form.Files.Count > 0)
                         {
                             string path = "TreatmentDocs";
@@ -928,9 +928,9 @@ namespace SPA_API.Controllers
 
         //treatment send email
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/sendTreatmentEmail")]
-        public IActionResult sendTreatmentEmail([FromBody] SPA_API.Models.Treatment treatment)
+        public IActionResult sendTreatmentEmail([FromBody] Treatment treatment)
         {
             try
             {
@@ -953,7 +953,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/loadTreatmentByScheduleId")]
         public async Task<IActionResult> loadTreatmentByScheduleId([FromBody] object SObject)
         {
@@ -993,7 +993,7 @@ namespace SPA_API.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Authorization.Authorize]
+        [Authorize]
         [Route("api/deleteTreatment")]
         public async Task<IActionResult> deleteTreatment([FromBody] object param)
         {
@@ -1006,7 +1006,7 @@ namespace SPA_API.Controllers
                 setts.NullValueHandling = NullValueHandling.Ignore;
 
                 string mode = SObject.GetValue("mode").ToString();
-                Models.Treatment treat = JsonConvert.DeserializeObject<Models.Treatment>(dataToken.ToString(), setts);
+                Treatment treat = JsonConvert.DeserializeObject<Treatment>(dataToken.ToString(), setts);
 
                 var user = new ConnectingUser { user = User.Identity.Name };
                 if (user == null)
@@ -1079,7 +1079,7 @@ namespace SPA_API.Controllers
             }
         }
 
-        public object GeneratePdf(SPA_API.Models.Treatment treatment)
+        public object GeneratePdf(Treatment treatment)
         {
             string currentDirectory = Directory.GetCurrentDirectory();
             string pdfDirectory = Path.Combine(currentDirectory, "wwwroot", "Treatment");
@@ -1088,14 +1088,14 @@ namespace SPA_API.Controllers
                 Directory.CreateDirectory(pdfDirectory);
             }
 
-            SPA_API.DataAccess.PdfGenerateClass pdf = new SPA_API.DataAccess.PdfGenerateClass();
+            PdfGenerateClass pdf = new PdfGenerateClass();
             var file = pdf.generatePdf(pdf.Html(treatment), pdfDirectory, treatment.Patient.MOBILE, "A4");
             FileContentResult response = new FileContentResult(System.IO.File.ReadAllBytes(file), "application/pdf");
             response.FileDownloadName = treatment.Patient.MOBILE + ".pdf";
             return response;
         }
 
-        public void SendTreatmentEmail(SPA_API.Models.Treatment treatment)
+        public void SendTreatmentEmail(Treatment treatment)
         {
             string currentDirectory = Directory.GetCurrentDirectory();
             string pdfDirectory = Path.Combine(currentDirectory, "wwwroot", "Treatment",
@@ -1123,7 +1123,7 @@ namespace SPA_API.Controllers
             builder.Attachments.Add(pdfDirectory);
             message.Body = builder.ToMessageBody();
 
-            using (var client = new MailKit.Net.Smtp.SmtpClient())
+            using (var client = new SmtpClient())
             {
                 client.SslProtocols = System.Security.Authentication.SslProtocols.Tls12;
                 client.Connect(data1.Server.SMTP, data1.Server.Port, false);

@@ -23,11 +23,11 @@ namespace SPA_API.Controllers
     /// </summary>
     public class ServiceController : Controller
     {
-        private readonly SPA_API.Interface.IDataAccessLayer.IServiceDataAccess daService;
+        private readonly IServiceDataAccess daService;
         private readonly IPosDataAccess posDataAccess;
         private readonly IMapper _mapper;
 
-        public ServiceController(SPA_API.Interface.IDataAccessLayer.IServiceDataAccess _daService,IPosDataAccess  posDataAccess, IMapper mapper)
+        public ServiceController(IServiceDataAccess _daService,IPosDataAccess  posDataAccess, IMapper mapper)
         {
             _mapper = mapper;
             this.daService = _daService;

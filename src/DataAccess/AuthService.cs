@@ -33,7 +33,7 @@ namespace SPA_API.DataAccess
         }
         #endregion
 
-        public async Task<Models.User> GetLogin(Models.User user)
+        public async Task<User> GetLogin(User user)
         {
             user.Password = ImsHelper.Encrypt(user.Password, "PASSWORD_ENCRYPTION_KEY");
             BsonDocument filter = new BsonDocument();

@@ -5,7 +5,6 @@ using MongoDB.Bson.Serialization.Options;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using IDataAccessLayer = SPA_API.Interface.IDataAccessLayer;
 using SPA_API.Interface;
 using SPA_API.Interface.IDataAccessLayer;
 using SPA_API.Models;
@@ -22,11 +21,11 @@ namespace SPA_API.DataAccess
     /// <summary>
     /// Data access class to perform customer related tasks
     /// </summary>
-    public class CustomerDataAccess : DAccess, IDataAccessLayer.ICustomerDataAccess, IDataAccessLayer.IDataAccess
+    public class CustomerDataAccess : DAccess, ICustomerDataAccess, IDataAccess
     {
         private IMongoCollection<Customer> CustomerCollection;
         private IMongoCollection<TokenInfo> currentLogins;
-        private readonly IDataAccessLayer.IScheduleDataAccess daSchedule;
+        private readonly IScheduleDataAccess daSchedule;
 
         /// <summary>
         /// Data access class to perform customer related tasks

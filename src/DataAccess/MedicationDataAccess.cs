@@ -45,7 +45,7 @@ namespace SPA_API.DataAccess
                 // The read and the insert run under one lock, so two saves at the same moment get
                 // different ids.
                 var agg = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
-                var pipeline = MongoDB.Bson.Serialization.BsonSerializer.Deserialize<MongoDB.Bson.BsonArray>(agg);
+                var pipeline = MongoDB.Bson.Serialization.BsonSerializer.Deserialize<BsonArray>(agg);
                 var result_ = pipeline.Select(x => x as BsonDocument).ToList();
                 var result = await MedicationCollection.AggregateAsync<dynamic>(result_);
                 var data = result.FirstOrDefault();

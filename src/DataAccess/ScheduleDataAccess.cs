@@ -94,17 +94,17 @@ namespace SPA_API.DataAccess
         }
         public async Task UpdateSchedule(ScheduleInterface e)
         {
-            var filter = new MongoDB.Bson.BsonDocument() { { "_id", e.ScheduleId } };
+            var filter = new BsonDocument() { { "_id", e.ScheduleId } };
             await ScheduleCollection.ReplaceOneAsync(filter, e);
         }
         public async Task DeleteSchedule(ScheduleInterface e)
         {
-            var filter = new MongoDB.Bson.BsonDocument() { { "_id", e.ScheduleId } };
+            var filter = new BsonDocument() { { "_id", e.ScheduleId } };
             await ScheduleCollection.DeleteOneAsync(filter);
         }
         public async Task DeleteTreatment(Treatment e)
         {
-            var filter = new MongoDB.Bson.BsonDocument() { { "_id", e.DocumentId } };
+            var filter = new BsonDocument() { { "_id", e.DocumentId } };
             await TreatmentCollection.DeleteOneAsync(filter);
         }
         /// <summary>
@@ -112,7 +112,7 @@ namespace SPA_API.DataAccess
         /// </summary>
         public async Task<bool> CanDeleteCustomer(string c)
         {
-            var filter = new MongoDB.Bson.BsonDocument() { { "CUSTOMER._id", c } };
+            var filter = new BsonDocument() { { "CUSTOMER._id", c } };
             var result = await _database.GetCollection<ScheduleInterface>("Schedule").FindAsync<ScheduleInterface>(filter);
             return result.ToList().Count() == 0;
         }
@@ -851,7 +851,7 @@ namespace SPA_API.DataAccess
         }
         public async Task UpdateTreatment(Treatment e)
         {
-            var filter = new MongoDB.Bson.BsonDocument() { { "_id", e.DocumentId } };
+            var filter = new BsonDocument() { { "_id", e.DocumentId } };
             await TreatmentCollection.ReplaceOneAsync(filter, e);
         }
         public async Task<Treatment> GetTreatment(int DocumentId)
@@ -1013,7 +1013,7 @@ namespace SPA_API.DataAccess
 
 
 
-            var employeeSchedules = await GetEmpSchedules(Newtonsoft.Json.Linq.JObject.FromObject(new
+            var employeeSchedules = await GetEmpSchedules(JObject.FromObject(new
             {
                 FDate = appointmentDate,
                 branches = new[] { branchId }
@@ -1036,7 +1036,7 @@ namespace SPA_API.DataAccess
                                 BusySlots = schedule?.BOOKEDTIMES?.Select(x => new TimeSlot { Start = appointmentDate + x.StartTime, Duration = TimeSpan.FromMinutes(x.TIMEDURATION_IN_MIN) }).ToList()
                             }).ToList();
 
-            var roomSchedules = await GetRoomSchedules(Newtonsoft.Json.Linq.JObject.FromObject(new
+            var roomSchedules = await GetRoomSchedules(JObject.FromObject(new
             {
                 FDate = appointmentDate,
                 branchId = branchId

@@ -38,9 +38,9 @@ namespace SPA_API.DataAccess
                 {
                     string jsonPipeLine = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
                     var rBPagePipeLineDoc =
-                        MongoDB.Bson.Serialization.BsonSerializer.Deserialize<MongoDB.Bson.BsonArray>(jsonPipeLine);
+                        BsonSerializer.Deserialize<BsonArray>(jsonPipeLine);
 
-                    var documents = rBPagePipeLineDoc.Select(x => x as MongoDB.Bson.BsonDocument).ToList();
+                    var documents = rBPagePipeLineDoc.Select(x => x as BsonDocument).ToList();
                     dynamic r = ServiceCollection.Aggregate<object>(documents).ToList().FirstOrDefault();
                     var max = r == null ? 0 : r.Max;
                     s.SERVICEID = max != null ? max + 1 : 1;

@@ -3,7 +3,7 @@ using SPA_API.Models;
 
 namespace SPA_API.DataAccess
 {
-    public class Settings: SPA_API.Models.Setting
+    public class Settings: Setting
     {
         public Object _id { get; set; }
         public string DataSource { get; set; }

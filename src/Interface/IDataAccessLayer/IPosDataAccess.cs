@@ -24,7 +24,7 @@ namespace SPA_API.Interface.IDataAccessLayer
         /// <summary>
         /// dbId selects the database the proforma is written to.
         /// </summary>
-        Task<FunctionResponse> SaveProforma(SPA_API.Models.CheckOut checkOut,string dbId);
+        Task<FunctionResponse> SaveProforma(CheckOut checkOut,string dbId);
         /// <summary>
         /// Adds newly found branches to the given list and returns it; errors are logged, not
         /// thrown.
