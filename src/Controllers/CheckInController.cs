@@ -188,9 +188,7 @@ namespace SPA_API.Controllers
                 // The checkInId arrives as a string inside "data" and is converted here; a missing
                 // or non-numeric value throws and returns a BadRequest.
                 var checkInId = Convert.ToInt32(param.Value<JToken>("data").Value<string>("checkInId"));
-                var outs = await daCheckInDataAccess.GetDataForCheckOut(checkInId);
-                
-                CheckOut checkOut = outs;
+                CheckOut checkOut = await daCheckInDataAccess.GetDataForCheckOut(checkInId);
                 return Ok(new FunctionResponse{status="ok",result=checkOut});
             }catch (Exception ex)
             {
@@ -209,8 +207,8 @@ namespace SPA_API.Controllers
                 CheckOut checkOut = jObj.Value<JToken>("data").ToObject<CheckOut>();
                 
                 // A check-out is refused unless the customer has an open check-in.
-                var existingCheckOut = await daCheckInDataAccess.GetCustomerCheckIn(checkOut.CUSTOMER.CUSID);
-                if(existingCheckOut==null){
+                var existingCheckIn = await daCheckInDataAccess.GetCustomerCheckIn(checkOut.CUSTOMER.CUSID);
+                if(existingCheckIn==null){
                     return BadRequest(new FunctionResponse{status="error",result="Customer has not Checked - In yet."});
                 }
 
@@ -224,7 +222,7 @@ namespace SPA_API.Controllers
 
                 // When checkOutId is 0 this lookup reads a record that does not exist yet, and the
                 // result is only used for the audit and the log.
-                var unModCheckIn = await daCheckInDataAccess.GetCheckOut(checkOut.checkOutId);
+                var unModCheckOut = await daCheckInDataAccess.GetCheckOut(checkOut.checkOutId);
                 // Delete is checked before the id test, so a request in delete mode never creates
                 // a record, whatever its id.
                 if (mode == "delete") {
@@ -234,10 +232,10 @@ namespace SPA_API.Controllers
                 }
                 else
                 {
-                    audits = daCheckInDataAccess.GetAudits(unModCheckIn, checkOut);
+                    audits = daCheckInDataAccess.GetAudits(unModCheckOut, checkOut);
                     await daCheckInDataAccess.UpdateCheckOut(checkOut);
                 }
-                await daCheckInDataAccess.SetUserActivityLog(user.user, mode, "Check - Out", $"{checkOut.CUSTOMER.NAME}({checkOut.checkOutId})",unModCheckIn,audits);
+                await daCheckInDataAccess.SetUserActivityLog(user.user, mode, "Check - Out", $"{checkOut.CUSTOMER.NAME}({checkOut.checkOutId})",unModCheckOut,audits);
                 return new OkObjectResult(new FunctionResponse{status="ok",result=checkOut});
             }
             catch (Exception ex)

@@ -134,7 +134,7 @@ namespace SPA_API.Controllers
         /// overlapping the requested slot that day.
         /// </summary>
         [HttpPost, Authorize, Route("api/getAvailableEmployee")]
-        public async Task<ActionResult> GetAvailableRooms([FromBody] GetAvailableRoomsRequest request)
+        public async Task<ActionResult> GetAvailableEmployees([FromBody] GetAvailableRoomsRequest request)
         {
             try
             {

@@ -113,11 +113,9 @@ namespace SPA_API.Controllers
                         var json = JsonConvert.SerializeObject(new { status = "ok", result = "Logged out" }, _serializerSettings);
                         return Ok(json);
                     }
-                    var _json = JsonConvert.SerializeObject(new { status = "error", result = "token not found" }, _serializerSettings);
-                    return BadRequest(_json);
+                    return BadRequest(JsonConvert.SerializeObject(new { status = "error", result = "token not found" }, _serializerSettings));
                 }
-                var json1 = JsonConvert.SerializeObject(new { status = "error", result = "token not found" }, _serializerSettings);
-                return BadRequest(json1);
+                return BadRequest(JsonConvert.SerializeObject(new { status = "error", result = "token not found" }, _serializerSettings));
             }
             catch (Exception ex)
             {

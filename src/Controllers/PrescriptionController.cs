@@ -54,13 +54,13 @@ namespace SPA_API.Controllers
             {
                 List<SpaAudit> audits = null;
                 JObject obj = param as JObject;
-                JToken jUsers = obj.GetValue("data");
+                JToken data = obj.GetValue("data");
                 JsonSerializerSettings settings = new JsonSerializerSettings();
                 settings.NullValueHandling = NullValueHandling.Ignore;
 
                 string mode = obj.GetValue("mode").ToString();
 
-                var Prescription = JsonConvert.DeserializeObject<Prescription>(jUsers.ToString(), settings);
+                var Prescription = JsonConvert.DeserializeObject<Prescription>(data.ToString(), settings);
                 ConnectingUser user = new ConnectingUser { user = this.User.Identity.Name };
                 if (user == null)
                 {

@@ -32,10 +32,10 @@ namespace SPA_API.Controllers
             {
                 var dt = await posDataAccess.GetProduct();
                 var services = await _serviceDataAccess.GetServices(string.Empty);
-                var temp = from x in dt
+                var productServices = from x in dt
                            join y in services on x.Id equals y.MappingCode into s
                            select new { Products = x, services = s };
-                var result = temp.Where(x => x.services != null && x.services.Count() == 0).Select(x => x.Products);
+                var result = productServices.Where(x => x.services != null && x.services.Count() == 0).Select(x => x.Products);
                 return Ok(result);
             }
             catch (Exception e)

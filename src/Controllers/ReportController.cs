@@ -23,7 +23,7 @@ namespace SPA_API.Controllers
         [HttpPost]
         [Authorize]
         [Route("api/GetReport")]
-        public async Task<IActionResult> GetCustomerReport([FromBody] JObject param)
+        public async Task<IActionResult> GetReport([FromBody] JObject param)
         {
             try
             {

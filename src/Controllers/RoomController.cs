@@ -81,13 +81,13 @@ namespace SPA_API.Controllers
             {
                 List<SpaAudit> audits = null;
                 JObject obj = param as JObject;
-                JToken jUsers = obj.GetValue("data");
+                JToken data = obj.GetValue("data");
                 JsonSerializerSettings settings = new JsonSerializerSettings();
                 settings.NullValueHandling = NullValueHandling.Ignore;
 
                 var mode = obj.GetValue("mode").ToString();
 
-                var room = JsonConvert.DeserializeObject<Room>(jUsers.ToString(), settings);
+                var room = JsonConvert.DeserializeObject<Room>(data.ToString(), settings);
 
                 var user = new ConnectingUser { user = this.User.Identity.Name };
                 if (user == null)

@@ -168,11 +168,11 @@ namespace SPA_API.Controllers
                 setts.NullValueHandling = NullValueHandling.Ignore;
 
                 string mode = SObject.GetValue("mode").ToString();
-                dynamic data1 = JsonConvert.DeserializeObject<dynamic>(dataToken.ToString(), setts);
+                dynamic data = JsonConvert.DeserializeObject<dynamic>(dataToken.ToString(), setts);
                 await daSchedule.DeleteTempSchedule(new TempScheduleDetails
                 {
-                    GUID = data1.GUID,
-                    serviceGuid= data1.serviceGuid
+                    GUID = data.GUID,
+                    serviceGuid= data.serviceGuid
                 });
 
                 return new OkObjectResult(new FunctionResponse { status = "ok" });
@@ -385,11 +385,11 @@ namespace SPA_API.Controllers
                             return new BadRequestObjectResult(new FunctionResponse { status = "error", result = error });
                         }
                     }
-                    var prevSchdule = await daSchedule.GetSchedule(Schedule.ScheduleId);
-                    prevSchdule.DATE = prevSchdule.DATE.ToLocalTime();
-                    prevSchdule.ENTRYDATE = prevSchdule.ENTRYDATE.ToLocalTime();
+                    var prevSchedule = await daSchedule.GetSchedule(Schedule.ScheduleId);
+                    prevSchedule.DATE = prevSchedule.DATE.ToLocalTime();
+                    prevSchedule.ENTRYDATE = prevSchedule.ENTRYDATE.ToLocalTime();
 
-                    var audits = daSchedule.GetAudits(prevSchdule, Schedule, "");
+                    var audits = daSchedule.GetAudits(prevSchedule, Schedule, "");
                     await daSchedule.UpdateSchedule(Schedule);
                     await daSchedule.SetUserActivityLog(user.user, "EDIT",
                         "Schedule Master", $"{Schedule.CUSTOMER.NAME} ({Schedule.ScheduleId})", Schedule, audits);
@@ -463,12 +463,11 @@ namespace SPA_API.Controllers
                 inputSchedule.ScheduleId = scheduleId;
 
                 // end of custom logic
-                IActionResult act = await SaveSchedule(JObject.FromObject(new
+                return await SaveSchedule(JObject.FromObject(new
                 {
                     mode = mode,
                     data = inputSchedule
                 }));
-                return act;
 
             }
             catch (Exception ex)
@@ -599,9 +598,9 @@ namespace SPA_API.Controllers
 
                 string mode = SObject.GetValue("mode").ToString();
                 ScheduleInterface Schedule = JsonConvert.DeserializeObject<ScheduleInterface>(dataToken.ToString(), setts);
-                var prevSchdule = await daSchedule.GetSchedule(Schedule.ScheduleId);
+                var prevSchedule = await daSchedule.GetSchedule(Schedule.ScheduleId);
 
-                await daSchedule.SetUserActivityLog(user.user, "Delete", "Appointment", $"{Schedule.CUSTOMER.NAME} ({Schedule.ScheduleId})", prevSchdule);
+                await daSchedule.SetUserActivityLog(user.user, "Delete", "Appointment", $"{Schedule.CUSTOMER.NAME} ({Schedule.ScheduleId})", prevSchedule);
 
                 await daSchedule.DeleteSchedule(Schedule);
 
@@ -647,7 +646,7 @@ namespace SPA_API.Controllers
                 JObject SObject = param as JObject;
                 JToken dataToken = SObject.GetValue("data");
                 JToken mode = SObject.GetValue("mode");
-                dynamic data1 = daSchedule.GetEmailSetting();
+                dynamic emailSetting = daSchedule.GetEmailSetting();
 
                 var builder = new BodyBuilder();
                 var data = dataToken.ToString().Replace("<!--template bindings={\n  \"ng-reflect-ng-for-of\": \"[object Object]\"\n}-->", "");
@@ -656,16 +655,16 @@ namespace SPA_API.Controllers
                 builder.HtmlBody = data;
 
                 var message = new MimeMessage();
-                message.From.Add(MailboxAddress.Parse(data1.Server.EmailId));
+                message.From.Add(MailboxAddress.Parse(emailSetting.Server.EmailId));
                 message.Subject = "Appointment Schedule On " + mode.ToString();
                 message.Body = builder.ToMessageBody();
 
-                foreach (string email in data1.Server.ClientList)
+                foreach (string email in emailSetting.Server.ClientList)
                 {
                     message.To.Add(MailboxAddress.Parse(email));
                 }
 
-                SendGmail(message, data1.Server.EmailId);
+                SendGmail(message, emailSetting.Server.EmailId);
 
                 return new OkObjectResult(new { status = "ok", result = ""});
             }
@@ -798,7 +797,7 @@ namespace SPA_API.Controllers
         [HttpGet]
         [Authorize]
         [Route("api/getTreatmentListDetails")]
-        public async Task<IActionResult> GetTreatmentList(DateTime date)
+        public async Task<IActionResult> GetTreatmentListDetails(DateTime date)
         {
             try
             {
@@ -854,11 +853,11 @@ namespace SPA_API.Controllers
                         {
                             string path = "TreatmentDocs";
                             string webRootPath = env.WebRootPath;
-                            string filepath1 = Path.Combine(webRootPath, path, treatment.ScheduleId.ToString());
+                            string folderPath = Path.Combine(webRootPath, path, treatment.ScheduleId.ToString());
                             treatment.TreatmentDocuments = new string[Request.Form.Files.Count];
-                            if (!Directory.Exists(filepath1))
+                            if (!Directory.Exists(folderPath))
                             {
-                                Directory.CreateDirectory(filepath1);
+                                Directory.CreateDirectory(folderPath);
                             }
                             int i = 0;
                             foreach (var file in Request.Form.Files)
@@ -868,7 +867,7 @@ namespace SPA_API.Controllers
 
                                     treatment.TreatmentDocuments[i++] = "/TreatmentDocs/" + treatment.ScheduleId.ToString()
                                         + "/" + file.FileName;
-                                    var filepath = GetUploadPath(filepath1, file.FileName);
+                                    var filepath = GetUploadPath(folderPath, file.FileName);
                                     using (var fileStream = new FileStream(filepath, FileMode.Create))
                                     {
                                         file.CopyTo(fileStream);
@@ -888,20 +887,20 @@ namespace SPA_API.Controllers
                         {
                             string path = "TreatmentDocs";
                             string webRootPath = env.WebRootPath;
-                            string filepath1 = Path.Combine(webRootPath, path, treatment.ScheduleId.ToString());
-                            if (!Directory.Exists(filepath1))
+                            string folderPath = Path.Combine(webRootPath, path, treatment.ScheduleId.ToString());
+                            if (!Directory.Exists(folderPath))
                             {
-                                Directory.CreateDirectory(filepath1);
+                                Directory.CreateDirectory(folderPath);
                             }
                             int len = prevTreatment.TreatmentDocuments?.Length ?? 0, i = len + 1;
                             foreach (var file in Request.Form.Files)
                             {
                                 if (file.Length > 0)
                                 {
-                                    var s1 = "/TreatmentDocs/" + treatment.ScheduleId.ToString()
+                                    var document = "/TreatmentDocs/" + treatment.ScheduleId.ToString()
                                         + "/" + file.FileName;
-                                    prevTreatment.TreatmentDocuments = (prevTreatment.TreatmentDocuments ?? Enumerable.Empty<string>()).Concat(new[] { s1 }).ToArray();
-                                    var filepath = GetUploadPath(filepath1, file.FileName);
+                                    prevTreatment.TreatmentDocuments = (prevTreatment.TreatmentDocuments ?? Enumerable.Empty<string>()).Concat(new[] { document }).ToArray();
+                                    var filepath = GetUploadPath(folderPath, file.FileName);
                                     using (var fileStream = new FileStream(filepath, FileMode.Create))
                                     {
                                         file.CopyTo(fileStream);
@@ -1016,8 +1015,8 @@ namespace SPA_API.Controllers
                 treat.UserId = user.user;
                 if (mode == "delete")
                 {
-                    var prevTrisment = await daSchedule.GetTreatment(treat.DocumentId);
-                    await daSchedule.SetUserActivityLog(user.user, mode, "Treatment Master", $"{prevTrisment.Patient.NAME} ({prevTrisment.DocumentId})", prevTrisment);
+                    var prevTreatment = await daSchedule.GetTreatment(treat.DocumentId);
+                    await daSchedule.SetUserActivityLog(user.user, mode, "Treatment Master", $"{prevTreatment.Patient.NAME} ({prevTreatment.DocumentId})", prevTreatment);
                     await daSchedule.DeleteTreatment(treat);
                 }
 
@@ -1036,10 +1035,10 @@ namespace SPA_API.Controllers
         {
             try
             {
-                DateTime date1 = DateTime.Now.Date;
-                var date2 = date1.AddDays(1);
+                DateTime today = DateTime.Now.Date;
+                var tomorrow = today.AddDays(1);
                 
-                var scheduleList = await daSchedule.GetSendSmsList(date2);
+                var scheduleList = await daSchedule.GetSendSmsList(tomorrow);
                 string message = string.Empty;
                 if (scheduleList.Count > 0)
                 {
@@ -1098,12 +1097,12 @@ namespace SPA_API.Controllers
         public void SendTreatmentEmail(Treatment treatment)
         {
             string currentDirectory = Directory.GetCurrentDirectory();
-            string pdfDirectory = Path.Combine(currentDirectory, "wwwroot", "Treatment",
+            string pdfPath = Path.Combine(currentDirectory, "wwwroot", "Treatment",
                 treatment.Patient.MOBILE + ".html.pdf");
-            var Mail = treatment.Patient.EMAIL;
+            var mail = treatment.Patient.EMAIL;
             var meditelist = string.Join(", ", treatment.Prescriptions?.Select(x => x.DESCA) ?? Enumerable.Empty<string>());
             var setting = _dAccess.getSetting();
-            dynamic data1 = new
+            dynamic emailSetting = new
             {
                 Server = new
                 {
@@ -1116,17 +1115,17 @@ namespace SPA_API.Controllers
 
             var builder = new BodyBuilder();
             var message = new MimeMessage();
-            message.From.Add(MailboxAddress.Parse(data1.Server.EmailId));
+            message.From.Add(MailboxAddress.Parse(emailSetting.Server.EmailId));
             message.Subject = "PRESCRIPTION BY SKIN CLINC";
-            message.To.Add(MailboxAddress.Parse(Mail));
+            message.To.Add(MailboxAddress.Parse(mail));
 
-            builder.Attachments.Add(pdfDirectory);
+            builder.Attachments.Add(pdfPath);
             message.Body = builder.ToMessageBody();
 
             using (var client = new SmtpClient())
             {
                 client.SslProtocols = System.Security.Authentication.SslProtocols.Tls12;
-                client.Connect(data1.Server.SMTP, data1.Server.Port, false);
+                client.Connect(emailSetting.Server.SMTP, emailSetting.Server.Port, false);
 
                 // Note: since we don't have an OAuth2 token, disable
                 // the XOAUTH2 authentication mechanism.
@@ -1134,7 +1133,7 @@ namespace SPA_API.Controllers
 
 
                 // Note: only needed if the SMTP server requires authentication
-                client.Authenticate(data1.Server.EmailId, data1.Server.Password);
+                client.Authenticate(emailSetting.Server.EmailId, emailSetting.Server.Password);
 
                 client.Send(message);
                 client.Disconnect(true);

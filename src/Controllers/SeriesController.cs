@@ -170,7 +170,7 @@ namespace SPA_API.Controllers
                     return new BadRequestObjectResult(new FunctionResponse() { status = "error", result = res });
                 }
                 
-                Series.TranId = (int)tranId;
+                Series.TranId = tranId;
                 // Runs synchronously: if storing the sale fails, the error is returned, although
                 // the bill above is already posted.
                 daSeries.SaveSeriesSale(Series);

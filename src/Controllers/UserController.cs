@@ -49,7 +49,7 @@ namespace SPA_API.Controllers
         [HttpGet]
         [Authorize]
         [Route("api/getUser/{id}")]
-        public async Task<IActionResult> GetUserList(string id)
+        public async Task<IActionResult> GetUser(string id)
         {
             try
             {
@@ -73,43 +73,43 @@ namespace SPA_API.Controllers
             try
             {
                 List<SpaAudit> audits = null;
-                var obj = param as JObject;;
+                var obj = param as JObject;
 
                 var parameters = obj.GetValue("data");
                 var settings = new JsonSerializerSettings();
                 settings.NullValueHandling = NullValueHandling.Ignore;
                 var mode = obj.GetValue("mode").ToString();
 
-                User User = JsonConvert.DeserializeObject<User>(parameters.ToString(), settings);
-                var currentuser = new ConnectingUser() { user = this.User.Identity.Name };
+                User user = JsonConvert.DeserializeObject<User>(parameters.ToString(), settings);
+                var currentuser = new ConnectingUser() { user = User.Identity.Name };
                 if (currentuser == null)
                 {
                     return new BadRequestObjectResult(new FunctionResponse { status="error",result = "Authorization Failed"});
                 }
 
-                User.UpdatedBy = currentuser.user;
+                user.UpdatedBy = currentuser.user;
 
                 if (mode == "delete")
                 {
-                    await da.DeleteUser(User);
+                    await da.DeleteUser(user);
                 }
                 else if (mode == "add")
                 {
-                    await da.SaveUser(User);
+                    await da.SaveUser(user);
                 }
                 else if (mode == "edit")
                 {
-                    var prevUser = await da.GetUser(User.UserId);
-                    audits = ((IDataAccess)da).GetAudits(prevUser, User, "");
+                    var prevUser = await da.GetUser(user.UserId);
+                    audits = da.GetAudits(prevUser, user, "");
 
-                    if (string.IsNullOrEmpty(User.Password))
+                    if (string.IsNullOrEmpty(user.Password))
                     {
-                        User.Password = ImsHelper.Decrypt(prevUser.Password, "PASSWORD_ENCRYPTION_KEY");
+                        user.Password = ImsHelper.Decrypt(prevUser.Password, "PASSWORD_ENCRYPTION_KEY");
                     }
-                    await da.UpdateUser(User);
+                    await da.UpdateUser(user);
 
                 }
-                await da.SetUserActivityLog(currentuser.user,mode,"User Management", User.Name + "("+ User.UserId +")", User, audits);
+                await da.SetUserActivityLog(currentuser.user,mode,"User Management", user.Name + "("+ user.UserId +")", user, audits);
 
                 return new OkObjectResult(new FunctionResponse { status="ok"});
 
@@ -184,7 +184,7 @@ namespace SPA_API.Controllers
             try
             {
                 List<SpaAudit> audits = null;
-                var obj = param as JObject;;
+                var obj = param as JObject;
 
                 var parameters = obj.GetValue("data");
                 var settings = new JsonSerializerSettings();
@@ -211,7 +211,7 @@ namespace SPA_API.Controllers
                 else if (mode == "edit")
                 {
                     var prevRole = await da.getUserRole(role.role);
-                    audits = ((IDataAccess)da).GetAudits(prevRole, role, "");
+                    audits = da.GetAudits(prevRole, role, "");
                     await da.UpdateRole(role);
 
                 }

@@ -22,7 +22,7 @@ namespace SPA_API.Interface.IDataAccessLayer
         /// <summary>
         /// Customer, outlet and date are passed so a cart can be created if the user has none.
         /// </summary>
-        Task<CartDto> AddItemToCartAsync(Customer userId, string outletId, DateTime appointmentDate, CartItemDto cartItem);
+        Task<CartDto> AddItemToCartAsync(Customer customer, string outletId, DateTime appointmentDate, CartItemDto cartItem);
         Task<CartDto> UpdateCartItemAsync(string userId, UpdateCartItemRequest service);
         Task<CartDto> RemoveItemFromCartAsync(string userId, int serviceId);
         Task ClearCartAsync(string userId);
