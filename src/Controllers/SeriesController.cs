@@ -152,7 +152,7 @@ namespace SPA_API.Controllers
                     NullValueHandling = NullValueHandling.Ignore
                 };
                 string mode = req.GetValue("mode").ToString();
-                var Series = JsonConvert.DeserializeObject<SeriesSales>(modelJson.ToString(), settings);
+                var seriesSale = JsonConvert.DeserializeObject<SeriesSales>(modelJson.ToString(), settings);
                 var user = new ConnectingUser() { user = User.Identity.Name };
                 if (user == null)
                 {
@@ -160,20 +160,20 @@ namespace SPA_API.Controllers
                 }
 
                 int tranId = 0;
-                Series.UserId = user.user;
+                seriesSale.UserId = user.user;
                 // The sale date is always set on the server to today's date, with no time part,
                 // and any client-supplied date is overwritten.
-                Series.TrnDate = DateTime.Today;
-                var res = await daSeries.SaveBillingInfo(Series);
+                seriesSale.TrnDate = DateTime.Today;
+                var res = await daSeries.SaveBillingInfo(seriesSale);
                 if (!int.TryParse(res,out tranId))
                 {
                     return new BadRequestObjectResult(new FunctionResponse() { status = "error", result = res });
                 }
                 
-                Series.TranId = tranId;
+                seriesSale.TranId = tranId;
                 // Runs synchronously: if storing the sale fails, the error is returned, although
                 // the bill above is already posted.
-                daSeries.SaveSeriesSale(Series);
+                daSeries.SaveSeriesSale(seriesSale);
                 return new OkObjectResult(new FunctionResponse() { status = "ok" });
             }
             catch (Exception e)
@@ -200,23 +200,23 @@ namespace SPA_API.Controllers
                     NullValueHandling = NullValueHandling.Ignore
                 };
                 string mode = req.GetValue("mode").ToString();
-                var Series = JsonConvert.DeserializeObject<SeriesSales>(modelJson.ToString(), settings);
+                var seriesSale = JsonConvert.DeserializeObject<SeriesSales>(modelJson.ToString(), settings);
                 var user = new ConnectingUser() { user = User.Identity.Name };
                 if (user == null)
                 {
                     return new BadRequestObjectResult(new FunctionResponse() { status = "error", result = "Authorization Failed" });
                 }
                 
-                var res= await daSeries.CancelBilling(Series.TranId);
+                var res= await daSeries.CancelBilling(seriesSale.TranId);
                 if(res!="ok")
                 {
                     return new BadRequestObjectResult(new FunctionResponse() { status = "error", result = res });
                 }
 
-                Series.Cancelled = true;
+                seriesSale.Cancelled = true;
                 // Runs synchronously, so a failed update is returned as an error, although billing
                 // has already been cancelled.
-                daSeries.UpdateSeriesSale(Series);
+                daSeries.UpdateSeriesSale(seriesSale);
                 return new OkObjectResult(new FunctionResponse() { status = "ok" });
             }
             catch (Exception e)
