@@ -77,15 +77,15 @@ namespace SPA_API.DataAccess
                 throw new Exception("Service not found.");
             // The POS lookup uses the service's mapping code, not its id, and only the first
             // returned row is used for image and price.
-            List<ItemPrice> getServiceDetails = await posDataAccess.GetProductDetails(outletId, new string[] { service.MappingCode });
-            if (getServiceDetails == null)
+            List<ItemPrice> serviceDetails = await posDataAccess.GetProductDetails(outletId, new string[] { service.MappingCode });
+            if (serviceDetails == null)
                 throw new Exception("Failed to fetch service details from POS.");
 
             //POPULATE PRODUCT DETAILS 
 
             cartItem.serviceName = service.DESCRIPTION;
-            cartItem.imagePath = getServiceDetails[0].imagePath;
-            cartItem.unitPrice = getServiceDetails[0].mrp;
+            cartItem.imagePath = serviceDetails[0].imagePath;
+            cartItem.unitPrice = serviceDetails[0].mrp;
             // The total is fixed at add time as unit price times quantity.
             cartItem.totalPrice = cartItem.unitPrice * cartItem.quantity;
 
@@ -313,9 +313,9 @@ namespace SPA_API.DataAccess
             // The POS scheme lookup is keyed by mapping codes. Amount is sent as zero here because
             // prices come back from the scheme details.
             var billrequest = new { CUSID = cart.Customer.CUSID, items = items.Select(x => new { IMCODE = x.MCODE }), branchId = cart.outlet.branchId, amount = 0 };
-            var getSchemeDetailsForBill = await posDataAccess.GetSchemeDetailsForBill(billrequest);
+            var schemeDetailsForBill = await posDataAccess.GetSchemeDetailsForBill(billrequest);
 
-            var schemedetails = getSchemeDetailsForBill.Item1;
+            var schemedetails = schemeDetailsForBill.Item1;
 
 
             ApprovedCartDto request = this.mapper.Map<ApprovedCartDto>(cart);
@@ -333,7 +333,7 @@ namespace SPA_API.DataAccess
                 newItem.discount = currentscheme?.DISAMOUNT ?? 0;
                 // VAT is 13% of the amount after the scheme discount. For example, an amount of
                 // 1000 with a discount of 100 gives VAT of 117.
-                newItem.vat = (newItem.amount - newItem.discount) * (decimal)0.13;
+                newItem.vat = (newItem.amount - newItem.discount) * 0.13M;
                 // Only the net amount is rounded to two decimals. The rate, amount, discount and
                 // VAT keep full precision, so the summed totals below can differ slightly from the
                 // sum of the rounded net amounts.
@@ -348,7 +348,7 @@ namespace SPA_API.DataAccess
             request.grandTotal = request.items.Sum(x => x.netAmount);
             // The advance is 30% of the grand total, rounded up to a whole unit. For example, a
             // grand total of 1130.50 gives 339.15, which becomes 340.
-            request.minAdvanceDue = Math.Ceiling(request.grandTotal * (decimal)0.3);
+            request.minAdvanceDue = Math.Ceiling(request.grandTotal * 0.3M);
 
             return request;
 

@@ -188,8 +188,8 @@ namespace SPA_API.DataAccess
                 var outletId = branches?.FirstOrDefault(x => x.branchId == e.branch.branchId)?.dbId;
                 // The proforma is saved first so its number can be stored on the check-out record.
                 // outletId is null when the branch is not found in the branch list.
-                var rs = await daPOS.SaveProforma(e, outletId);
-                e.proformaNo = rs.result.ToString();
+                var proforma = await daPOS.SaveProforma(e, outletId);
+                e.proformaNo = proforma.result.ToString();
                 await CheckOutCollection.InsertOneAsync(e);
             }
             finally

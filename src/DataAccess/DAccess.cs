@@ -30,7 +30,7 @@ namespace SPA_API.DataAccess
 		protected IAppState appState;
 		private readonly IMemoryCache memoryCache;
 
-		private IMongoCollection<Messages> PDCollection;
+		private IMongoCollection<Messages> MessageCollection;
 		private IMongoCollection<Notification> NotificationCollection;
 
 		protected IMongoCollection<UserActivityLog> LogCollection;
@@ -62,7 +62,7 @@ namespace SPA_API.DataAccess
 				this._database = this._client.GetDatabase("SKINCLINIC");
 			}
 
-			PDCollection = _database.GetCollection<Messages>("MESSAGE");
+			MessageCollection = _database.GetCollection<Messages>("MESSAGE");
 			NotificationCollection = _database.GetCollection<Notification>("Notification");
 			this.LogCollection = _database.GetCollection<UserActivityLog>("UserActivityLog");
 			this._currentLogins = this._database.GetCollection<TokenInfo>("CurrentLogins");
@@ -147,10 +147,10 @@ namespace SPA_API.DataAccess
 				var str = @"[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
 				var array = BsonSerializer.Deserialize<BsonArray>(str);
 				var bArray = array.Select(x => x as BsonDocument).ToList();
-				dynamic result = PDCollection.Aggregate<object>(bArray).ToList().FirstOrDefault();
+				dynamic result = MessageCollection.Aggregate<object>(bArray).ToList().FirstOrDefault();
 				var max = result == null ? 0 : result.Max;
 				tm.id = max != null ? Convert.ToInt32(max) + 1 : 1;
-				PDCollection.InsertOne(tm);
+				MessageCollection.InsertOne(tm);
 			}
 			catch(Exception ex) {
 				throw ex;
@@ -168,12 +168,10 @@ namespace SPA_API.DataAccess
 		}
 		public async Task<IEnumerable<Customer>> GetCustomers()
         {
-            string str = "{}";
-
-            var ar = BsonDocument.Parse(str);
-            var cursor = await _database.GetCollection<Customer>("Customer").FindAsync(ar);
-            var arPdcursor = cursor.ToList();
-            return arPdcursor.OrderBy(x => x.NAME);
+            var filter = BsonDocument.Parse("{}");
+            var cursor = await _database.GetCollection<Customer>("Customer").FindAsync(filter);
+            var customers = cursor.ToList();
+            return customers.OrderBy(x => x.NAME);
         }
         public async Task<IEnumerable<Treatment>> GetTreatmentbyCustomer(string id)
         {
@@ -182,18 +180,17 @@ namespace SPA_API.DataAccess
             var array = BsonSerializer.Deserialize<BsonArray>(matchQry);
             var bArray = array.Select(x => x as BsonDocument).ToArray();
 
-            var arTreatmentcursor = await _database.GetCollection<Treatment>("Treatment").AggregateAsync<Treatment>(bArray);
-            var arTreatment = arTreatmentcursor.ToList();
+            var cursor = await _database.GetCollection<Treatment>("Treatment").AggregateAsync<Treatment>(bArray);
+            var treatments = cursor.ToList();
 
-            return arTreatment.ToList();
+            return treatments.ToList();
         }
         public async Task<IEnumerable<Treatment>> GetTreatments(DateTime date)
         {
-            var str = new BsonDocument();
+            var filter = new BsonDocument();
             // This is an exact match on the stored DATE, after converting to local time.
-            str.Add("DATE", new BsonDateTime(date.ToLocalTime()));
-            BsonDocument ar = str;
-            var cursor = await _database.GetCollection<Treatment>("Treatment").FindAsync(ar);
+            filter.Add("DATE", new BsonDateTime(date.ToLocalTime()));
+            var cursor = await _database.GetCollection<Treatment>("Treatment").FindAsync(filter);
             return cursor.ToList();
         }
         public async Task<FunctionResponse> GetTreatment(int currentPage, int maxResultCount, string Mobile, string Patient, string Healer, DateTime date)
@@ -309,15 +306,13 @@ namespace SPA_API.DataAccess
 					Builders<OutletDto>.Filter.Eq(item => item.branchId, BranchId));
 			}
 			var cursor = await _database.GetCollection<Service>("Service").FindAsync(filter);
-            var branches = await cursor.ToListAsync();
-            return branches.OrderBy(x => x.DESCRIPTION);
+            var services = await cursor.ToListAsync();
+            return services.OrderBy(x => x.DESCRIPTION);
         }
         public async Task<IEnumerable<Series>> GetSerieses()
         {
-            string str = "{}";
-
-            var ar = BsonDocument.Parse(str);
-            var cursor = await _database.GetCollection<Series>("Series").FindAsync(ar);
+            var filter = BsonDocument.Parse("{}");
+            var cursor = await _database.GetCollection<Series>("Series").FindAsync(filter);
             var series = cursor.ToList();
             return series.OrderBy(x => x.SeriesName);
         }
@@ -341,7 +336,7 @@ namespace SPA_API.DataAccess
 			var filter = Builders<Employee>.Filter.Empty;
 			if (!string.IsNullOrEmpty(BranchId))
 			{
-				filter = Builders<Employee>.Filter.Eq(room => room.branch.branchId, BranchId);
+				filter = Builders<Employee>.Filter.Eq(employee => employee.branch.branchId, BranchId);
 			}
 			var cursor = await _database.GetCollection<Employee>("Employees").FindAsync(filter);
             var emp = cursor.ToList();
@@ -399,8 +394,8 @@ namespace SPA_API.DataAccess
 			}
 
 			doc = "{" + doc + "}";
-            var ar = BsonDocument.Parse(doc);
-            var cursor = await _database.GetCollection<ScheduleInterface>("Schedule").FindAsync(ar);
+            var filter = BsonDocument.Parse(doc);
+            var cursor = await _database.GetCollection<ScheduleInterface>("Schedule").FindAsync(filter);
             var sdList = cursor.ToList();
             return sdList;
         }
@@ -702,9 +697,9 @@ namespace SPA_API.DataAccess
             var sdList = cursor.ToList();
             foreach (var sd in sdList)
             {
-                foreach (var emp in sd.ROOMS)
+                foreach (var room in sd.ROOMS)
                 {
-                    foreach (var time in emp.BOOKEDTIMES)
+                    foreach (var time in room.BOOKEDTIMES)
                     {
                         var st = time.STARTTIME;
                         // Only STARTDATETIME is filled here; STARTTIME keeps its stored text.
@@ -722,11 +717,11 @@ namespace SPA_API.DataAccess
         public DateTime getServerDate()
         {
             try {
-				var ar = _database.GetCollection<BsonDocument>("setting");
+				var settingCollection = _database.GetCollection<BsonDocument>("setting");
                 // Upsert creates the document on the first call, and the updated document is
                 // returned, so currentDate is the time of this call.
                 var options = new FindOneAndUpdateOptions<BsonDocument> { IsUpsert = true, ReturnDocument = ReturnDocument.After };
-                BsonDocument result = ar.FindOneAndUpdate(
+                BsonDocument result = settingCollection.FindOneAndUpdate(
                                    new BsonDocument("_id", 1),
                                    new BsonDocument("$currentDate", new BsonDocument
                                    {
@@ -735,8 +730,7 @@ namespace SPA_API.DataAccess
                                    options
                                );
 
-                DateTime dtValue = result.GetValue("currentDate").ToUniversalTime();
-                return dtValue;
+                return result.GetValue("currentDate").ToUniversalTime();
             }
             catch
             {
@@ -752,21 +746,21 @@ namespace SPA_API.DataAccess
         {
             try
             {
-                var str = new BsonDocument();
-                var cursor = await _database.GetCollection<object>("dbpath").FindAsync(str);
-                dynamic sdList = cursor.FirstOrDefault();
+                var filter = new BsonDocument();
+                var cursor = await _database.GetCollection<object>("dbpath").FindAsync(filter);
+                dynamic dbPath = cursor.FirstOrDefault();
                 // Without a dbpath document nothing is queried or saved, and the incoming
                 // Activated value is returned.
-                if (sdList != null)
+                if (dbPath != null)
                 {
-                    var Cons = new SqlConnectionStringBuilder()
+                    var connString = new SqlConnectionStringBuilder()
                     {
-                        DataSource = sdList.DataSource,
-                        UserID = sdList.UserId,
-                        Password = sdList.Password,
-                        InitialCatalog = sdList.InitialCatalog
+                        DataSource = dbPath.DataSource,
+                        UserID = dbPath.UserId,
+                        Password = dbPath.Password,
+                        InitialCatalog = dbPath.InitialCatalog
                     };
-                    using (SqlConnection conn = new SqlConnection(Cons.ConnectionString))
+                    using (SqlConnection conn = new SqlConnection(connString.ConnectionString))
                     {
                         var refNo = await conn.ExecuteScalarAsync<string>("SELECT REMARKS FROM RMD_KOTMAIN_STATUS WHERE KOTID = @KOTID AND STATUS = 'BILLED'", new { KOTID = s.TranId });
                         s.ActivationRefNo = refNo;
@@ -809,7 +803,7 @@ namespace SPA_API.DataAccess
                 return entry;
 
             var setting = this.getSetting();
-            var Cons = new SqlConnectionStringBuilder()
+            var connString = new SqlConnectionStringBuilder()
             {
                 DataSource = setting.DataSource,
                 UserID = setting.UserId,
@@ -817,8 +811,8 @@ namespace SPA_API.DataAccess
                 InitialCatalog = setting.InitialCatalog
             };
 
-            this.memoryCache.Set(cacheKey, Cons.ConnectionString, new MemoryCacheEntryOptions() { AbsoluteExpirationRelativeToNow = TimeSpan.FromHours(1) });
-            return Cons.ConnectionString;
+            this.memoryCache.Set(cacheKey, connString.ConnectionString, new MemoryCacheEntryOptions() { AbsoluteExpirationRelativeToNow = TimeSpan.FromHours(1) });
+            return connString.ConnectionString;
         }
         /// <summary>
         /// Settings come from the first dbpath document and are cached for one hour. A cached null
@@ -850,10 +844,9 @@ namespace SPA_API.DataAccess
 
         public async Task<dynamic> getFormPreference(string id)
         {
-            var str = new BsonDocument();
-            str.Add("_id", id);
-            BsonDocument ar = str;
-            var cursor = await _database.GetCollection<dynamic>("FormPreferences").FindAsync(ar);
+            var filter = new BsonDocument();
+            filter.Add("_id", id);
+            var cursor = await _database.GetCollection<dynamic>("FormPreferences").FindAsync(filter);
             return cursor.FirstOrDefault();            
         }
 
@@ -863,8 +856,7 @@ namespace SPA_API.DataAccess
             // the same tick return the same string.
             var epoch = new DateTime(2016, 1, 1).Ticks;
             var key = DateTime.Now.Ticks - epoch;
-            var ticksToStr = key.ToString("x");
-            return ticksToStr;
+            return key.ToString("x");
         }
         /// <summary>
         /// A success status returns the deserialized body. An error status returns the status code
@@ -947,8 +939,8 @@ namespace SPA_API.DataAccess
                 var array = BsonSerializer.Deserialize<BsonArray>(str);
                 var bArray = array.Select(x => x as BsonDocument).ToList();
                 var result = await LogCollection.AggregateAsync<object>(bArray);
-                dynamic c = result.FirstOrDefault();
-                var max = c == null ? 0 : c.Max;
+                dynamic first = result.FirstOrDefault();
+                var max = first == null ? 0 : first.Max;
                 activityLog.logId = max != null ? max + 1 : 1;
                 await LogCollection.InsertOneAsync(activityLog);
             }
@@ -965,7 +957,7 @@ namespace SPA_API.DataAccess
         /// </summary>
         public List<SpaAudit> GetAudits(object prop1, object prop2, string Parent = "")
         {
-            var _primitiveTypes = new System.Type[] {
+            var primitiveTypes = new System.Type[] {
                 typeof(String),
                 typeof(Int32),
                 typeof(Decimal),
@@ -1001,7 +993,7 @@ namespace SPA_API.DataAccess
                 return audits;
             }
 
-            if (!_primitiveTypes.Any(x => x == prop1.GetType()))
+            if (!primitiveTypes.Any(x => x == prop1.GetType()))
             {
                 // The dot is added only under a parent, so top-level properties have no leading
                 // dot.
@@ -1031,8 +1023,8 @@ namespace SPA_API.DataAccess
             if (prop1 is int[])
                 return CompareArray((int[])prop1, (int[])prop2, 0, Parent);
             if (prop1 is IEnumerable<object>)
-                return CompareArray(((IEnumerable<object>)prop1).ToArray(), ((IEnumerable<object>)prop2).ToArray(), (object)null, Parent);
-            return CompareArray((object[])prop1, (object[])prop2, (object)null, Parent);
+                return CompareArray(((IEnumerable<object>)prop1).ToArray(), ((IEnumerable<object>)prop2).ToArray(), null, Parent);
+            return CompareArray((object[])prop1, (object[])prop2, null, Parent);
         }
         /// <summary>
         /// The shorter array is padded with blank. For example, [a,b] against [a] compares b with

@@ -70,7 +70,7 @@ namespace SPA_API.DataAccess
         }
         internal async Task<string> SaveSalesMan(Employee emp)
         {
-            string InsertQueryForKotMain = "INSERT INTO SALESMAN(SALESMANID,NAME,ADDRESS,TELNO,MOBILE) VALUES(@id, @NAME, @ADDRESS, @TELNO, @MOBILE)";
+            string InsertQueryForSalesMan = "INSERT INTO SALESMAN(SALESMANID,NAME,ADDRESS,TELNO,MOBILE) VALUES(@id, @NAME, @ADDRESS, @TELNO, @MOBILE)";
             try
             {
                 var conStr = GetSqlConnectionString();
@@ -83,17 +83,17 @@ namespace SPA_API.DataAccess
                         // The new SALESMANID is read before the transaction opens, as the current
                         // maximum plus one, or 1 on an empty table.
                         var id = await conn.ExecuteScalarAsync<int>("SELECT ISNULL(MAX(SALESMANID),0) + 1 SALESMANID FROM SALESMAN");
-                        var SalesMan = new { id, emp.NAME, emp.ADDRESS, emp.TELNO, emp.MOBILE };
+                        var salesMan = new { id, emp.NAME, emp.ADDRESS, emp.TELNO, emp.MOBILE };
                         conn.Open();
                         using (var tran = conn.BeginTransaction())
                         {
-                            await conn.ExecuteAsync(InsertQueryForKotMain, SalesMan, tran);
+                            await conn.ExecuteAsync(InsertQueryForSalesMan, salesMan, tran);
 
                             tran.Commit();
                         }
                         // Copied onto the employee only after the commit, so a failed insert
                         // leaves SALESMANID unchanged.
-                        emp.SALESMANID = SalesMan.id;
+                        emp.SALESMANID = salesMan.id;
                     }
                     return string.Empty;
                 }

@@ -24,22 +24,22 @@ namespace SPA_API.DataAccess
         public async Task<Holiday> GetHoliday(int HolidayId)
         {
             var filter = new BsonDocument("_id", HolidayId);
-            var Holidays = await HolidayCollection.FindAsync(filter);
-            return Holidays.FirstOrDefault();
+            var holidays = await HolidayCollection.FindAsync(filter);
+            return holidays.FirstOrDefault();
         }
 
         public async Task<IEnumerable<Holiday>> GetHolidayList()
         {
             var filter = new BsonDocument();
-            var TabList = await _database.GetCollection<Holiday>("Holiday").FindAsync(filter);
-            return TabList.ToList();
+            var holidays = await _database.GetCollection<Holiday>("Holiday").FindAsync(filter);
+            return holidays.ToList();
         }
 
         public async Task SaveHoliday(Holiday e)
         {
             // Groups all documents into one to find the largest existing _id; new ids are max + 1.
-            var builders = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
-            var GroupSt = BsonSerializer.Deserialize<BsonArray>(builders);
+            var groupMax = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
+            var GroupSt = BsonSerializer.Deserialize<BsonArray>(groupMax);
             var pipeline = GroupSt.Select(x => x as BsonDocument).ToList();
 
             // Two concurrent saves can read the same max and try to insert the same _id; the
@@ -87,10 +87,10 @@ namespace SPA_API.DataAccess
             filter.Add("ENDDATE", new BsonDocument { { "$gte", new BsonDateTime( AppDate.ToLocalTime() ) } });
 
 
-            var TabList = await _database.GetCollection<Holiday>("Holiday").FindAsync(filter);
+            var holidays = await _database.GetCollection<Holiday>("Holiday").FindAsync(filter);
 
             // Every holiday covering the date is checked, until one applies.
-            foreach (var holiday in TabList.ToList())
+            foreach (var holiday in holidays.ToList())
             {
                 bool TimeMatch =  true;
                 bool EmpMatch = true;

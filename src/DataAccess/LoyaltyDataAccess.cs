@@ -116,8 +116,8 @@ namespace SPA_API.DataAccess {
 
             var result = await parseWebResponse<ApiResponse<List<CustomerL>>>(response);
             if (result.isSuccess) {
-                var customer = result.result.Result;
-                var mapped = _mapper.Map<IEnumerable<Customer>>(customer);
+                var customers = result.result.Result;
+                var mapped = _mapper.Map<IEnumerable<Customer>>(customers);
                 return mapped;
             }
             else {
@@ -153,20 +153,20 @@ namespace SPA_API.DataAccess {
             var result = await parseWebResponse<ApiResponse<ResultData>>(response);
             if (result.isSuccess) {
                 var data = result.result;
-                var customer = data.Result.Data;
+                var customers = data.Result.Data;
 
                 // Name and mobile are also matched case-insensitively on the returned page itself.
                 // This trims only the current page, so TotalCount still reflects the server's
                 // count and may exceed the rows returned.
                 if (!string.IsNullOrWhiteSpace(Name)) {
-                    customer = customer.Where(c => c.memName.Contains(Name, StringComparison.OrdinalIgnoreCase)).ToList();
+                    customers = customers.Where(c => c.memName.Contains(Name, StringComparison.OrdinalIgnoreCase)).ToList();
                 }
 
                 if (!string.IsNullOrWhiteSpace(Mobile)) {
-                    customer = customer.Where(c => c.mob.Contains(Mobile, StringComparison.OrdinalIgnoreCase)).ToList();
+                    customers = customers.Where(c => c.mob.Contains(Mobile, StringComparison.OrdinalIgnoreCase)).ToList();
                 }
 
-                var mapped = _mapper.Map<IEnumerable<Customer>>(customer);
+                var mapped = _mapper.Map<IEnumerable<Customer>>(customers);
                 return new FunctionResponse() {
                     status = "OK",
                     result = mapped,

@@ -46,8 +46,8 @@ namespace SPA_API.DataAccess
                 // different ids.
                 var agg = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
                 var pipeline = MongoDB.Bson.Serialization.BsonSerializer.Deserialize<BsonArray>(agg);
-                var result_ = pipeline.Select(x => x as BsonDocument).ToList();
-                var result = await MedicationCollection.AggregateAsync<dynamic>(result_);
+                var stages = pipeline.Select(x => x as BsonDocument).ToList();
+                var result = await MedicationCollection.AggregateAsync<dynamic>(stages);
                 var data = result.FirstOrDefault();
                 // With no documents, the aggregate yields nothing and max starts at 0, so the first id
                 // becomes 1.

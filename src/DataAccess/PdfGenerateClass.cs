@@ -31,19 +31,19 @@ namespace SPA_API.DataAccess
             string disease = string.Join(", ", treatment.Diseases);
             string medication = string.Join(", ", treatment.Medications?.Select(x => x.DESCRIPTION) ?? Enumerable.Empty<string>());
 
-            string DOB = "";
+            string age = "";
             // A stated Age wins. DOB is used only when Age is empty and DOB is not
             // DateTime.MinValue, which marks it unset. With neither, the age cell stays blank.
             if (string.IsNullOrEmpty(treatment.Patient.Age) && treatment.Patient.DOB != DateTime.MinValue)
             {
-                var TotalDays = (DateTime.Now - treatment.Patient.DOB).TotalDays;
-                // The cast applies to TotalDays before dividing, so this is integer division by
+                var totalDays = (DateTime.Now - treatment.Patient.DOB).TotalDays;
+                // The cast applies to totalDays before dividing, so this is integer division by
                 // 365-day years: 3652.9 days gives 3652 / 365 = 10.
-                var year = (int)TotalDays / 365;
-                DOB = year.ToString();
+                var year = (int)totalDays / 365;
+                age = year.ToString();
             }
             else if (!string.IsNullOrEmpty(treatment.Patient.Age))
-                DOB = treatment.Patient.Age.ToString();
+                age = treatment.Patient.Age.ToString();
 
             string htmlString = @"
 <!DOCTYPE html>
@@ -75,7 +75,7 @@ namespace SPA_API.DataAccess
 
       <tr>
       <td colspan='1' style='font-size:12px;'>Patient Age</td>
-      <td colspan='1' style='font-size:12px;'>:&nbsp; " + Encode(DOB) + @"</td>
+      <td colspan='1' style='font-size:12px;'>:&nbsp; " + Encode(age) + @"</td>
       <td colspan='1'></td>
      
     </tr>

@@ -56,13 +56,13 @@ namespace SPA_API.DataAccess
                 // Takes the highest existing _id so the new record gets the next number, e.g. ids 3, 7
                 // and 9 give 10. The lock keeps two concurrent saves from reading the same maximum.
                 var Query = @"[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
-                var BsonArray = BsonSerializer.Deserialize<BsonArray>(Query, null);
-                var updatedSchedules = BsonArray.Select(x => x as BsonDocument).ToList();
-                var id = await PrescriptionCollection.AggregateAsync<dynamic>(updatedSchedules);
-                var aid = id.FirstOrDefault();
+                var bsonArray = BsonSerializer.Deserialize<BsonArray>(Query, null);
+                var stages = bsonArray.Select(x => x as BsonDocument).ToList();
+                var cursor = await PrescriptionCollection.AggregateAsync<dynamic>(stages);
+                var first = cursor.FirstOrDefault();
                 // An empty collection yields no group document, so the maximum falls back to 0 and the
                 // first record gets id 1.
-                var max = aid == null ? 0 : aid.Max;
+                var max = first == null ? 0 : first.Max;
                 // Assigns the id on the passed object before insert, so the caller sees the number
                 // that was stored.
                 e.id = max != null ? max + 1 : 1;

@@ -60,8 +60,8 @@ namespace SPA_API.DataAccess
             // not by strict JSON.
             var jsonArray = BsonSerializer.Deserialize<BsonArray>(jsonQuery);
             var pipelineStages = jsonArray.Select(x => x as BsonDocument).ToList();
-            IAsyncCursor<object> mycusor = await _database.GetCollection<object>("Schedule").AggregateAsync<object>(pipelineStages);
-            return mycusor.ToList();
+            IAsyncCursor<object> cursor = await _database.GetCollection<object>("Schedule").AggregateAsync<object>(pipelineStages);
+            return cursor.ToList();
         }
 
         public async Task<IEnumerable<object>> GetEmployeeReport(JToken rparam)
@@ -91,8 +91,8 @@ namespace SPA_API.DataAccess
             var jsonArray = BsonSerializer.Deserialize<BsonArray>(jsonQuery);
             var pipelineStages = jsonArray.Select(x => x as BsonDocument).ToList();
 
-            IAsyncCursor<object> mycusor = await _database.GetCollection<object>("Schedule").AggregateAsync<object>(pipelineStages);
-            return mycusor.ToList();
+            IAsyncCursor<object> cursor = await _database.GetCollection<object>("Schedule").AggregateAsync<object>(pipelineStages);
+            return cursor.ToList();
 
         }
 
@@ -124,8 +124,8 @@ namespace SPA_API.DataAccess
                     ] ";
             var jsonArray = BsonSerializer.Deserialize<BsonArray>(jsonQuery);
             var pipelineStages = jsonArray.Select(x => x as BsonDocument).ToList();
-            IAsyncCursor<object> mycusor = await _database.GetCollection<object>("Schedule").AggregateAsync<object>(pipelineStages);
-            return mycusor.ToList();
+            IAsyncCursor<object> cursor = await _database.GetCollection<object>("Schedule").AggregateAsync<object>(pipelineStages);
+            return cursor.ToList();
         }
 
         public async Task<IEnumerable<object>> GetServiceReport(JToken rparam)
@@ -156,8 +156,8 @@ namespace SPA_API.DataAccess
 
             var jsonArray = BsonSerializer.Deserialize<BsonArray>(jsonQuery);
             var pipelineStages = jsonArray.Select(x => x as BsonDocument).ToList();
-            IAsyncCursor<object> mycusor = await _database.GetCollection<object>("Schedule").AggregateAsync<object>(pipelineStages);
-            return mycusor.ToList();
+            IAsyncCursor<object> cursor = await _database.GetCollection<object>("Schedule").AggregateAsync<object>(pipelineStages);
+            return cursor.ToList();
         }
 
         public async Task<IEnumerable<object>> GetSeriesConsumeReport(JToken rparam)
@@ -185,8 +185,8 @@ namespace SPA_API.DataAccess
 
             var jsonArray = BsonSerializer.Deserialize<BsonArray>(jsonQuery);
             var pipelineStages = jsonArray.Select(x => x as BsonDocument).ToList();
-            IAsyncCursor<object> mycusor = await _database.GetCollection<object>("SeriesSales").AggregateAsync<object>(pipelineStages);
-            return mycusor.ToList();
+            IAsyncCursor<object> cursor = await _database.GetCollection<object>("SeriesSales").AggregateAsync<object>(pipelineStages);
+            return cursor.ToList();
         }
 
         public async Task<IEnumerable<object>> GetMessageReport(JToken rparam)
@@ -200,8 +200,8 @@ namespace SPA_API.DataAccess
 
             var jsonArray = BsonSerializer.Deserialize<BsonArray>(jsonQuery);
             var pipelineStages = jsonArray.Select(x => x as BsonDocument).ToList();
-            IAsyncCursor<object> mycusor = await _database.GetCollection<object>("MESSAGE").AggregateAsync<object>(pipelineStages);
-            return mycusor.ToList();
+            IAsyncCursor<object> cursor = await _database.GetCollection<object>("MESSAGE").AggregateAsync<object>(pipelineStages);
+            return cursor.ToList();
         }
 
         public async Task<IEnumerable<object>> GetFollowUpReport(JToken rparam)
@@ -221,8 +221,8 @@ namespace SPA_API.DataAccess
 
             var jsonArray = BsonSerializer.Deserialize<BsonArray>(jsonQuery);
             var pipelineStages = jsonArray.Select(x => x as BsonDocument).ToList();
-            IAsyncCursor<object> mycusor = await _database.GetCollection<object>("Treatment").AggregateAsync<object>(pipelineStages);
-            return mycusor.ToList();
+            IAsyncCursor<object> cursor = await _database.GetCollection<object>("Treatment").AggregateAsync<object>(pipelineStages);
+            return cursor.ToList();
         }
 
         public async Task<IEnumerable<object>> GetActivityLog(JToken rparam)
@@ -239,10 +239,10 @@ namespace SPA_API.DataAccess
 
             var jsonArray = BsonSerializer.Deserialize<BsonArray>(jsonQuery);
             var pipelineStages = jsonArray.Select(x => x as BsonDocument).ToList();
-            IAsyncCursor<UserActivityLog> myCursor = await _database.GetCollection<UserActivityLog>("UserActivityLog").AggregateAsync<UserActivityLog>(pipelineStages);
+            IAsyncCursor<UserActivityLog> cursor = await _database.GetCollection<UserActivityLog>("UserActivityLog").AggregateAsync<UserActivityLog>(pipelineStages);
             // The rows are reshaped for display, with the date as dd-MMM-yyyy and the time on a
             // 12-hour clock. Convert.ToDateTime throws if a stored time string cannot be parsed.
-            return myCursor.ToList().Select(x => new { id = x.logId, date = x.date.ToString("dd-MMM-yyyy"), time = Convert.ToDateTime(x.time).ToString("hh:mm:ss tt"), form = x.formName, activity = x.activity, formId = x.documentId, user = x.user });
+            return cursor.ToList().Select(x => new { id = x.logId, date = x.date.ToString("dd-MMM-yyyy"), time = Convert.ToDateTime(x.time).ToString("hh:mm:ss tt"), form = x.formName, activity = x.activity, formId = x.documentId, user = x.user });
         }
 
         public async Task<UserActivityLog> GetActivityLogDetail(int logId)
@@ -250,8 +250,8 @@ namespace SPA_API.DataAccess
             var filter = new BsonDocument();
             // Log ids are integers, so the filter uses an int _id.
             filter.Add("_id", logId);
-            IAsyncCursor<UserActivityLog> mycusor = await _database.GetCollection<UserActivityLog>("UserActivityLog").FindAsync(filter);
-            return mycusor.FirstOrDefault();
+            IAsyncCursor<UserActivityLog> cursor = await _database.GetCollection<UserActivityLog>("UserActivityLog").FindAsync(filter);
+            return cursor.FirstOrDefault();
         }
     }
 }

@@ -25,8 +25,8 @@ namespace SPA_API.DataAccess
         public async Task<Room> GetRoom(string RoomId)
         {
             var filter = new BsonDocument(new BsonElement("_id", RoomId));
-            IAsyncCursor<Room> mycusor = await RoomCollection.FindAsync(filter);
-            return mycusor.FirstOrDefault();
+            IAsyncCursor<Room> cursor = await RoomCollection.FindAsync(filter);
+            return cursor.FirstOrDefault();
         }
 
         public async Task SaveRoom(Room e)

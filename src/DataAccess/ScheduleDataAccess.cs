@@ -23,18 +23,18 @@ namespace SPA_API.DataAccess
         private readonly IMongoCollection<ScheduleInterface> ScheduleCollection;
         private readonly IMongoCollection<Treatment> TreatmentCollection;
         private readonly IMongoCollection<TempScheduleDetails> TempScheduleCollection;
-        private readonly IMongoCollection<Prescription> TempPrescription;
-        private readonly IMongoCollection<Disease> TempDisease;
-        private readonly IMongoCollection<Medication> TempMedication;
+        private readonly IMongoCollection<Prescription> PrescriptionCollection;
+        private readonly IMongoCollection<Disease> DiseaseCollection;
+        private readonly IMongoCollection<Medication> MedicationCollection;
         private readonly IServiceDataAccess daService;
         public ScheduleDataAccess(IAppState _appState, IServiceDataAccess _daService, Microsoft.Extensions.Caching.Memory.IMemoryCache _memoryCache) : base(_appState, _memoryCache)
         {
             ScheduleCollection = _database.GetCollection<ScheduleInterface>("Schedule");
             TreatmentCollection = _database.GetCollection<Treatment>("Treatment");
             TempScheduleCollection = _database.GetCollection<TempScheduleDetails>("TempSchedule");
-            TempPrescription = _database.GetCollection<Prescription>("Prescription");
-            TempDisease = _database.GetCollection<Disease>("Disease");
-            TempMedication = _database.GetCollection<Medication>("Medication");
+            PrescriptionCollection = _database.GetCollection<Prescription>("Prescription");
+            DiseaseCollection = _database.GetCollection<Disease>("Disease");
+            MedicationCollection = _database.GetCollection<Medication>("Medication");
             daService = _daService;
         }
 
@@ -80,15 +80,15 @@ namespace SPA_API.DataAccess
                 var bsonOpt = BsonSerializer.Deserialize<BsonArray>(opt);
                 List<BsonDocument> Opt = bsonOpt.Select(x => x as BsonDocument).ToList();
                 dynamic max_id = (await ScheduleCollection.AggregateAsync<dynamic>(Opt)).FirstOrDefault();
-                var id = max_id == null || max_id == null ? 0 : max_id.Max;
+                var id = max_id == null ? 0 : max_id.Max;
                 var newId = id == null ? 0 : id;
                 e.ScheduleId = newId + 1;
             }
             await ScheduleCollection.InsertOneAsync(e);
         }
-        public async Task<bool> CheckGuid(string gUID)
+        public async Task<bool> CheckGuid(string guid)
         {
-            var filter = new BsonDocument { { "GUID", gUID } };
+            var filter = new BsonDocument { { "GUID", guid } };
             var result = await ScheduleCollection.FindAsync<ScheduleInterface>(filter);
             return result.ToList().Count > 0;
         }
@@ -210,16 +210,16 @@ namespace SPA_API.DataAccess
             var bsonOpt = BsonSerializer.Deserialize<BsonArray>(opt);
             List<BsonDocument> Opt = bsonOpt.Select(x => x as BsonDocument).ToList();
 
-            var Schedule = (await ScheduleCollection.AggregateAsync<ScheduleDetails>(Opt)).ToList();
+            var schedules = (await ScheduleCollection.AggregateAsync<ScheduleDetails>(Opt)).ToList();
             // Pending temporary holds count as busy too. They use flat EMPLOYEE/SERVICE fields
             // instead of the multipleServiceList array.
             opt = "[{'$match' : {'DATE' : ISODate('" + utcDateTime.ToString() + "'), 'EMPLOYEE._id' : " + empId.ToString() + tempServiceValidate + editValidate + "}}," +
                 "{'$project': {'_id':0,'DATE' : '$DATE', 'STARTTIME' : '$STARTTIME', 'ENDTIME' : '$ENDTIME'}}]";
             bsonOpt = BsonSerializer.Deserialize<BsonArray>(opt);
             Opt = bsonOpt.Select(x => x as BsonDocument).ToList();
-            Schedule.AddRange((await TempScheduleCollection.AggregateAsync<ScheduleDetails>(Opt)).ToList());
+            schedules.AddRange((await TempScheduleCollection.AggregateAsync<ScheduleDetails>(Opt)).ToList());
 
-            return Schedule;
+            return schedules;
         }
         public async Task<List<ScheduleDetails>> getRoomAppointmentsForValidation(string roomNo, int scheduleId, string serviceGuid, DateTime appointmentDate, Service service, Service[] ServiceList)
         {
@@ -259,16 +259,16 @@ namespace SPA_API.DataAccess
             var bsonOpt = BsonSerializer.Deserialize<BsonArray>(opt);
             List<BsonDocument> Opt = bsonOpt.Select(x => x as BsonDocument).ToList();
 
-            var Schedule = (await ScheduleCollection.AggregateAsync<ScheduleDetails>(Opt)).ToList();
+            var schedules = (await ScheduleCollection.AggregateAsync<ScheduleDetails>(Opt)).ToList();
             // Holds carrying the same serviceGuid are left out, so a booking line's own pending
             // hold does not block its room.
             opt = "[{'$match' : {'DATE' : ISODate('" + utcDateTime.ToString() + "'), 'serviceGuid' : {$ne: " + ToJsonString(serviceGuid) + "}, 'ROOM._id' : " + ToJsonString(roomNo) + tempServiceValidate + editValidate + "}}," +
                 "{'$project': {'_id':0,'DATE' : '$DATE', 'STARTTIME' : '$STARTTIME', 'ENDTIME' : '$ENDTIME'}}]";
             bsonOpt = BsonSerializer.Deserialize<BsonArray>(opt);
             Opt = bsonOpt.Select(x => x as BsonDocument).ToList();
-            Schedule.AddRange((await TempScheduleCollection.AggregateAsync<ScheduleDetails>(Opt)).ToList());
+            schedules.AddRange((await TempScheduleCollection.AggregateAsync<ScheduleDetails>(Opt)).ToList());
 
-            return Schedule;
+            return schedules;
         }
         public async Task<List<ScheduleDetails>> getCusAppointmentsForValidation(string customerId, int scheduleId, DateTime appointmentDate, Service service, Service[] ServiceList)
         {
@@ -301,16 +301,16 @@ namespace SPA_API.DataAccess
             var bsonOpt = BsonSerializer.Deserialize<BsonArray>(opt);
             List<BsonDocument> Opt = bsonOpt.Select(x => x as BsonDocument).ToList();
 
-            var Schedule = ScheduleCollection.Aggregate<ScheduleDetails>(Opt).ToList();
+            var schedules = ScheduleCollection.Aggregate<ScheduleDetails>(Opt).ToList();
             // Temporary holds store the customer as CUSTOMERID, not under CUSTOMER._id as in
             // Schedule.
             opt = "[{'$match' : {'DATE' : ISODate('" + utcDateTime.ToString() + "'), 'CUSTOMERID' : " + ToJsonString(customerId) + tempServiceValidate + editValidate + "}}," +
                 "{'$project': {'_id':0,'DATE' : '$DATE', 'STARTTIME' : '$STARTTIME', 'ENDTIME' : '$ENDTIME'}}]";
             bsonOpt = BsonSerializer.Deserialize<BsonArray>(opt);
             Opt = bsonOpt.Select(x => x as BsonDocument).ToList();
-            Schedule.AddRange((await TempScheduleCollection.AggregateAsync<ScheduleDetails>(Opt)).ToList());
+            schedules.AddRange((await TempScheduleCollection.AggregateAsync<ScheduleDetails>(Opt)).ToList());
 
-            return Schedule;
+            return schedules;
         }
         /// <summary>
         /// The checks run in a fixed order, employee then room then customer. The first clash found
@@ -528,7 +528,7 @@ namespace SPA_API.DataAccess
                         EDATE = DateTime.Today,
                         TRNMODE = "Cosnumption"
                     };
-                    KotMain Main = new KotMain
+                    KotMain kotMain = new KotMain
                     {
                         TABLENO = schedule.CUSTOMER.NAME,
                         BILLTO = schedule.CUSTOMER.NAME,
@@ -548,15 +548,15 @@ namespace SPA_API.DataAccess
                         // fiscal id. Example: CurNo 12 in division D1 gives "DM12-D1-" followed by the
                         // fiscal id.
                         invMain.PhiscalID = await conn.ExecuteScalarAsync<string>("SELECT DBO.GetPhiscalId()");
-                        var max_Sno = await conn.ExecuteScalarAsync<int>("SELECT CurNo FROM RMD_SEQUENCES WHERE VNAME = 'StockSettlement' AND DIVISION = @DIVISION AND PhiscalID = @PhiscalID", invMain);
-                        invMain.VCHRNO = "DM" + max_Sno.ToString() + "-" + invMain.DIVISION + "-" + invMain.PhiscalID;
+                        var curNo = await conn.ExecuteScalarAsync<int>("SELECT CurNo FROM RMD_SEQUENCES WHERE VNAME = 'StockSettlement' AND DIVISION = @DIVISION AND PhiscalID = @PhiscalID", invMain);
+                        invMain.VCHRNO = "DM" + curNo.ToString() + "-" + invMain.DIVISION + "-" + invMain.PhiscalID;
                         // The KOT id is the table's maximum plus one; an empty table starts at 1.
-                        Main.KOTID = await conn.ExecuteScalarAsync<int>("SELECT ISNULL(MAX(KOTID), 0) + 1 FROM RMD_KOTMAIN");
+                        kotMain.KOTID = await conn.ExecuteScalarAsync<int>("SELECT ISNULL(MAX(KOTID), 0) + 1 FROM RMD_KOTMAIN");
 
                         string currentBsDate = await conn.ExecuteScalarAsync<string>("SELECT MITI FROM DATEMITI WHERE AD = @AD", new { AD = DateTime.Today });
                         invMain.BS_DATE = currentBsDate;
                         invMain.BSDATE = currentBsDate;
-                        Main.BSDATE = currentBsDate;
+                        kotMain.BSDATE = currentBsDate;
 
                         // Each line first tries to use a prepaid package. Only lines with no usable
                         // package become charged KOT lines.
@@ -572,15 +572,15 @@ namespace SPA_API.DataAccess
                                 // Charged lines carry a flat 13% VAT. Example: rate 1000 gives VAT 130
                                 // and a net of 1130.
                                 double vat = amount * 0.13;
-                                Main.KotProdList.Add(new KotProd
+                                kotMain.KotProdList.Add(new KotProd
                                 {
-                                    KOTID = Main.KOTID,
-                                    TABLENO = Main.TABLENO,
+                                    KOTID = kotMain.KOTID,
+                                    TABLENO = kotMain.TABLENO,
                                     MCODE = item.SERVICE.MappingCode,
                                     Quantity = qty,
                                     RealQty = qty,
                                     SNO = item.SNO,
-                                    DIVISION = Main.DIVISION,
+                                    DIVISION = kotMain.DIVISION,
                                     UNIT = "PC",
                                     RATE = prate,
                                     AMOUNT = amount,
@@ -600,15 +600,15 @@ namespace SPA_API.DataAccess
                         using var tran = conn.BeginTransaction();
                         // The KOT header, lines and ACTIVE status are written only when at least one
                         // line is charged.
-                        if (Main.KotProdList.Count > 0)
+                        if (kotMain.KotProdList.Count > 0)
                         {
-                            Main.TOTAMNT = Main.KotProdList.Sum(x => x.AMOUNT);
-                            Main.VATAMNT = Main.KotProdList.Sum(x => x.VAT);
-                            Main.NETAMNT = Main.KotProdList.Sum(x => x.NAMNT);
+                            kotMain.TOTAMNT = kotMain.KotProdList.Sum(x => x.AMOUNT);
+                            kotMain.VATAMNT = kotMain.KotProdList.Sum(x => x.VAT);
+                            kotMain.NETAMNT = kotMain.KotProdList.Sum(x => x.NAMNT);
 
-                            await conn.ExecuteAsync(InsertQueryForKotMain, Main, tran);
-                            await conn.ExecuteAsync(InsertQueryForKotProd, Main.KotProdList, tran);
-                            await conn.ExecuteAsync(InsertQueryForKotStatus, Main, tran);
+                            await conn.ExecuteAsync(InsertQueryForKotMain, kotMain, tran);
+                            await conn.ExecuteAsync(InsertQueryForKotProd, kotMain.KotProdList, tran);
+                            await conn.ExecuteAsync(InsertQueryForKotStatus, kotMain, tran);
                         }
                         if (invMain.ProdList.Count > 0)
                         {
@@ -626,7 +626,7 @@ namespace SPA_API.DataAccess
                         tran.Commit();
                         // KOTID is set on the schedule only after commit. If no line was charged, it
                         // still receives the computed id.
-                        schedule.KOTID = Main.KOTID;
+                        schedule.KOTID = kotMain.KOTID;
                     }
                     finally
                     {
@@ -672,7 +672,7 @@ namespace SPA_API.DataAccess
             }
             return null;
         }
-        private async Task<bool> CheckSeries(ScheduleDetails sd, TrnMain Main, string Warehouse, SqlConnection conn)
+        private async Task<bool> CheckSeries(ScheduleDetails sd, TrnMain invMain, string Warehouse, SqlConnection conn)
         {
             // This is the same lookup as above but skips cancelled sales; the first matching
             // package is used.
@@ -697,7 +697,7 @@ namespace SPA_API.DataAccess
                 }
                 sSale.ConsumedInfo.Add(new SeriesConsumption
                 {
-                    TranId = Main.VCHRNO,
+                    TranId = invMain.VCHRNO,
                     TrnDate = DateTime.Now,
                     Employee = sd.EMPLOYEE.NAME,
                     Service = sd.SERVICE.DESCRIPTION,
@@ -709,18 +709,18 @@ namespace SPA_API.DataAccess
                 // Reads the recipe items for the service. PRATE falls back in order: division
                 // CRATE, division PRATE, item CRATE, then item PRATE_A. Zero or missing counts as
                 // absent.
-                var SerMap = await conn.QueryAsync(@"select C.DESCA, C.VAT, A.MCODE,C.BASEUNIT ,A.ENO,A.FACTOR,B.QTY QUANTITY,B.RMCODE,B.QTY/A.FACTOR QTY,
+                var recipeItems = await conn.QueryAsync(@"select C.DESCA, C.VAT, A.MCODE,C.BASEUNIT ,A.ENO,A.FACTOR,B.QTY QUANTITY,B.RMCODE,B.QTY/A.FACTOR QTY,
 						CASE WHEN ISNULL(D.CRATE,0) =0 THEN CASE WHEN ISNULL(D.PRATE,0) =0 THEN CASE WHEN C.CRATE=0 THEN C.PRATE_A ELSE C.CRATE END ELSE D.PRATE END 
 						ELSE D.CRATE END  PRATE FROM RECEIPEMAIN A INNER JOIN RECEIPEPROD B ON A.ENO=B.ENO 
 						INNER JOIN MENUITEM C ON B.RMCODE=C.MCODE LEFT JOIN MENUITEM_DIVISIONWISE_RATE D ON C.MCODE=D.MCODE 
 						WHERE A.FACTOR > 0 AND  A.MCODE=@MCODE AND ISNULL(B.IsTakeAwayItem,0)=0", new { MCODE = sd.SERVICE.MappingCode });
-                foreach (var item in SerMap)
+                foreach (var item in recipeItems)
                 {
-                    TrnProd Prod = new TrnProd
+                    TrnProd prod = new TrnProd
                     {
-                        VCHRNO = Main.VCHRNO,
-                        DIVISION = Main.DIVISION,
-                        PhiscalID = Main.PhiscalID,
+                        VCHRNO = invMain.VCHRNO,
+                        DIVISION = invMain.DIVISION,
+                        PhiscalID = invMain.PhiscalID,
                         CHALANNO = sSale.ActivationRefNo,
 
                         MCODE = item.RMCODE,
@@ -741,11 +741,11 @@ namespace SPA_API.DataAccess
 
                     // Amount equals quantity times rate, e.g. 2 × 50 = 100. VAT applies only to
                     // items flagged VAT = 1, so 13 here, for a net of 113.
-                    Prod.Amount = Prod.TAXABLE = Prod.Quantity * Prod.Rate;
-                    Prod.VAT = (item.VAT == 1 ? Prod.TAXABLE * 0.13M : 0);
-                    Prod.NETAMOUNT = Prod.Amount + Prod.VAT;
+                    prod.Amount = prod.TAXABLE = prod.Quantity * prod.Rate;
+                    prod.VAT = (item.VAT == 1 ? prod.TAXABLE * 0.13M : 0);
+                    prod.NETAMOUNT = prod.Amount + prod.VAT;
 
-                    Main.ProdList.Add(Prod);
+                    invMain.ProdList.Add(prod);
                 }
                 // The whole sale document is replaced by TranId, carrying the new Consumed count
                 // and history.
@@ -770,12 +770,12 @@ namespace SPA_API.DataAccess
             // gives that exact day only.
             if (FDate.HasValue && !string.IsNullOrEmpty(CUSTOMER))
             {
-                var utcDateTime = new BsonDateTime((Convert.ToDateTime(FDate.Value).Date).ToLocalTime());
+                var utcDateTime = new BsonDateTime(FDate.Value.Date.ToLocalTime());
                 opt = "'DATE' : {'$gte' : ISODate('" + utcDateTime.ToString() + "')}, 'CUSTOMER.MOBILE' : " + ToJsonString(CUSTOMER);
             }
             else if (FDate.HasValue && string.IsNullOrEmpty(CUSTOMER))
             {
-                var utcDateTime = new BsonDateTime((Convert.ToDateTime(FDate.Value).Date).ToLocalTime());
+                var utcDateTime = new BsonDateTime(FDate.Value.Date.ToLocalTime());
                 opt = "'DATE' : ISODate('" + utcDateTime.ToString() + "')";
             }
 
@@ -821,7 +821,7 @@ namespace SPA_API.DataAccess
                 var bsonOpt = BsonSerializer.Deserialize<BsonArray>(opt);
                 List<BsonDocument> Opt = bsonOpt.Select(x => x as BsonDocument).ToList();
                 dynamic max_id = (await TreatmentCollection.AggregateAsync<dynamic>(Opt)).FirstOrDefault();
-                var id = max_id == null || max_id == null ? 0 : max_id.Max;
+                var id = max_id == null ? 0 : max_id.Max;
                 var newId = id == null ? 0 : id;
                 e.DocumentId = newId + 1;
             }
@@ -837,9 +837,9 @@ namespace SPA_API.DataAccess
             }
             await TreatmentCollection.InsertOneAsync(e);
         }
-        public async Task<bool> checkTreatment(int gUID)
+        public async Task<bool> checkTreatment(int scheduleId)
         {
-            var filter = new BsonDocument { { "ScheduleId", gUID } };
+            var filter = new BsonDocument { { "ScheduleId", scheduleId } };
             var result = await TreatmentCollection.FindAsync<Treatment>(filter);
             return result.ToList().Count > 0;
         }
@@ -892,20 +892,20 @@ namespace SPA_API.DataAccess
             // Pages start at 1. Example: page 3 of size 10 skips 20.
             var skipped = (currentPage - 1) * maxResultCount;
 
-            string sorting = @"[{'$unwind':'$Patient'},{'$match':{'Patient._id':" + ToJsonString(id) + "}},{'$sort':{'DATE':-1}}";
+            string pipeline = @"[{'$unwind':'$Patient'},{'$match':{'Patient._id':" + ToJsonString(id) + "}},{'$sort':{'DATE':-1}}";
             // The count uses the same match without skip and limit, so total is the full number of
             // matches.
-            string count = sorting;
-            sorting = sorting + ",{'$skip':" + skipped.ToString() + "},{'$limit':" + maxResultCount.ToString() + "}]";
+            string countPipeline = pipeline;
+            pipeline = pipeline + ",{'$skip':" + skipped.ToString() + "},{'$limit':" + maxResultCount.ToString() + "}]";
 
-            var bsonOpt = BsonSerializer.Deserialize<BsonArray>(sorting);
+            var bsonOpt = BsonSerializer.Deserialize<BsonArray>(pipeline);
             BsonDocument[] Opt = bsonOpt.Select(x => x as BsonDocument).ToArray();
 
             var cursor = await TreatmentCollection.AggregateAsync<Treatment>(Opt);
             var tlist = cursor.ToList();
 
-            count = count + "]";
-            bsonOpt = BsonSerializer.Deserialize<BsonArray>(count);
+            countPipeline = countPipeline + "]";
+            bsonOpt = BsonSerializer.Deserialize<BsonArray>(countPipeline);
             Opt = bsonOpt.Select(x => x as BsonDocument).ToArray();
 
             var cursor2 = await TreatmentCollection.AggregateAsync<object>(Opt);
@@ -925,12 +925,12 @@ namespace SPA_API.DataAccess
             List<BsonDocument> Opt = bsonOpt.Select(x => x as BsonDocument).ToList();
 
             var result = await TreatmentCollection.AggregateAsync<dynamic>(Opt);
-            var timeList = result.ToList();
+            var followUps = result.ToList();
             // The follow-up date is the treatment date plus FollowUpPeriod days; Time is a fixed
             // text value from the pipeline.
-            timeList.ForEach(x => x.FollowupDate = x.DATE.AddDays(x.FollowUpPeriod).ToString("yyyy-MM-dd"));
-            timeList.ForEach(x => x.TreatmentDate = x.DATE.ToString("yyyy-MM-dd"));
-            return timeList;
+            followUps.ForEach(x => x.FollowupDate = x.DATE.AddDays(x.FollowUpPeriod).ToString("yyyy-MM-dd"));
+            followUps.ForEach(x => x.TreatmentDate = x.DATE.ToString("yyyy-MM-dd"));
+            return followUps;
         }
 
         public async Task<IList<ScheduleInterface>> GetSendSmsList(DateTime nextDate)
@@ -951,12 +951,10 @@ namespace SPA_API.DataAccess
 
             try
             {
-                DateTime CrDate = nextDate.Date;
-                DateTime result = Convert.ToDateTime(CrDate);
-                string strCrTime = result.ToString("yyyy-MM-dd");
+                string date = nextDate.Date.ToString("yyyy-MM-dd");
 
                 // Matches schedules whose DATE equals midnight of the given day.
-                string opt = "[{'$match' :{'DATE' : ISODate('" + strCrTime + "')}}]";
+                string opt = "[{'$match' :{'DATE' : ISODate('" + date + "')}}]";
                 var bsonOpt = BsonSerializer.Deserialize<BsonArray>(opt);
                 List<BsonDocument> Opt = bsonOpt.Select(x => x as BsonDocument).ToList();
 
@@ -970,22 +968,22 @@ namespace SPA_API.DataAccess
         }
 
 
-        public async Task<string> getCheckInTime(int documentId)
+        public async Task<string> getCheckInTime(int scheduleId)
         {
             try
             {
-                // documentId is "NAME (id)", so the regex matches the id in brackets at its end.
-                // The lookup finds an edit that set STATUS to 1.
-                var filter = string.Format(@"{{ documentId:/\({0}\)$/, formName : 'Schedule Master', 'activity' : 'EDIT', 'audits.FieldName' : 'STATUS', 'audits.NewValue':1}}", documentId);
+                // The log's documentId is "NAME (id)", so the regex matches the id in brackets at
+                // its end. The lookup finds an edit that set STATUS to 1.
+                var filter = string.Format(@"{{ documentId:/\({0}\)$/, formName : 'Schedule Master', 'activity' : 'EDIT', 'audits.FieldName' : 'STATUS', 'audits.NewValue':1}}", scheduleId);
                 BsonDocument doc = BsonSerializer.Deserialize<BsonDocument>(filter);
                 var resLog = await LogCollection.FindAsync<UserActivityLog>(doc);
-                var UserActivity = resLog.FirstOrDefault();
-                if (UserActivity != null)
+                var activity = resLog.FirstOrDefault();
+                if (activity != null)
                 {
-                    DateTime time = Convert.ToDateTime(UserActivity?.time);
+                    DateTime time = Convert.ToDateTime(activity?.time);
                     // The logged date and the logged time of day are combined. Any failure gives
                     // an empty string.
-                    DateTime date = ((DateTime)UserActivity.date).Add(time.TimeOfDay);
+                    DateTime date = activity.date.Add(time.TimeOfDay);
                     return date.ToString("dd MMM yyyy hh:mm tt");
                 }
                 return string.Empty;

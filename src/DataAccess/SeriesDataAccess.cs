@@ -105,7 +105,7 @@ namespace SPA_API.DataAccess
             SeriesSalesCollection.ReplaceOne(filter, s);
         }
 
-        public async Task<string> SaveBillingInfo(SeriesSales schedule)
+        public async Task<string> SaveBillingInfo(SeriesSales seriesSale)
         {
             const string InsertQueryForKotMain = "INSERT INTO RMD_KOTMAIN (KOTID, TABLENO, TRNDATE, BSDATE, TRNTIME, TOTAMNT, VATAMNT, NETAMNT, TRNUSER,DIVISION, BILLTO, BILLTOADD, BILLTOVAT, MEMID) values(@KOTID, @TABLENO, @TRNDATE, @BSDATE, @TRNTIME, @TOTAMNT, @VATAMNT, @NETAMNT, @TRNUSER, @DIVISION, @BILLTO, @BILLTOADD, @BILLTOVAT, @MEMID)";
             const string InsertQueryForKotProd = "INSERT INTO RMD_KOTPROD(KOTID, TABLENO, MCODE, UNIT, Quantity, RealQty, RATE, AMOUNT, VAT, SNO, DIVISION, NAMNT, WAITERNAME, REFSNO) VALUES(@KOTID, @TABLENO, @MCODE, @UNIT, @Quantity, @RealQty, @RATE, @AMOUNT, @VAT, @SNO, @DIVISION, @NAMNT, @WAITERNAME, @REFSNO)";
@@ -119,34 +119,33 @@ namespace SPA_API.DataAccess
                 // field can throw here and ends up as the returned message.
                 var dbpathCollection = _database.GetCollection<dynamic>("dbpath");
 
-                var result = dbpathCollection.FindAsync(filter);
-                var cursor = result;
-                var obj = await cursor.Result.FirstOrDefaultAsync();
+                var cursor = dbpathCollection.FindAsync(filter);
+                var dbPath = await cursor.Result.FirstOrDefaultAsync();
 
-                if (obj != null)
+                if (dbPath != null)
                 {
                     SqlConnectionStringBuilder connString = new SqlConnectionStringBuilder();
 
-                    connString.DataSource = $"{obj.DataSource}";
-                    connString.UserID = $"{obj.UserId}";
-                    connString.Password = $"{obj.Password}";
-                    connString.InitialCatalog = $"{obj.InitialCatalog}";
+                    connString.DataSource = $"{dbPath.DataSource}";
+                    connString.UserID = $"{dbPath.UserId}";
+                    connString.Password = $"{dbPath.Password}";
+                    connString.InitialCatalog = $"{dbPath.InitialCatalog}";
 
                     using (SqlConnection conn = new SqlConnection(connString.ConnectionString))
                     {
-                        var KotMain = new KotMain();
-                        KotMain.TABLENO = schedule.customer.NAME;
-                        KotMain.BILLTO = schedule.customer.NAME;
-                        KotMain.BILLTOADD = schedule.customer.ADDRESS;
-                        KotMain.BILLTOVAT = schedule.customer.CUSID;
-                        KotMain.TRNDATE = DateTime.Today.Date;
-                        KotMain.BSDATE = string.Empty;
+                        var kotMain = new KotMain();
+                        kotMain.TABLENO = seriesSale.customer.NAME;
+                        kotMain.BILLTO = seriesSale.customer.NAME;
+                        kotMain.BILLTOADD = seriesSale.customer.ADDRESS;
+                        kotMain.BILLTOVAT = seriesSale.customer.CUSID;
+                        kotMain.TRNDATE = DateTime.Today.Date;
+                        kotMain.BSDATE = string.Empty;
                         // Time is stored as 12-hour text, for example "02:35 PM", separate from
                         // TRNDATE.
-                        KotMain.TRNTIME = DateTime.Now.ToString("hh:mm tt");
-                        KotMain.TRNUSER = schedule.UserId;
-                        KotMain.DIVISION = $"{obj.Division}";
-                        KotMain.MEMID = schedule.customer.MOBILE;
+                        kotMain.TRNTIME = DateTime.Now.ToString("hh:mm tt");
+                        kotMain.TRNUSER = seriesSale.UserId;
+                        kotMain.DIVISION = $"{dbPath.Division}";
+                        kotMain.MEMID = seriesSale.customer.MOBILE;
 
                         await billingLock.WaitAsync();
                         try
@@ -154,11 +153,11 @@ namespace SPA_API.DataAccess
                             // Next KOTID is the current maximum plus one, or 1 when the table is
                             // empty. It is read before the transaction opens, under the billing lock,
                             // so two sales posted at the same moment get different ids.
-                            KotMain.KOTID = conn.ExecuteScalar<int>("SELECT ISNULL(MAX(KOTID), 0) + 1 FROM RMD_KOTMAIN");
+                            kotMain.KOTID = conn.ExecuteScalar<int>("SELECT ISNULL(MAX(KOTID), 0) + 1 FROM RMD_KOTMAIN");
 
                             // If MENUITEM has no row for the MappingCode, ExecuteScalar gives the
                             // default of 0, and the bill is posted with zero amounts and no error.
-                            var RATE_A = conn.ExecuteScalar<double>("SELECT RATE_A FROM MENUITEM WHERE MCODE = @MCODE", new { MCODE = schedule.series.MappingCode });
+                            var RATE_A = conn.ExecuteScalar<double>("SELECT RATE_A FROM MENUITEM WHERE MCODE = @MCODE", new { MCODE = seriesSale.series.MappingCode });
 
                             var Quantity = 1;
 
@@ -167,28 +166,28 @@ namespace SPA_API.DataAccess
                             // Quantity 1 gives AMOUNT 1000, VAT 130 and NAMNT 1130.
                             var vatAmount = calculatedAmount * 0.13;
 
-                            KotMain.KotProdList.Add(new KotProd
+                            kotMain.KotProdList.Add(new KotProd
                             {
-                                KOTID = KotMain.KOTID,
-                                TABLENO = KotMain.TABLENO,
-                                MCODE = schedule.series.MappingCode,
+                                KOTID = kotMain.KOTID,
+                                TABLENO = kotMain.TABLENO,
+                                MCODE = seriesSale.series.MappingCode,
                                 Quantity = Quantity,
                                 RealQty = Quantity,
                                 SNO = 1,
-                                DIVISION = KotMain.DIVISION,
+                                DIVISION = kotMain.DIVISION,
                                 UNIT = "PC",
                                 RATE = RATE_A,
                                 AMOUNT = calculatedAmount,
                                 VAT = vatAmount,
                                 NAMNT = calculatedAmount + vatAmount,
-                                WAITERNAME = schedule.salesman.EMPLOYEEID + "," + schedule.employee.EMPLOYEEID,
+                                WAITERNAME = seriesSale.salesman.EMPLOYEEID + "," + seriesSale.employee.EMPLOYEEID,
                             });
 
                             // Header totals are the sums of the product lines. With the single line
                             // above, they equal that line's values.
-                            KotMain.TOTAMNT = KotMain.KotProdList.Sum(x => x.AMOUNT);
-                            KotMain.VATAMNT = KotMain.KotProdList.Sum(x => x.VAT);
-                            KotMain.NETAMNT = KotMain.KotProdList.Sum(x => x.NAMNT);
+                            kotMain.TOTAMNT = kotMain.KotProdList.Sum(x => x.AMOUNT);
+                            kotMain.VATAMNT = kotMain.KotProdList.Sum(x => x.VAT);
+                            kotMain.NETAMNT = kotMain.KotProdList.Sum(x => x.NAMNT);
 
                             conn.Open();
 
@@ -196,17 +195,17 @@ namespace SPA_API.DataAccess
                             // in any of them leaves none of the three in place.
                             using (var transaction = conn.BeginTransaction())
                             {
-                                conn.Execute(InsertQueryForKotMain, KotMain, transaction);
+                                conn.Execute(InsertQueryForKotMain, kotMain, transaction);
                                 // Dapper runs the insert once for each item in the list.
-                                conn.Execute(InsertQueryForKotProd, KotMain.KotProdList, transaction);
+                                conn.Execute(InsertQueryForKotProd, kotMain.KotProdList, transaction);
                                 // The status row starts as 'ACTIVE'. CancelBilling only cancels bills
                                 // in that state.
-                                conn.Execute(InsertQueryForKotStatus, KotMain, transaction);
+                                conn.Execute(InsertQueryForKotStatus, kotMain, transaction);
 
                                 transaction.Commit();
                             }
 
-                            return $"{KotMain.KOTID}";
+                            return $"{kotMain.KOTID}";
                         }
                         finally
                         {
@@ -217,7 +216,7 @@ namespace SPA_API.DataAccess
 
                 // Returns the message text instead of an id, so callers have to tell an id from an
                 // error by its content.
-                return $"{"Billing connection setting not found."}";
+                return "Billing connection setting not found.";
             }
             catch (Exception ex)
             {
@@ -229,7 +228,7 @@ namespace SPA_API.DataAccess
                     ex = ex.InnerException;
                 }
 
-                return $"{ex.Message}";
+                return ex.Message;
             }
         }
 
@@ -242,18 +241,17 @@ namespace SPA_API.DataAccess
                 var filter = new MongoDB.Bson.BsonDocument();
                 var dbpathCollection = _database.GetCollection<dynamic>("dbpath");
 
-                var result = dbpathCollection.FindAsync(filter);
-                var cursor = result;
-                var obj = await cursor.Result.FirstOrDefaultAsync();
+                var cursor = dbpathCollection.FindAsync(filter);
+                var dbPath = await cursor.Result.FirstOrDefaultAsync();
 
-                if (obj != null)
+                if (dbPath != null)
                 {
                     SqlConnectionStringBuilder connString = new SqlConnectionStringBuilder();
 
-                    connString.DataSource = $"{obj.DataSource}";
-                    connString.UserID = $"{obj.UserId}";
-                    connString.Password = $"{obj.Password}";
-                    connString.InitialCatalog = $"{obj.InitialCatalog}";
+                    connString.DataSource = $"{dbPath.DataSource}";
+                    connString.UserID = $"{dbPath.UserId}";
+                    connString.Password = $"{dbPath.Password}";
+                    connString.InitialCatalog = $"{dbPath.InitialCatalog}";
 
                     using (SqlConnection conn = new SqlConnection(connString.ConnectionString))
                     {
@@ -276,7 +274,7 @@ namespace SPA_API.DataAccess
                     }
                 }
 
-                return $"{"Billing connection setting not found."}";
+                return "Billing connection setting not found.";
             }
             catch (Exception ex)
             {
@@ -285,7 +283,7 @@ namespace SPA_API.DataAccess
                     ex = ex.InnerException;
                 }
 
-                return $"{ex.Message}";
+                return ex.Message;
             }
 
         }

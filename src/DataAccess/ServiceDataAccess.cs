@@ -37,10 +37,10 @@ namespace SPA_API.DataAccess
                 if (s.SERVICEID <= 0)
                 {
                     string jsonPipeLine = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
-                    var rBPagePipeLineDoc =
+                    var pipeline =
                         BsonSerializer.Deserialize<BsonArray>(jsonPipeLine);
 
-                    var documents = rBPagePipeLineDoc.Select(x => x as BsonDocument).ToList();
+                    var documents = pipeline.Select(x => x as BsonDocument).ToList();
                     dynamic r = ServiceCollection.Aggregate<object>(documents).ToList().FirstOrDefault();
                     var max = r == null ? 0 : r.Max;
                     s.SERVICEID = max != null ? max + 1 : 1;

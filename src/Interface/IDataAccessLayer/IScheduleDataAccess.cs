@@ -21,7 +21,7 @@ namespace SPA_API.Interface.IDataAccessLayer
         Task SaveSchedule(ScheduleInterface e);
         Task UpdateSchedule(ScheduleInterface e);
         Task DeleteSchedule(ScheduleInterface e);
-        Task<bool> CheckGuid(string gUID);
+        Task<bool> CheckGuid(string guid);
         Task DeleteTempSchedule(TempScheduleDetails p);
         Task RemoveExpiredTempSchedule();
         Task SaveTempSchedule(TempScheduleDetails t);
@@ -35,7 +35,7 @@ namespace SPA_API.Interface.IDataAccessLayer
         Task SaveTreatment(Treatment e);
         Task UpdateTreatment(Treatment e);
         Task DeleteTreatment(Treatment e);
-        Task<bool> checkTreatment(int gUID);
+        Task<bool> checkTreatment(int scheduleId);
         Task<Treatment> GetTreatment(int DocumentId);
         Task<FunctionResponse> GetTreatment(int currentPage, int maxResultCount, string Mobile, string Patient, string Healer, DateTime date);
         Task<IEnumerable<Treatment>> GetTreatments(DateTime date);
