@@ -58,13 +58,13 @@ namespace SPA_API.Controllers
         {
             try
             {
-                var requests = await _cartService.GetCartAsync(cartId);
-                if (requests == null || requests.status != 1)
+                var cart = await _cartService.GetCartAsync(cartId);
+                if (cart == null || cart.status != (byte)CartStatus.ApprovalPending)
                 {
                     throw new Exception("Request is already processed or does not exists");
                 }
 
-                return Ok(requests);
+                return Ok(cart);
             }
             catch (Exception ex)
             {

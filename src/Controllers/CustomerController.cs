@@ -41,7 +41,7 @@ namespace SPA_API.Controllers
             Customer customer=await daCustomer.GetCustomer(id);
             // The customer is serialised here with Newtonsoft and returned to the client as a JSON
             // string.
-            return new OkObjectResult(JsonConvert.SerializeObject((customer)));
+            return new OkObjectResult(JsonConvert.SerializeObject(customer));
         }catch(Exception ex){
             return new BadRequestObjectResult(new FunctionResponse{status="error",result=ex.Message});
         }

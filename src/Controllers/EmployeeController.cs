@@ -142,7 +142,7 @@ namespace SPA_API.Controllers
                 var service = await daService.GetService(request.serviceId);
                 // The join keeps only employees listed on the service. An id listed twice on the
                 // service yields that employee twice.
-                var employees = allEmployee.Join(service.employees, x => x.EMPLOYEEID, y => y.id, (x, y) => (x));
+                var employees = allEmployee.Join(service.employees, x => x.EMPLOYEEID, y => y.id, (x, y) => x);
 
                 var data = JObject.FromObject(new { FDate = request.appDate, TDate = request.appDate, outletId = request.branchId });
                 var schedules = await daSchedule.GetSchedules(data);

@@ -693,7 +693,6 @@ namespace SPA_API.Controllers
                 using HttpClient client = new HttpClient();
 
                 var result = await client.GetAsync(url);
-                List<Messages> list = new List<Messages>();
                 DateTime date = DateTime.Now.Date;
                 if (result != null)
                 {
@@ -1100,7 +1099,6 @@ namespace SPA_API.Controllers
             string pdfPath = Path.Combine(currentDirectory, "wwwroot", "Treatment",
                 treatment.Patient.MOBILE + ".html.pdf");
             var mail = treatment.Patient.EMAIL;
-            var meditelist = string.Join(", ", treatment.Prescriptions?.Select(x => x.DESCA) ?? Enumerable.Empty<string>());
             var setting = _dAccess.getSetting();
             dynamic emailSetting = new
             {

@@ -1,4 +1,5 @@
 using MongoDB.Bson;
+using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using SPA_API.Interface;
 using SPA_API.Interface.IDataAccessLayer;
@@ -45,7 +46,7 @@ namespace SPA_API.DataAccess
                 // The read and the insert run under one lock, so two saves at the same moment get
                 // different ids.
                 var agg = "[{'$group': {_id:'Max', 'Max' : {'$max' : '$_id'}}}]";
-                var pipeline = MongoDB.Bson.Serialization.BsonSerializer.Deserialize<BsonArray>(agg);
+                var pipeline = BsonSerializer.Deserialize<BsonArray>(agg);
                 var stages = pipeline.Select(x => x as BsonDocument).ToList();
                 var result = await MedicationCollection.AggregateAsync<dynamic>(stages);
                 var data = result.FirstOrDefault();

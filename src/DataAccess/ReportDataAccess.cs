@@ -196,7 +196,7 @@ namespace SPA_API.DataAccess
 
             // Here the dates are converted to local time before being written, unlike the Schedule
             // reports, so the stored dates are compared in that shifted form.
-            string jsonQuery = @"[{ '$match':{ 'date' : { '$gte':ISODate('" + new BsonDateTime(fromDt.Value.ToLocalTime())?.ToString() + @"'),'$lte':ISODate('" + new BsonDateTime(toDt.Value.ToLocalTime())?.ToString() + @"')}} },{'$project' : {'customerName':'$customerName','mobile':'$mobile','date':'$date','status':'$status','messageSend':'$messageSend'}}]";
+            string jsonQuery = @"[{ '$match':{ 'date' : { '$gte':ISODate('" + new BsonDateTime(fromDt.Value.ToLocalTime()).ToString() + @"'),'$lte':ISODate('" + new BsonDateTime(toDt.Value.ToLocalTime()).ToString() + @"')}} },{'$project' : {'customerName':'$customerName','mobile':'$mobile','date':'$date','status':'$status','messageSend':'$messageSend'}}]";
 
             var jsonArray = BsonSerializer.Deserialize<BsonArray>(jsonQuery);
             var pipelineStages = jsonArray.Select(x => x as BsonDocument).ToList();
@@ -217,7 +217,7 @@ namespace SPA_API.DataAccess
                         {'$project':{'_id':'$_id.id','Customer':'$_id.Customer','Mobile':'$_id.Mobile','EntryDate':'$_id.Date','FollowUp':'$_id.FollowUp',
                         'FollowUpDate':{'$add':['$_id.Date',{'$multiply':['$_id.FollowUp',24,60,60000]}]}}},
                         { '$match':{ 'FollowUp' : { '$gt':0},
-                         'FollowUpDate' : { '$gte' : ISODate('" + new BsonDateTime(fromDt.Value.Date.ToLocalTime())?.ToString() + @"'), '$lt' : ISODate('" + new BsonDateTime(fromDt.Value.Date.AddDays(1).ToLocalTime())?.ToString() + @"')}}}]";
+                         'FollowUpDate' : { '$gte' : ISODate('" + new BsonDateTime(fromDt.Value.Date.ToLocalTime()).ToString() + @"'), '$lt' : ISODate('" + new BsonDateTime(fromDt.Value.Date.AddDays(1).ToLocalTime()).ToString() + @"')}}}]";
 
             var jsonArray = BsonSerializer.Deserialize<BsonArray>(jsonQuery);
             var pipelineStages = jsonArray.Select(x => x as BsonDocument).ToList();

@@ -17,7 +17,7 @@ namespace SPA_API.Interface.IDataAccessLayer
         /// This overload differs from the one above only by the status byte, so a call with one
         /// string argument binds to the single-cart overload.
         /// </summary>
-        Task<CartDto[]> GetUserCartAsync(string userId, byte status = 0);
+        Task<CartDto[]> GetUserCartAsync(string userId, byte status = (byte)CartStatus.Active);
         Task<CartDto> CreateCartAsync(Customer customer, string outletId, DateTime appointmentDate);
         /// <summary>
         /// Customer, outlet and date are passed so a cart can be created if the user has none.
